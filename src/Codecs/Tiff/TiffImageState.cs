@@ -1,0 +1,18 @@
+namespace OneImage.Codecs.Tiff;
+
+/// <summary>
+/// The decoder state an ImageInfo carries for TIFF: the parsed file, its frames, the decoded-block
+/// cache shared by every reader of the file and the count of blocks decoded.
+/// </summary>
+internal sealed class TiffImageState(TiffFile file, TiffFrame[] frames)
+{
+    private const long CacheBudgetBytes = 64L << 20;
+
+    public TiffFile File { get; } = file;
+
+    public TiffFrame[] Frames { get; } = frames;
+
+    public TiffBlockCache Cache { get; } = new(CacheBudgetBytes);
+
+    public long BlocksDecoded;
+}

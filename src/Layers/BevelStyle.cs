@@ -1,0 +1,9 @@
+namespace OneImage.Layers;
+
+public enum BevelStyle
+{
+    OuterBevel,
+    Emboss,
+    PillowEmboss,
+    StrokeEmboss,
+}

@@ -1,0 +1,7 @@
+namespace OneImage.Layers;
+
+public enum BevelTechnique
+{
+    ChiselHard,
+    ChiselSoft,
+}

@@ -1,0 +1,9 @@
+namespace OneImage.Layers;
+
+public enum EffectGradientStyle
+{
+    Linear,
+    Radial,
+    Reflected,
+    Diamond,
+}

@@ -1,0 +1,9 @@
+namespace OneImage.Layers;
+
+internal enum FxInterior
+{
+    None,
+    LayerAlpha,
+    LayerColorAlpha,
+    Recolor,
+}

@@ -1,0 +1,7 @@
+namespace OneImage.Layers;
+
+internal enum FxPart
+{
+    Whole,
+    OutsideHalf,
+}

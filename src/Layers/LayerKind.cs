@@ -1,0 +1,9 @@
+namespace OneImage.Layers;
+
+public enum LayerKind
+{
+    Pixel,
+    Fill,
+    Adjustment,
+    Group,
+}

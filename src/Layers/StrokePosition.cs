@@ -1,0 +1,8 @@
+namespace OneImage.Layers;
+
+public enum StrokePosition
+{
+    Outside,
+    Inside,
+    Center,
+}
