@@ -1,3 +1,5 @@
+using OneImage.Kernels;
+
 namespace OneImage;
 
 /// <summary>

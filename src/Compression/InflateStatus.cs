@@ -1,0 +1,12 @@
+/*
+ * Why an inflate call returned.
+ */
+namespace OneImage.Compression;
+
+internal enum InflateStatus
+{
+    NeedInput,
+    NeedOutput,
+    FinalBlock,
+    Done,
+}
