@@ -1074,7 +1074,7 @@ static class BooleanEngine
                 floats.Add((float)(pts[i].X / (double)Scale));
                 floats.Add((float)(pts[i].Y / (double)Scale));
             }
-            bytes.Add((byte)PathVerb.CloseFigure);
+            bytes.Add((byte)PathVerb.Close);
         }
         return bytes.Count == 0 ? Path.Empty : new Path(bytes.ToArray(), floats.ToArray(), false);
     }

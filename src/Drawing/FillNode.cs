@@ -21,6 +21,14 @@ internal sealed class FillNode : Node
     private readonly RasterSource? _clip;
     private readonly FillPlan _plan;
 
+    public FillNode(Node input, RasterSource source, FillPlan plan, OpDescriptor descriptor, RasterSource? clip)
+        : base(input.Width, input.Height, input.Format, descriptor, [input])
+    {
+        _source = source;
+        _plan = plan;
+        _clip = clip;
+    }
+
     protected override Tile ComputeTile(int tx, int ty, RenderContext context)
     {
         // Gather the step chain bottom-up into the renter's scratch list (no allocation).

@@ -109,9 +109,9 @@ internal static class Flattener
 
         for (var v = 0; v < verbs.Length; v++)
         {
-            switch ((Verb)verbs[v])
+            switch ((PathVerb)verbs[v])
             {
-                case Verb.Move:
+                case PathVerb.MoveTo:
                     if (inFigure)
                     {
                         flat.EndFigure(false);
@@ -124,14 +124,14 @@ internal static class Flattener
                     inFigure = true;
                     break;
 
-                case Verb.Line:
+                case PathVerb.LineTo:
                     Read(coords, ref c, matrix, ident, out var lx, out var ly);
                     flat.AddPoint(lx, ly);
                     x = lx;
                     y = ly;
                     break;
 
-                case Verb.Quad:
+                case PathVerb.QuadTo:
                     Read(coords, ref c, matrix, ident, out var qx1, out var qy1);
                     Read(coords, ref c, matrix, ident, out var qx2, out var qy2);
                     // Curves start from the current point, which is not read again; only the
@@ -141,7 +141,7 @@ internal static class Flattener
                     y = qy2;
                     break;
 
-                case Verb.Cubic:
+                case PathVerb.CubicTo:
                     Read(coords, ref c, matrix, ident, out var cx1, out var cy1);
                     Read(coords, ref c, matrix, ident, out var cx2, out var cy2);
                     Read(coords, ref c, matrix, ident, out var cx3, out var cy3);

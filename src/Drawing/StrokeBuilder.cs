@@ -150,7 +150,7 @@ internal sealed class StrokeBuilder : IDashSink
         }
 
         // Flattened with the identity matrix, so all stroke geometry is built in path units.
-        var flat = Flattener.Flatten(path, Matrix3x2.Identity, tolerance);
+        var flat = Flattener.Flatten(path, Matrix3x2.Identity, tolerance, null);
         var builder = new StrokeBuilder(width, join, cap, miterLimit, tolerance);
 
         // Only solid strokes are culled.

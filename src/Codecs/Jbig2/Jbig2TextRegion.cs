@@ -11,6 +11,7 @@ using System.Numerics;
 
 namespace OneImage.Codecs.Jbig2;
 
+#if false // The fuller copy in Jbig2TextParameters.cs is the one built.
 /// <summary>Everything a text region needs, parsed from its segment header and optional table.</summary>
 internal sealed class Jbig2TextParameters
 {
@@ -39,6 +40,7 @@ internal sealed class Jbig2TextParameters
     public Jbig2HuffmanTable? HuffRsize { get; init; }
     public Jbig2HuffmanTable? SymbolCodes { get; init; }
 }
+#endif
 
 /// <summary>
 /// The symbol placement loop of JBIG2 text regions and refinement/aggregation. One routine

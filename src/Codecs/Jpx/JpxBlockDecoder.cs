@@ -78,7 +78,7 @@ internal sealed class JpxBlockDecoder
         return q;
     }
 
-    private static readonly ushort[] QeByState = BuildQe();
+    internal static readonly ushort[] QeByState = BuildQe();
 
     /// <summary>
     /// Builds NextMps or NextLps in compact form by shifting the next row left and keeping the
@@ -98,8 +98,8 @@ internal sealed class JpxBlockDecoder
         return t;
     }
 
-    private static readonly byte[] NextMps = BuildNext(false);
-    private static readonly byte[] NextLps = BuildNext(true);
+    internal static readonly byte[] NextMps = BuildNext(false);
+    internal static readonly byte[] NextLps = BuildNext(true);
 
     // ───────────────── zero-coding context tables ─────────────────
     // `f` packs the eight neighbor significance bits: N=1 S=2 W=4 E=8 NW=16
@@ -211,7 +211,7 @@ internal sealed class JpxBlockDecoder
     /// <summary>
     /// Bundles the three values ByteIn changes so it can stay static and return them together.
     /// </summary>
-    private readonly record struct ByteInResult(uint C, int Ct, int Bp);
+    internal readonly record struct ByteInResult(uint C, int Ct, int Bp);
 
     /// <summary>
     /// Compact state per context, (row &lt;&lt; 1) | MPS; indexes 0..18 are used and every access
@@ -408,7 +408,7 @@ internal sealed class JpxBlockDecoder
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static ByteInResult ByteIn(byte[] buf, int bp, int end, uint c)
+    internal static ByteInResult ByteIn(byte[] buf, int bp, int end, uint c)
     {
         int cur = bp >= end ? 0xFF : buf[bp];
         if (cur == 0xFF)

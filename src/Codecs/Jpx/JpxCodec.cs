@@ -22,7 +22,7 @@ internal static class JpxCodec
     {
         options ??= JpxDecodeOptions.Default;
         JpxFileInfo file = JpxFile.Parse(data, options);
-        JpxCodestream cs = JpxCodestream.Parse(file.Codestream, options, main: true);
+        JpxCodestream cs = JpxCodestream.Parse(file.Codestream, options, headerOnly: true);
         JpxSiz siz = cs.Siz;
         // The smallest sampling stride among the components defines the output grid, so the width
         // is ceil(Xsiz/r) minus ceil(XOsiz/r); for example Xsiz 1000, XOsiz 1 and r 2 give 500 - 1
@@ -81,7 +81,7 @@ internal static class JpxCodec
         }
 
         JpxFileInfo file = JpxFile.Parse(data, options);
-        JpxCodestream cs = JpxCodestream.Parse(file.Codestream, options, main: false);
+        JpxCodestream cs = JpxCodestream.Parse(file.Codestream, options, headerOnly: false);
         JpxSiz siz = cs.Siz;
         // a deeper level than the stream has is not an error; there is only the bottom resolution to give
         int d = Math.Min(options.ReductionLevels, MaxReduction(cs));
@@ -340,7 +340,7 @@ internal static class JpxCodec
                     }
 
                     comps.Add(mapped);
-                    precision.Add(file.PaletteColumns[pcol].Depth);
+                    precision.Add(file.PaletteColumns[pcol].Bits);
                     signed.Add(file.PaletteColumns[pcol].Signed);
                 }
                 else
