@@ -63,7 +63,7 @@ internal sealed class ColorMatrixStep : ToneStep
     public override bool TryApplyBytes(
         ReadOnlySpan<byte> source, Span<byte> destination, PixelFormat input, int width)
     {
-        if (input.Sample != SampleType.UInt8 || input.Model != ColorModel.Rgb || input.Alpha == AlphaMode.Premultiplied)
+        if (input.Sample != SampleType.U8 || input.Model != ColorModel.Rgb || input.Alpha == AlphaMode.Premultiplied)
         {
             return false;
         }

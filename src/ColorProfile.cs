@@ -259,7 +259,7 @@ public sealed class ColorProfile
         {
             return p;
         }
-        if (p.Data.Model == ColorModel.Rgb && p.Data.IsMatrixShaper(RenderingIntent.RelativeColorimetric))
+        if (p.Data.Model == ColorModel.Rgb && p.Data.IsMatrixShaper(RenderingIntent.RelativeColorimetric, false))
         {
             double[] c = p.Data.ReadColorants();
             IccWriter writer = new(IccData.Sig("mntr"), "RGB ", "XYZ ");
@@ -275,7 +275,7 @@ public sealed class ColorProfile
             writer.Add("cprt", writer.Text("Derived by " + Library.Name, ascii: false));
             return FromBytes(writer.Build());
         }
-        if (p.Data.Model == ColorModel.Gray && p.Data.IsMatrixShaper(RenderingIntent.RelativeColorimetric))
+        if (p.Data.Model == ColorModel.Gray && p.Data.IsMatrixShaper(RenderingIntent.RelativeColorimetric, false))
         {
             return LinearGray;
         }

@@ -249,7 +249,7 @@ internal sealed partial class ColorTransform
             throw new ImageOperationException($"Cannot convert {sf} to {df} with profiles '{Source}' and '{Destination}'.");
         // 8- and 16-bit integer samples use ConvertFast; every other sample type uses the exact
         // pipeline.
-        bool fastPath = sf.Sample is SampleType.UInt8 or SampleType.UInt16;
+        bool fastPath = sf.Sample is SampleType.U8 or SampleType.U16;
         // Rows are handled 512 pixels at a time, so the rented buffers stay the same size however
         // wide the row is.
         const int chunk = 512;

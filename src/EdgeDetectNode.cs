@@ -48,7 +48,7 @@ internal sealed class EdgeDetectNode : Node
         // The working format keeps the output's model and alpha with float samples. With grayscale
         // on, working rows have one channel even for RGB input; with alpha present, it is the last
         // channel.
-        _work = new PixelFormat(Format.Model, SampleType.Float32, Format.Alpha);
+        _work = new PixelFormat(Format.Model, SampleType.F32, Format.Alpha);
         // The halo must cover the largest offset any tap of any operator kernel reaches.
         foreach (EdgeKernel k in _kernels)
             _margin = global::System.Math.Max(_margin, global::System.Math.Max(global::System.Math.Max(k.AnchorX, k.Width - 1 - k.AnchorX), global::System.Math.Max(k.AnchorY, k.Height - 1 - k.AnchorY)));

@@ -44,7 +44,7 @@ internal sealed class ExtendNode : Node
         var packed = new byte[format.BytesPerPixel];
         // Only grayscale and RGB formats receive the colour, converted from a single RGBA8 pixel;
         // any other colour model leaves the pixel as zero bytes.
-        if (format.Model is ColorModel.Grayscale or ColorModel.Rgb)
+        if (format.Model is ColorModel.Gray or ColorModel.Rgb)
         {
             ReadOnlySpan<byte> opaque = [background.R, background.G, background.B, background.A];
             ConvertKernel.ConvertRow(opaque, PixelFormat.Rgba8, packed, format, 1);

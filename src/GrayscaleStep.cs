@@ -32,7 +32,7 @@ internal sealed class GrayscaleStep(bool linear, bool toGrayFormat) : ToneStep
         var b = row.Plane(2);
         // For 8-bit rows the floats are rounded to 0..255 integers and passed to ToneKernel's
         // integer luma functions, choosing the linear or encoded variant by _linear.
-        if (row.Sample == SampleType.UInt8)
+        if (row.Sample == SampleType.U8)
         {
             for (var i = 0; i < r.Length; i++)
             {
@@ -84,7 +84,7 @@ internal sealed class GrayscaleStep(bool linear, bool toGrayFormat) : ToneStep
     public override bool TryApplyBytes(
         ReadOnlySpan<byte> source, Span<byte> destination, PixelFormat input, int width)
     {
-        if (input.Sample != SampleType.UInt8 || input.Alpha == AlphaMode.Premultiplied || input.Model != ColorModel.Rgb)
+        if (input.Sample != SampleType.U8 || input.Alpha == AlphaMode.Premultiplied || input.Model != ColorModel.Rgb)
         {
             return false;
         }

@@ -140,7 +140,7 @@ internal sealed class SmartCropNode : Node
 
             // A uniformly box-reduced analysis keeps every source contributing to the scored
             // edges proportionally equal, rather than truncating to the corner region.
-            if (input.Format.Model is ColorModel.Gray or ColorModel.RGB)
+            if (input.Format.Model is ColorModel.Gray or ColorModel.Rgb)
             {
                 // Example: a 1000 x 500 input gives ratio 7.8125 and a 128 x 64 analysis. A 100 x
                 // 50 input gives ratio 1 and is analysed directly, with no resample.

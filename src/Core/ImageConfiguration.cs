@@ -23,7 +23,7 @@ public sealed class ImageConfiguration
     /// <summary>Gets the configuration holding every format of the library.</summary>
     public static ImageConfiguration Default { get; } = new(
         PngFormat.Instance, JpegFormat.Instance, GifFormat.Instance, BmpFormat.Instance,
-        TiffFormat.Instance, WebPFormat.Instance);
+        TiffFormat.Instance, WebPFormat.Instance, JpxFormat.Instance, Jbig2Format.Instance);
 
     /// <summary>Gets the formats, in the order they are tried.</summary>
     public IReadOnlyList<IImageFormat> Formats { get; }

@@ -64,7 +64,7 @@ static class BooleanEngine
         }
         finally
         {
-            Pools<Seg>.Pool.Return(segs, clear: false);
+            Pools<Seg>.Pool.Return(segs, clearArray: false);
             // Scratch whose arrays grew past 2^19 elements is dropped instead of cached, so one
             // large call does not keep that memory alive on the thread.
             if (!sc.IsLarge) t_scratch = sc;
@@ -121,7 +121,7 @@ static class BooleanEngine
     {
         var next = Pools<T>.Pool.Rent(Math.Max(16, array.Length * 2));
         Array.Copy(array, next, used);
-        Pools<T>.Pool.Return(array, clear: false);
+        Pools<T>.Pool.Return(array, clearArray: false);
         array = next;
     }
 

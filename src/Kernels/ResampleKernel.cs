@@ -266,9 +266,9 @@ internal static class ResampleKernel
         try
         {
             ConvertKernel.Unpack(src, l.Sample, s);
-            // I32 and F32 values go through `SrgbTables.Decode`. Other wide formats use the 16-bit
+            // F16 and F32 values go through `SrgbTables.Decode`. Other wide formats use the 16-bit
             // table, whose index clamps the input to 0..1.
-            bool i32 = l.Sample is SampleType.I32 or SampleType.F32;
+            bool i32 = l.Sample is SampleType.F16 or SampleType.F32;
             for (int x = 0; x < width; x++)
             {
                 int si = x * ch, di = x * stride;
@@ -302,7 +302,7 @@ internal static class ResampleKernel
         var d = (rented ?? scratch)[..(width * ch)];
         try
         {
-            bool i32 = l.Sample is SampleType.I32 or SampleType.F32;
+            bool i32 = l.Sample is SampleType.F16 or SampleType.F32;
             for (int x = 0; x < width; x++)
             {
                 int si = x * stride, di = x * ch;
@@ -311,7 +311,7 @@ internal static class ResampleKernel
                 for (int k = 0; k < colors; k++)
                 {
                     float v = src[si + k] * inv;
-                    // Formats other than I32/F32 are clamped to 0..1 before encoding; I32/F32 keep
+                    // Formats other than F16/F32 are clamped to 0..1 before encoding; F16/F32 keep
                     // values outside that range.
                     if (!i32) v = Math.Clamp(v, 0f, 1f);
                     if (l.Linear) v = SrgbTables.Encode(v);

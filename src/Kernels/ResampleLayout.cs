@@ -22,7 +22,7 @@ internal readonly struct ResampleLayout
 		Channels = format.ChannelCount;
 		// Linear-light processing is kept only for RGB and grayscale models; for any other model
 		// the request is ignored.
-		Linear = linear && (format.Model == ColorModel.Rgb || format.Model == ColorModel.Grayscale);
+		Linear = linear && (format.Model == ColorModel.Rgb || format.Model == ColorModel.Gray);
 		// Three- and four-channel formats both use a stride of 4.
 		Stride = Channels == 1 ? 1 : Channels == 2 ? 2 : 4;
 		BytesPerPixel = format.BytesPerPixel;

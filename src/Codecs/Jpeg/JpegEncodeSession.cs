@@ -138,7 +138,7 @@ internal sealed class JpegEncodeSession : IDisposable
         _color = fmt.Model == ColorModel.Rgb;
         // Only 8-bit samples without alpha in gray, RGB or CMYK are accepted; anything else throws
         // before any output.
-        if (fmt.Sample != SampleKind.Uint8 || fmt.HasAlpha || (!_cmyk && !_color && fmt.Model != ColorModel.Grayscale))
+        if (fmt.Sample != SampleType.U8 || fmt.HasAlpha || (!_cmyk && !_color && fmt.Model != ColorModel.Gray))
         {
             throw new ImageOperationException($"The JPEG encoder cannot write {fmt} directly.");
         }

@@ -63,7 +63,7 @@ internal sealed class JpxBlockDecoder
         false, false, false, true, false, false, false, false, false, false,
         false, false, false, false, false, false, false, false, false, false,
         false, false, false, false, false, false, false, false, false, false,
-        false, false, false, false,
+        false, false, false, false, false, false,
     };
 
     /// <summary>

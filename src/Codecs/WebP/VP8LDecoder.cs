@@ -413,25 +413,7 @@ internal sealed class VP8LDecoder : IDisposable
         }
     }
 
-    private static uint Predict(int mode, uint l, uint t, uint tl, uint tr) => (VP8LPredictorMode)mode switch
-    {
-        VP8LPredictorMode.Black => 0xFF000000u,
-        VP8LPredictorMode.Left => l,
-        VP8LPredictorMode.Top => t,
-        VP8LPredictorMode.TopRight => tr,
-        VP8LPredictorMode.TopLeft => tl,
-        VP8LPredictorMode.Avg3 => Average2(Average2(l, tr), t),
-        VP8LPredictorMode.AvgLTl => Average2(l, tl),
-        VP8LPredictorMode.AvgLT => Average2(l, t),
-        VP8LPredictorMode.AvgTlT => Average2(tl, t),
-        VP8LPredictorMode.AvgTTr => Average2(t, tr),
-        VP8LPredictorMode.Avg4 => Average2(Average2(l, tl), Average2(t, tr)),
-        VP8LPredictorMode.Select => Select(l, t, tl),
-        VP8LPredictorMode.Gradient => ClampAddSubtractFull(l, t, tl),
-        VP8LPredictorMode.HalfGradient => ClampAddSubtractHalf(Average2(l, t), tl),
-        // Modes 14 and 15 are not defined; they predict black like mode 0.
-        _ => 0xFF000000u,
-    };
+    private static uint Predict(int mode, uint l, uint t, uint tl, uint tr) => Kernels.WebPPredictKernels.Predict(mode, l, t, tl, tr);
 
     private static void InverseColor(Transform t, uint[] p, int height)
     {

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace OneImage.Codecs.WebP;
 
-internal sealed class WebPEncoderImpl : IImageEncoder
+internal sealed partial class WebPEncoderImpl : IImageEncoder
 {
     private const uint Vp8 = 0x20385056, Vp8L = 0x4C385056, Vp8X = 0x58385056, Alph = 0x48504C41;
     private const uint Anim = 0x4D494E41, Anmf = 0x464D4E41, Iccp = 0x50434349, Exif = 0x46495845, Xmp = 0x20504D58;

@@ -1,0 +1,121 @@
+using OneImage;
+using Xunit;
+
+namespace OneImage.Tests;
+
+/// <summary>
+/// JPEG 2000 and JBIG2 reached through Image.Load and Image.Identify. The JPEG 2000 files were made
+/// with Debian's opj_compress from an 8x8 gray ramp (v = (16x + 5y) mod 256, gray.pgm) and a 16x16 RGB
+/// ramp (r = 16x, g = 16y, b = 8(x + y), rgb.ppm):
+///   opj_compress -i gray.pgm -o gray.jp2 -n 3
+///   opj_compress -i rgb.ppm -o rgb-tiles.j2k -t 8,8 -n 3
+///   opj_compress -i rgb.ppm -o rgb-97.jp2 -I -n 3
+/// The JBIG2 files are written byte by byte below.
+/// </summary>
+public class JpxJbig2Tests
+{
+    private static byte[] Jpx(string name) => File.ReadAllBytes(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jpx", name));
+
+    [Theory]
+    [InlineData("gray.jp2", 0)]       // JP2, gray, reversible 5/3
+    [InlineData("rgb-tiles.j2k", 0)]  // raw codestream, RGB, four tiles
+    [InlineData("rgb-97.jp2", 2)]     // irreversible 9/7, lossy
+    public void Jpeg2000LoadsWithTheRightPixels(string name, int tolerance)
+    {
+        byte[] data = Jpx(name);
+        bool gray = name.StartsWith("gray");
+        int size = gray ? 8 : 16;
+        ImageInfo info = Image.Identify(data);
+        Assert.Equal((size, size, 1), (info.Frames[0].Width, info.Frames[0].Height, info.Frames.Count));
+
+        using Image image = Image.Load(data);
+        if (gray)
+        {
+            Gray8[] pixels = image.ToArray<Gray8>();
+            for (int i = 0; i < pixels.Length; i++)
+                Assert.Equal((i % 8 * 16 + i / 8 * 5) & 255, pixels[i].V);
+            return;
+        }
+
+        Rgb24[] rgb = image.ToArray<Rgb24>();
+        for (int i = 0; i < rgb.Length; i++)
+        {
+            int x = i % 16, y = i / 16;
+            Assert.InRange(rgb[i].R, x * 16 - tolerance, x * 16 + tolerance);
+            Assert.InRange(rgb[i].G, y * 16 - tolerance, y * 16 + tolerance);
+            Assert.InRange(rgb[i].B, (x + y) * 8 - tolerance, (x + y) * 8 + tolerance);
+        }
+    }
+
+    [Fact]
+    public void TruncatedOrCorruptFilesRaiseTheFormatException()
+    {
+        byte[] jpx = Jpx("rgb-tiles.j2k");
+        Assert.ThrowsAny<ImageFormatException>(() => Image.Load(jpx.AsMemory(0, 60)).ToArray<Rgb24>());
+        byte[] jbig2 = MmrFile();
+        Assert.ThrowsAny<ImageFormatException>(() => Image.Load(jbig2.AsMemory(0, jbig2.Length - 30)).ToArray<Gray8>());
+    }
+
+    [Fact]
+    public void DecodeOnlyFormatsRefuseToSave()
+    {
+        using Image image = Image.Load(Jpx("gray.jp2"));
+        Assert.Throws<ImageOperationException>(() => image.Save(new MemoryStream(), JpxFormat.Instance));
+    }
+
+    /// <summary>An 8x2 page: row 0 is white 2, black 3, white 3; row 1 is black.</summary>
+    private static readonly string[] s_expected = ["..###...", "########"];
+
+    [Fact]
+    public void Jbig2MmrGenericRegionLoads()
+    {
+        byte[] file = MmrFile();
+        ImageInfo info = Image.Identify(file);
+        Assert.Equal((8, 2), (info.Frames[0].Width, info.Frames[0].Height));
+        using Image image = Image.Load(file);
+        AssertPage(image, s_expected);
+    }
+
+    private static void AssertPage(Image image, string[] rows)
+    {
+        Gray8[] pixels = image.ToArray<Gray8>();
+        int width = rows[0].Length;
+        for (int i = 0; i < pixels.Length; i++)
+            Assert.Equal(rows[i / width][i % width] == '#' ? 0 : 255, pixels[i].V);
+    }
+
+    /// <summary>
+    /// T.6 rows: row 0 in horizontal mode (001, white 2 0111, black 3 10; 001, white 3 1000,
+    /// black 0 0000110111), row 1 by vertical modes on row 0 (VL2 000010, VR3 0000011), then EOFB.
+    /// </summary>
+    private static byte[] MmrFile()
+    {
+        byte[] mmr = Bits("001 0111 10 001 1000 0000110111 000010 0000011 000000000001 000000000001");
+        return Jbig2File(
+            Segment(0, 48, [.. U32(8), .. U32(2), .. U32(0), .. U32(0), 0, 0, 0]),
+            Segment(1, 38, [.. RegionInfo(8, 2), 0x01, .. mmr]),
+            Segment(2, 49, []),
+            Segment(3, 51, []));
+    }
+
+    internal static byte[] Bits(string bits)
+    {
+        string s = bits.Replace(" ", "");
+        var bytes = new byte[(s.Length + 7) / 8];
+        for (int i = 0; i < s.Length; i++)
+            if (s[i] == '1') bytes[i / 8] |= (byte)(0x80 >> (i % 8));
+        return bytes;
+    }
+
+    internal static byte[] U32(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
+
+    internal static byte[] RegionInfo(uint width, uint height) => [.. U32(width), .. U32(height), .. U32(0), .. U32(0), 0];
+
+    /// <summary>A segment header (one-byte page association, referred segments given) and its data.</summary>
+    internal static byte[] Segment(uint number, byte type, byte[] data, params byte[] referred) =>
+        [.. U32(number), type, (byte)(referred.Length << 5), .. referred, 1, .. U32((uint)data.Length), .. data];
+
+    /// <summary>The file header (sequential, one page) followed by the segments.</summary>
+    internal static byte[] Jbig2File(params byte[][] segments) =>
+        [0x97, 0x4A, 0x42, 0x32, 0x0D, 0x0A, 0x1A, 0x0A, 0x01, 0, 0, 0, 1, .. segments.SelectMany(s => s)];
+}
