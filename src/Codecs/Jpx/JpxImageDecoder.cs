@@ -49,11 +49,13 @@ internal sealed class JpxImageDecoder : IImageDecoder
         int channels = frame.Format.ChannelCount;
         bool wide = frame.Format.Sample == SampleType.U16;
         // A gray image with alpha takes the alpha plane as its second channel.
-        int[] source2 = new int[channels];
+        int[] planes = new int[channels];
+        int[] maxima = new int[channels];
         for (int c = 0; c < channels; c++)
         {
             bool alpha = frame.Format.HasAlpha && c == channels - 1;
-            source2[c] = alpha && image.AlphaChannel >= 0 ? image.AlphaChannel : Math.Min(c, image.Planes.Length - 1);
+            planes[c] = alpha && image.AlphaChannel >= 0 ? image.AlphaChannel : Math.Min(c, image.Planes.Length - 1);
+            maxima[c] = (1 << image.BitDepths[planes[c]]) - 1;
         }
 
         byte[] row = new byte[region.Width * channels];
@@ -66,9 +68,8 @@ internal sealed class JpxImageDecoder : IImageDecoder
             {
                 for (int c = 0; c < channels; c++, i++)
                 {
-                    int plane = source2[c];
-                    int max = (1 << image.BitDepths[plane]) - 1;
-                    int v = Math.Min(image.Planes[plane][offset + x], max);
+                    int max = maxima[c];
+                    int v = Math.Min(image.Planes[planes[c]][offset + x], max);
                     if (wide) wideRow[i] = (ushort)(v * 65535L / max);
                     else row[i] = (byte)(v * 255 / max);
                 }
