@@ -36,7 +36,7 @@ internal sealed class BokehNode : Node
             input)
     {
         FilterEdge.Validate(edge);
-        _layout = new ResampleLayout(input.Format, toLinear: false);
+        _layout = new ResampleLayout(input.Format, linear: false);
         _kernels = new BokehKernels(radius, components);
         _edge = edge;
         _gamma = (float)gamma;

@@ -126,7 +126,7 @@ internal static class TileCompositor
             // src-over.
             if (!inPlace || !InPlaceSafe(baseFormat, of, blend, composition))
             {
-                result = Tile.Rent(back.Length, initialize: false);
+                result = Tile.Rent(back.Length, clear: false);
                 back.Span.CopyTo(result.Span);
             }
             // Overlay tiles are 128 pixels square, so shifting right by 7 gives tile indices.
@@ -186,7 +186,7 @@ internal static class TileCompositor
         {
             if (!inPlace || !InPlaceSafe(baseFormat, overlayFormat, blend, composition))
             {
-                result = Tile.Rent(back.Length, initialize: false);
+                result = Tile.Rent(back.Length, clear: false);
                 back.Span.CopyTo(result.Span);
             }
             using var overEpoch = overlay.EnterRead();

@@ -377,7 +377,7 @@ internal sealed class EqualizeNode : Node
         // Per-column interpolation axis, shared by every row of this tile.
         int[]? colA = null, colB = null;
         float[]? colW = null;
-        var output = Tile.Rent(Tile.ByteSize(Format), initialize: false);
+        var output = Tile.Rent(Tile.ByteSize(Format), clear: false);
         try
         {
             var convert = rowBuf != null;
@@ -579,7 +579,7 @@ internal sealed class EqualizeNode : Node
         var straight = Pools<int>.Pool.Rent(o.Width);
         var sbins = Pools<ushort>.Pool.Rent(o.Width);
         var conv = convert ? Pools<byte>.Pool.Rent(o.Width * wbpp) : null;
-        var output = Tile.Rent(Tile.ByteSize(Format), initialize: false);
+        var output = Tile.Rent(Tile.ByteSize(Format), clear: false);
         try
         {
             // The patch is read already converted to the work format, with a row stride of

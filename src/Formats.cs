@@ -22,7 +22,7 @@ public readonly record struct GrayAlpha16(ushort V, ushort A) : IPixel<GrayAlpha
 /// </summary>
 public readonly record struct Rgb24(byte R, byte G, byte B) : IPixel<Rgb24>
 { public static PixelFormat Format => PixelFormat.Rgb8; }
-public readonly record struct Rgba32(byte R, byte G, byte B, byte A) : IPixel<Rgba32>
+public readonly record struct Rgba32(byte R, byte G, byte B, byte A = 255) : IPixel<Rgba32>
 { public static PixelFormat Format => PixelFormat.Rgba8; }
 /// <summary>
 /// Rgb48 is three 16-bit channels, so its format is Rgb16.

@@ -6,6 +6,8 @@
  * capped until Release resets the counters. Once a plane is fully filled, its decode sources drop
  * their decoded data.
  */
+using OneImage.Engine;
+
 namespace OneImage;
 
 /// <summary>

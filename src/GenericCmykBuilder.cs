@@ -33,8 +33,8 @@ internal static class GenericCmykBuilder
         var toLab = ReadBlob(bin, ref pos);
         var fromLab = ReadBlob(bin, ref pos);
         var writer = new IccWriter(IccData.Sig("prtr"), "CMYK", "Lab ", 2, 4, 0);
-        writer.Add("desc", writer.Text(ColorProfile.Name("Generic CMYK (derived from FOGRA39 characterization data)"), wide: true));
-        writer.Add("cprt", writer.Text("Derived from FOGRA39 characterization data published by Fogra (www.fogra.org). Not a Fogra profile; no certification, approval or endorsement by Fogra is implied.", wide: false));
+        writer.Add("desc", writer.Text(ColorProfile.Name("Generic CMYK (derived from FOGRA39 characterization data)"), description: true));
+        writer.Add("cprt", writer.Text("Derived from FOGRA39 characterization data published by Fogra (www.fogra.org). Not a Fogra profile; no certification, approval or endorsement by Fogra is implied.", description: false));
         writer.Add("wtpt", IccWriter.Xyz(white[0], white[1], white[2]));
         foreach (var tag in new[] { "A2B0", "A2B1", "A2B2" }) writer.Add(tag, toLab);
         foreach (var tag in new[] { "B2A0", "B2A1", "B2A2" }) writer.Add(tag, fromLab);

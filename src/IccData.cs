@@ -425,7 +425,7 @@ internal sealed class IccData
             // Other models: the three TRCs linearise each channel, then the colorant matrix maps
             // linear RGB to XYZ; Tag throws if any of the six tags is missing.
             stages.Add(new CurveStage(ReadTrc3()));
-            stages.Add(new MatrixStage(ReadColorants()));
+            stages.Add(new MatrixStage(ReadColorants(), default));
         }
 
         return stages;
@@ -461,7 +461,7 @@ internal sealed class IccData
         {
             // The inverted colorant matrix takes XYZ back to linear RGB before the inverted TRCs
             // re-encode it; Invert3 throws for a singular matrix.
-            stages.Add(new MatrixStage(Invert3(ReadColorants())));
+            stages.Add(new MatrixStage(Invert3(ReadColorants()), default));
             ToneCurve[] trc = ReadTrc3();
             // ReadTrc3 returns a fresh array, so the curves can be replaced by their inverses in
             // place.
@@ -754,7 +754,7 @@ internal sealed class IccData
                 // An identity matrix adds no stage.
                 if (!IsIdentity3(m))
                 {
-                    stages.Add(new MatrixStage(m));
+                    stages.Add(new MatrixStage(m, default));
                 }
             }
 

@@ -504,6 +504,14 @@ public sealed class Image
     internal static Image FromNode(Node node, TimeSpan delay = default) =>
         new(new[] { node }, new[] { delay }, 0, ImageMetadata.Empty, null);
 
+    /// <summary>A one-frame image of <paramref name="pixels"/>, rows of <paramref name="width"/> packed one after another.</summary>
+    internal static Image FromPixels<T>(ReadOnlySpan<T> pixels, int width, int height) where T : unmanaged, IPixel<T>
+    {
+        var canvas = new Canvas(width, height, T.Format);
+        canvas.CopyFrom(pixels, new ImageRect(0, 0, width, height));
+        return canvas.Snapshot();
+    }
+
     /// <summary>Builds the lazy node behind a crop. Cropping a decode source narrows it, and cropping the
     /// rotation that orients it moves the window back onto the source.</summary>
     private static Node CropNodeFor(Node n, ImageRect r) => n switch
@@ -809,7 +817,7 @@ public sealed class Image
         CheckArea(area);
         // A missing color becomes opaque black.
         return Map(static (n, a) => new RadialOverlayNode(n, RadialKind.Vignette, a.color,
-            a.radiusX, a.radiusY, a.area), (color ?? new Rgba32(0, 0, 0, 255), radiusX, radiusY, area));
+            a.radiusX, a.radiusY, a.area), (color: color ?? new Rgba32(0, 0, 0, 255), radiusX, radiusY, area));
     }
 
     /// <summary>Adds a glow toward <paramref name="color"/> (black by default) of width
@@ -821,7 +829,7 @@ public sealed class Image
         CheckArea(area);
         // Glow uses only the first radius slot of the node; the second is passed as 0.
         return Map(static (n, a) => new RadialOverlayNode(n, RadialKind.Glow, a.color, a.radius, 0, a.area),
-            (color ?? new Rgba32(0, 0, 0, 255), radius, area));
+            (color: color ?? new Rgba32(0, 0, 0, 255), radius, area));
     }
 
     /// <summary>Blurs like a camera with a wide lens — a soft glow around every bright point.</summary>
@@ -1564,7 +1572,7 @@ public sealed class Image
             if (width > int.MaxValue || height > int.MaxValue) throw new ImageLimitException("Padded size is too large.");
             // All-zero borders return the frame node itself, so no extend node is added.
             return width != n.Width || height != n.Height
-                ? new Ops.Filters.ExtendNode(n, p.left, p.top, (int)width, (int)height, p.mode, p.background) : n;
+                ? new ExtendNode(n, p.left, p.top, (int)width, (int)height, p.mode, p.background) : n;
         }, (left, top, right, bottom, mode, background));
     }
 

@@ -123,7 +123,7 @@ public sealed class JpegFormat : IImageFormat, IImageDecoder, IImageEncoder
     /// <summary>
     /// Decodes a single frame from the source stream and feeds it to the row sink.
     /// </summary>
-    public void DecodeFrame(Stream source, ImageInfo info, int frameIndex, in DecodeRequest request,
+    internal void DecodeFrame(Stream source, ImageInfo info, int frameIndex, in DecodeRequest request,
         IRowSink sink, ImageLimits limits, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(source);

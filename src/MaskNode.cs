@@ -77,7 +77,7 @@ sealed class MaskNode : Node
         Tile result = null!; byte[]? maskBytes = null;
         try
         {
-            result = Tile.Rent(baseTile.Length, initialize: true);   // izvan preseka ostaje (0,0,0,0)
+            result = Tile.Rent(baseTile.Length, clear: true);   // izvan preseka ostaje (0,0,0,0)
             // With no overlap, the all-zero tile is returned, and the finally block still releases
             // the base tile.
             if (hit.IsEmpty)

@@ -575,6 +575,17 @@ internal sealed class SobelNode : Node
     readonly EdgeMode _edge;
     readonly float _factor;
 
+    /// <summary>The output is gray at the input's integer depth, or Float32 gray for float input.</summary>
+    public SobelNode(Node input, double factor, EdgeMode edge)
+        : base(input.Width, input.Height, input.Format.Sample switch
+            {
+                SampleType.U8 => PixelFormat.Gray8,
+                SampleType.U16 => PixelFormat.Gray16,
+                _ => PixelFormat.GrayF32,
+            }, new OpDescriptor("sobel",
+            [new OpParameter("factor", factor), new OpParameter("edge", edge.ToString().ToLowerInvariant())]), [input])
+    { _factor = (float)factor; _edge = edge; }
+
     public override ImageRect RequiredInput(int inputIndex, ImageRect output)
         => FilterEdge.Need(output, 1, 1, Inputs[0].Width, Inputs[0].Height);
 

@@ -23,7 +23,7 @@ sealed class PooledTileStore : ITileStore
 
     public long PooledBytes => Interlocked.Read(ref _pooledBytes);
 
-    public byte[] Rent(int length, bool clear)
+    public byte[] Rent(int length, bool clear = false)
     {
         // Shift is the exponent of the rounded size: a length of 5000 gives 13, an 8192-byte
         // buffer, and any length up to 4096, including 0, gives 12.

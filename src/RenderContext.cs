@@ -5,6 +5,8 @@
  * Nested and WithRetainDecode reuse the same RowMisses instance, so counts from inner passes add
  * to the outer one, while WithoutKeptRows starts a new counter.
  */
+using OneImage.Engine;
+
 namespace OneImage;
 
 /// <summary>Per-render execution context: parallelism, cancellation, tile caches and shared row-miss counting.</summary>

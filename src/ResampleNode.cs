@@ -64,7 +64,7 @@ internal sealed class ResampleNode : Node
     }
 
     /// <summary>Create a resample node, choosing the filter for Auto and the reduce factor.</summary>
-    public static ResampleNode Create(Node input, int width, int height, ResamplingFilter filter, bool linear)
+    public static Node Create(Node input, int width, int height, ResamplingFilter filter, bool linear)
     {
         // Filters are resolved per axis, so one axis may grow with CatmullRom while the other
         // shrinks with Lanczos3.

@@ -213,9 +213,9 @@ internal sealed class WeightTable
     public int OutputSize => Start.Length;
 
     /// <summary>The narrowest source range that any output coordinate in [outFirst, outEnd) reads.</summary>
-    public (int Min, int Max) SourceRange(int outFirst, int outEnd)
+    public (int from, int to) SourceRange(int outFirst, int outEnd)
     {
-        // Returns the union of the half-open tap ranges [Start, Start + Count), with Max
+        // Returns the union of the half-open tap ranges [Start, Start + Count), with to
         // exclusive. For example, starts 3 and 5 with four taps each give (3, 9). An empty band
         // returns (int.MaxValue, 0).
         var min = int.MaxValue;

@@ -149,7 +149,7 @@ internal sealed class SmartCropNode : Node
                 var analysisHeight = Math.Max(1, (int)Math.Round(input.Height / ratio));
                 Node analysis = analysisWidth == input.Width && analysisHeight == input.Height
                     ? input
-                    : ResampleNode.Create(input, analysisWidth, analysisHeight, ResamplingFilter.Box);
+                    : ResampleNode.Create(input, analysisWidth, analysisHeight, ResamplingFilter.Box, false);
                 var gray = new byte[analysisWidth * analysisHeight];
                 // It is read as Gray8, so the scoring sees one byte per pixel with a row stride of
                 // analysisWidth.

@@ -31,6 +31,9 @@ internal sealed class Tile
     /// <summary>log2(<see cref="Size"/>) — tile columns and rows are coordinate &gt;&gt; <see cref="Shift"/>.</summary>
     public const int Shift = 7;
 
+    /// <summary>The tile edge in pixels, the row pitch of every tile; the same value as <see cref="Size"/>.</summary>
+    public const int BasePixels = Size;
+
     // Lifetime accounting (instrumentation): a zero gap between rented and returned over a
     // workload shows that every tile allocation is accounted for.
     private static long s_rented, s_returned, s_copied;
@@ -200,7 +203,7 @@ internal sealed class Tile
         => store is SpillTileStore spilling ? RentSpilling(length, clear, spilling) : store != null ? Create(length, clear, store) : Rent(length, clear);
 
     /// <inheritdoc cref="Rent(int, bool, ITileStore)"/>
-    public static Tile Rent(int length, bool clear) => Create(length, clear, TileStores.Current);
+    public static Tile Rent(int length, bool clear = true) => Create(length, clear, TileStores.Current);
 
     /// <summary>
     /// Plain-store rental: no spill entry and no budget step, just one reference and one count in

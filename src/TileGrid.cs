@@ -10,7 +10,7 @@ namespace OneImage;
 /// <summary>A sparse grid of 128x128 tiles over an optional backing node.</summary>
 sealed class TileGrid
 {
-    public TileGrid(int width, int height, PixelFormat format, Node? backing)
+    public TileGrid(int width, int height, PixelFormat format, Node? backing = null)
     {
         // Limits are checked before the slot array is allocated.
         ImageLimits.CheckEngine(width, height);

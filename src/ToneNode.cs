@@ -36,7 +36,7 @@ internal sealed class ToneNode : Node, IRowStage
     /// Chain runs before the base constructor, so an invalid step throws before the node exists.
     /// </summary>
     private ToneNode(Node input, ToneStep[] steps)
-        : base(Chain(input.Format, steps, out var formats), Describe(steps), input)
+        : base(input.Width, input.Height, Chain(input.Format, steps, out var formats), Describe(steps), input)
     {
         _steps = steps;
         _formats = formats;

@@ -68,25 +68,25 @@ internal static class CodecCache
 
     public static void Return(LzwEncoder e) => t_tiffEncoder = e;
 
-    public static Inflater RentInflater(bool zlib, long maxOutputBytes, double maxExpansionRatio)
+    public static Inflater RentInflater(bool zlibWrapped, long maxOutputBytes, double maxExpansionRatio)
     {
         Inflater? i = t_inflater;
         t_inflater = null;
         if (i is null)
-            return new Inflater(zlib, maxOutputBytes, maxExpansionRatio);
-        i.Reset(zlib, maxOutputBytes, maxExpansionRatio);
+            return new Inflater(zlibWrapped, maxOutputBytes, maxExpansionRatio);
+        i.Reset(zlibWrapped, maxOutputBytes, maxExpansionRatio);
         return i;
     }
 
     public static void Return(Inflater i) => t_inflater = i;
 
-    public static Deflater RentDeflater(IBufferWriter<byte> sink, int level, bool zlib)
+    public static Deflater RentDeflater(IBufferWriter<byte> sink, int level, bool zlibWrapper)
     {
         Deflater? d = t_deflater;
         t_deflater = null;
         if (d is null)
-            return new Deflater(sink, level, zlib);
-        d.Reset(sink, level, zlib);
+            return new Deflater(sink, level, zlibWrapper);
+        d.Reset(sink, level, zlibWrapper);
         return d;
     }
 

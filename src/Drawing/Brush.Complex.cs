@@ -385,6 +385,11 @@ internal sealed class PatternBrush : Brush
         }
     }
 
+    public PatternBrush(Rgba32 foreground, Rgba32 background, bool[,] pattern, Matrix3x2? transform)
+        : this(foreground, background, Flatten(pattern, out var w, out var h), w, h, transform)
+    {
+    }
+
     // The linearization constructor: the cells, the grid and the transform are geometry, taken as
     // is. The colors are the two that change: Describe keeps the originals.
     private PatternBrush(PatternBrush source, Vector4 f, Vector4 b)

@@ -98,6 +98,9 @@ internal abstract class GradientBrush : Brush
         _premultiply = prepared.premultiply;
     }
 
+    protected GradientBrush(ReadOnlySpan<ColorStop> stops, GradientRepetition repetition, bool premultiplied)
+        : this(stops, premultiplied, premultiplied) => Repetition = repetition;
+
     /// <summary>New interpolation tables for a (different) color palette over the same stops.</summary>
     protected GradientBrush(GradientBrush source, Vector4[] colors)
     {

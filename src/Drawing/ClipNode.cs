@@ -184,8 +184,8 @@ internal sealed class ClipNode : Node
         var d = buffer.AsSpan(2 * 128 * ch, count * ch);
         // Both runs are converted into float regions of the shared buffer. A run lies within one
         // 128-column coverage row, so it always fits a region.
-        ConvertKernel.ConvertRow(pixels, Format, a.AsBytes(), _work, count);
-        ConvertKernel.ConvertRow(processed, Format, b.AsBytes(), _work, count);
+        ConvertKernel.ConvertRow(pixels, Format, SpanCast.AsBytes(a), _work, count);
+        ConvertKernel.ConvertRow(processed, Format, SpanCast.AsBytes(b), _work, count);
         for (int x = 0; x < count; x++)
         {
             float c = cov[x];
@@ -198,7 +198,7 @@ internal sealed class ClipNode : Node
         }
         // The mixed floats are converted back to the node's pixel format, overwriting the original
         // run in place.
-        ConvertKernel.ConvertRow(d.AsBytes(), _work, pixels, Format, count);
+        ConvertKernel.ConvertRow(SpanCast.AsBytes(d), _work, pixels, Format, count);
     }
 
     /// <summary>

@@ -35,6 +35,22 @@ internal static class AffineFilterTable
 
     private static readonly float[][] s_tables = new float[16][];
 
+    // The filter's weights at distances 0, 1/Resolution, ... up to its support, built once per filter
+    // and shared. The last entry sits at the support, where Weight gives 0. The discrete filters read
+    // no table and get an empty one.
+    public static float[] Get(ResamplingFilter filter)
+    {
+        int support = Support(filter);
+        if (support == 0) return [];
+        ref float[] slot = ref s_tables[(int)filter];
+        var table = Volatile.Read(ref slot);
+        if (table != null) return table;
+        table = new float[support * Resolution + 1];
+        for (int i = 0; i < table.Length; i++)
+            table[i] = (float)FilterFunctions.Evaluate(filter, (double)i / Resolution);
+        return Interlocked.CompareExchange(ref slot, table, null) ?? table;
+    }
+
     // Cubic (B, C) parameters of the two Robidoux filters, resolved once per process.
     private static readonly (float, float) s_robidoux = ((float)FilterFunctions.CubicParameters(ResamplingFilter.Robidoux).Value.Item1, (float)FilterFunctions.CubicParameters(ResamplingFilter.Robidoux).Value.Item2);
     private static readonly (float, float) s_robidouxSharp = ((float)FilterFunctions.CubicParameters(ResamplingFilter.RobidouxSharp).Value.Item1, (float)FilterFunctions.CubicParameters(ResamplingFilter.RobidouxSharp).Value.Item2);

@@ -10,7 +10,6 @@
 using System;
 using System.Buffers;
 using System.Runtime.CompilerServices;
-using OneImage.Color;
 
 namespace OneImage.Kernels;
 

@@ -250,8 +250,8 @@ internal static class RgbToGrayKernel
         // keeps both inside the row.
         for (; x + 16 <= width; x += 16)
         {
-            var n0 = Luma8(Vector256.AsUInt32(Vector256.Create<byte>(src.Slice(x * 4, 32))), out var q0);
-            var n1 = Luma8(Vector256.AsUInt32(Vector256.Create<byte>(src.Slice(x * 4 + 32, 32))), out var q1);
+            var q0 = Luma8(Vector256.AsUInt32(Vector256.Create<byte>(src.Slice(x * 4, 32))), out var n0);
+            var q1 = Luma8(Vector256.AsUInt32(Vector256.Create<byte>(src.Slice(x * 4 + 32, 32))), out var n1);
             StoreGray8(q0, q1, dst.Slice(x, 16));
             Fix8(src, 4, dst, x, n0, n1);
         }
@@ -266,8 +266,8 @@ internal static class RgbToGrayKernel
         // all 16 pixels go through the scalar tail.
         for (; x + 16 <= width && x * 3 + 52 <= src.Length; x += 16)
         {
-            var n0 = Luma8(Load8Rgb(src, x * 3), out var q0);
-            var n1 = Luma8(Load8Rgb(src, x * 3 + 24), out var q1);
+            var q0 = Luma8(Load8Rgb(src, x * 3), out var n0);
+            var q1 = Luma8(Load8Rgb(src, x * 3 + 24), out var n1);
             StoreGray8(q0, q1, dst.Slice(x, 16));
             Fix8(src, 3, dst, x, n0, n1);
         }
@@ -309,8 +309,8 @@ internal static class RgbToGrayKernel
         // Eight RGBA pixels per pass, in two 16-byte loads.
         for (; x + 8 <= width; x += 8)
         {
-            var n0 = Luma8(Vector128.AsUInt32(Vector128.Create<byte>(src.Slice(x * 4, 16))), out var q0);
-            var n1 = Luma8(Vector128.AsUInt32(Vector128.Create<byte>(src.Slice(x * 4 + 16, 16))), out var q1);
+            var q0 = Luma8(Vector128.AsUInt32(Vector128.Create<byte>(src.Slice(x * 4, 16))), out var n0);
+            var q1 = Luma8(Vector128.AsUInt32(Vector128.Create<byte>(src.Slice(x * 4 + 16, 16))), out var n1);
             StoreGray8(q0, q1, dst.Slice(x, 8));
             Fix8(src, 4, dst, x, n0, n1);
         }
@@ -324,8 +324,8 @@ internal static class RgbToGrayKernel
         // that fail this check finish in the scalar tail.
         for (; x + 8 <= width && x * 3 + 28 <= src.Length; x += 8)
         {
-            var n0 = Luma8(Vector128.AsUInt32(RgbToLanes(Vector128.Create<byte>(src.Slice(x * 3, 16)))), out var q0);
-            var n1 = Luma8(Vector128.AsUInt32(RgbToLanes(Vector128.Create<byte>(src.Slice(x * 3 + 12, 16)))), out var q1);
+            var q0 = Luma8(Vector128.AsUInt32(RgbToLanes(Vector128.Create<byte>(src.Slice(x * 3, 16)))), out var n0);
+            var q1 = Luma8(Vector128.AsUInt32(RgbToLanes(Vector128.Create<byte>(src.Slice(x * 3 + 12, 16)))), out var n1);
             StoreGray8(q0, q1, dst.Slice(x, 8));
             Fix8(src, 3, dst, x, n0, n1);
         }

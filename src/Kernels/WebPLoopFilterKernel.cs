@@ -576,12 +576,12 @@ internal static class WebPLoopFilterKernel
         Vector128<short> wp0 = Clamp(p0 + h2, 0, 255);
         Vector128<short> wq0 = Clamp(q0 - h1, 0, 255);
         Vector128<short> wq1 = Clamp(q1 - ip1, 0, 255);
-        Vector128<short> nof = mask & ~hevm;
+        Vector128<short> inner = mask & ~hevm;
         // Inner edges never change p2 or q2.
         op2 = p2;
         oq2 = q2;
-        op1 = Vector128.ConditionalSelect(nof, wp1, p1);
-        oq1 = Vector128.ConditionalSelect(nof, wq1, q1);
+        op1 = Vector128.ConditionalSelect(inner, wp1, p1);
+        oq1 = Vector128.ConditionalSelect(inner, wq1, q1);
         Vector128<short> hp0 = Vector128.ConditionalSelect(hevm, np0, wp0);
         Vector128<short> hq0 = Vector128.ConditionalSelect(hevm, nq0, wq0);
         op0 = Vector128.ConditionalSelect(mask, hp0, p0);

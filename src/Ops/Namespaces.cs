@@ -1,5 +1,5 @@
 /*
- * The operation namespaces that Image.cs imports. The operation nodes and steps themselves live in
+ * The operation namespaces that Image.cs and PaletteQuantizer.cs import. The operation nodes and steps themselves live in
  * OneImage beside Image; these namespaces hold nothing yet, and are declared so the imports resolve.
  */
 namespace OneImage.Ops.Composite { }
@@ -15,3 +15,5 @@ namespace OneImage.Ops.Resample { }
 namespace OneImage.Ops.Tone { }
 
 namespace OneImage.Ops.Transform { }
+
+namespace OneImage.Internals { }

@@ -10,7 +10,7 @@ namespace OneImage.Tests;
 ///   opj_compress -i gray.pgm -o gray.jp2 -n 3
 ///   opj_compress -i rgb.ppm -o rgb-tiles.j2k -t 8,8 -n 3
 ///   opj_compress -i rgb.ppm -o rgb-97.jp2 -I -n 3
-/// The JBIG2 files are written byte by byte below.
+/// The MMR JBIG2 file is written byte by byte below; the arithmetic-coded ones are in Data/jbig2.
 /// </summary>
 public class JpxJbig2Tests
 {
@@ -74,6 +74,51 @@ public class JpxJbig2Tests
         Assert.Equal((8, 2), (info.Frames[0].Width, info.Frames[0].Height));
         using Image image = Image.Load(file);
         AssertPage(image, s_expected);
+    }
+
+    /// <summary>
+    /// Data/jbig2/arith-generic.jb2: a 67x41 page holding one immediate generic region coded with the
+    /// MQ arithmetic coder (template 0, nominal AT pixels, no TPGDON), written by a short encoder
+    /// script and checked with Debian's jbig2dec. Black is a disc XOR a checker strip on the left.
+    /// </summary>
+    [Fact]
+    public void Jbig2ArithmeticGenericRegionLoads()
+    {
+        using Image image = Image.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jbig2", "arith-generic.jb2"));
+        var rows = new string[41];
+        for (int y = 0; y < rows.Length; y++)
+        {
+            var row = new char[67];
+            for (int x = 0; x < row.Length; x++)
+                row[x] = ((x - 33) * (x - 33) + (y - 20) * (y - 20) < 169) ^ ((x / 8 + y / 8) % 2 == 0 && x < 16) ? '#' : '.';
+            rows[y] = new string(row);
+        }
+        AssertPage(image, rows);
+    }
+
+    /// <summary>
+    /// Data/jbig2/text-region.jb2: an arithmetic-coded symbol dictionary (a T and a box, one height
+    /// class, both exported) and a text region placing them five times on a 20x12 page (top-left
+    /// reference corner, one-row strips), made by the same script and checked with jbig2dec.
+    /// </summary>
+    [Fact]
+    public void Jbig2TextRegionPlacesDictionarySymbols()
+    {
+        using Image image = Image.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jbig2", "text-region.jb2"));
+        AssertPage(image, [
+            "....................",
+            ".###..####..###.....",
+            "..#...#..#...#......",
+            "..#...#..#...#......",
+            "..#...#..#...#......",
+            "..#...####...#......",
+            "....................",
+            "...####........###..",
+            "...#..#.........#...",
+            "...#..#.........#...",
+            "...#..#.........#...",
+            "...####.........#...",
+        ]);
     }
 
     private static void AssertPage(Image image, string[] rows)

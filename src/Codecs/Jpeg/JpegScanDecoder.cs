@@ -11,6 +11,7 @@
 using System.Buffers;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
+using OneImage.Engine;
 
 namespace OneImage.Codecs.Jpeg;
 

@@ -35,7 +35,7 @@ internal sealed class DitherNode : Node
         : base(input.Width, input.Height,
                input.Format.HasAlpha || HasTranslucentEntry(paletteRgba) ? PixelFormat.Rgba8 : PixelFormat.Rgb8,
                new OpDescriptor("dither", new("dither", dither.ToString().ToLowerInvariant()), new("scale", (double)scale),
-                                new("match", coarse ? "fast" : "exact"), new("palette", Convert.ToHexString(paletteRgba))), input)
+                                new("match", coarse ? "fast" : "exact"), new("palette", System.Convert.ToHexString(paletteRgba))), input)
     {
         _coarse = coarse; _palette = paletteRgba; _index = new(paletteRgba); _packed = new uint[paletteRgba.Length / 4];
         for (int i = 0; i < _packed.Length; i++) _packed[i] = BitConverter.ToUInt32(paletteRgba, i * 4);
