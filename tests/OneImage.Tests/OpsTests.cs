@@ -256,7 +256,8 @@ public class OpsTests
         Assert.Equal(Grad().Orient(6).ToArray<Rgba32>(), Grad().Rotate(90).ToArray<Rgba32>());
         var rotated = Grad().Rotate(45);
         Assert.True(rotated.Width > 16 && rotated.Height > 12);
-        Assert.Equal(default, At(rotated, 0, 0));
+        // The corners outside the turned image take the background, opaque in an RGB image.
+        Assert.Equal(new Rgba32(0, 0, 0, 255), At(rotated, 0, 0));
         var moved = Grad().Affine(1, 0, 0, 1, 2, 0, expand: false, filter: ResamplingFilter.Nearest);
         Assert.Equal(At(Grad(), 3, 5), At(moved, 5, 5));
     }
@@ -268,7 +269,7 @@ public class OpsTests
         var builder = new ProjectiveTransformBuilder().AppendTaper(TaperSide.Right, TaperCorner.Both, 0.5);
         var tapered = Grad().Perspective(builder, expand: false);
         Assert.Equal((16, 12), (tapered.Width, tapered.Height));
-        Assert.Equal(default, At(tapered, 15, 0));
+        Assert.Equal(new Rgba32(0, 0, 0, 255), At(tapered, 15, 0));
         var quad = Grad().Perspective([(0, 0), (32, 0), (32, 24), (0, 24)]);
         Assert.Equal((32, 24), (quad.Width, quad.Height));
     }

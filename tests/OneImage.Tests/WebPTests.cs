@@ -20,7 +20,7 @@ public class WebPTests
     [InlineData("lossy-alpha.webp", true)]
     public void LoadsLossyFilesMadeByCwebp(string file, bool alpha)
     {
-        using var image = Image.Load(DataPath(file));
+        var image = Image.Load(DataPath(file));
         Assert.Equal((16, 16), (image.Width, image.Height));
         var px = Pixels(image);
         // Lossy: colours stay near the source; alpha is coded losslessly.
@@ -40,7 +40,7 @@ public class WebPTests
     [Fact]
     public void LoadsLosslessFileMadeByCwebpExactly()
     {
-        using var image = Image.Load(DataPath("lossless.webp"));
+        var image = Image.Load(DataPath("lossless.webp"));
         var px = Pixels(image);
         for (int y = 0; y < 16; y++)
             for (int x = 0; x < 16; x++)
@@ -52,7 +52,7 @@ public class WebPTests
     [Fact]
     public void LoadsAnimationFramesDelaysAndLoopCount()
     {
-        using var image = Image.Load(DataPath("anim.webp"));
+        var image = Image.Load(DataPath("anim.webp"));
         Assert.Equal(2, image.FrameCount);
         Assert.Equal(3, image.LoopCount);
         Assert.Equal(TimeSpan.FromMilliseconds(100), image.Frames[0].Delay);
@@ -74,12 +74,12 @@ public class WebPTests
     [InlineData("lossy.webp")]
     public void LosslessSaveRoundTripsExactly(string file)
     {
-        using var image = Image.Load(DataPath(file));
+        var image = Image.Load(DataPath(file));
         var before = Pixels(image);
         var ms = new MemoryStream();
         image.Save(ms, WebPFormat.Instance, new SaveOptions { EncoderOptions = new WebPEncoderOptions { Lossless = true } });
         ms.Position = 0;
-        using var back = Image.Load(ms);
+        var back = Image.Load(ms);
         Assert.Equal(before, Pixels(back));
     }
 
@@ -88,12 +88,12 @@ public class WebPTests
     [InlineData("lossy-alpha.webp")]
     public void LossySaveRoundTripsCloselyWithAlpha(string file)
     {
-        using var image = Image.Load(DataPath(file));
+        var image = Image.Load(DataPath(file));
         var before = Pixels(image);
         var ms = new MemoryStream();
         image.Save(ms, WebPFormat.Instance, new SaveOptions { EncoderOptions = new WebPEncoderOptions { Quality = 90 } });
         ms.Position = 0;
-        using var back = Image.Load(ms);
+        var back = Image.Load(ms);
         var after = Pixels(back);
         for (int i = 0; i < before.Length; i++)
         {
