@@ -835,7 +835,7 @@ internal sealed class PngDecoder : IImageDecoder
         {
             case 0 when depth == 16:
                 st.Natural = keyed ? PixelFormat.Rgba16 : PixelFormat.Gray16;
-                u.Mode = keyed ? PngUnpackMode.KeyGray16 : PngUnpackMode.Copy16;
+                u.Mode = keyed ? PngUnpackMode.Gray16ToRgba : PngUnpackMode.Swap16;
                 break;
             case 0:
                 st.Natural = keyed ? PixelFormat.GrayAlpha8 : PixelFormat.Gray8;
@@ -843,11 +843,11 @@ internal sealed class PngDecoder : IImageDecoder
                 break;
             case 2 when depth == 16:
                 st.Natural = keyed ? PixelFormat.Rgba16 : PixelFormat.Rgb16;
-                u.Mode = keyed ? PngUnpackMode.KeyColor16 : PngUnpackMode.Copy16;
+                u.Mode = keyed ? PngUnpackMode.Rgb16Key : PngUnpackMode.Swap16;
                 break;
             case 2:
                 st.Natural = keyed ? PixelFormat.Rgba8 : PixelFormat.Rgb8;
-                u.Mode = keyed ? PngUnpackMode.KeyColor8 : PngUnpackMode.Copy;
+                u.Mode = keyed ? PngUnpackMode.Rgb8Key : PngUnpackMode.Copy;
                 break;
             case 3:
             {
@@ -886,7 +886,7 @@ internal sealed class PngDecoder : IImageDecoder
                 // Colour type 6 is the only remaining case, since the IHDR check rejects every
                 // other type.
                 st.Natural = depth == 16 ? PixelFormat.Rgba16 : PixelFormat.Rgba8;
-                u.Mode = depth == 16 ? PngUnpackMode.Copy16 : PngUnpackMode.Copy;
+                u.Mode = depth == 16 ? PngUnpackMode.Swap16 : PngUnpackMode.Copy;
                 break;
         }
     }
