@@ -99,7 +99,7 @@ public sealed class JpegFormat : IImageFormat, IImageDecoder, IImageEncoder
         source.Position = 0;
         using Codecs.Jpeg.JpegReader reader = new(source);
         Codecs.Jpeg.JpegHeaders headers = Codecs.Jpeg.JpegParser.ReadHeaders(reader, limits,
-            new Codecs.Jpeg.JpegTables(), headersOnly: true);
+            new Codecs.Jpeg.JpegTables(), collectMetadata: true);
         // Relies on the header pass having produced a frame header; the null-forgiving operator
         // adds no check.
         Codecs.Jpeg.JpegFrame frame = headers.Frame!;

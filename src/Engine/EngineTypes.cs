@@ -25,3 +25,8 @@ internal interface IReleasableDecoderState
 {
     void ReleaseCached();
 }
+
+/// <summary>A decoder whose tiles are cheap to decode again, so the tile cache does not keep them.</summary>
+internal interface ICheapTileDecoder
+{
+}

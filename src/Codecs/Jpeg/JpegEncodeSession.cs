@@ -681,7 +681,7 @@ internal sealed class JpegEncodeSession : IDisposable
                     chunkLimit = Math.Min(first + chunkRows, _mcusY);
                     int srcY0 = chunkStart * rowsPerMcu;
                     int srcH = Math.Min(chunkLimit * rowsPerMcu, _height) - srcY0;
-                    _frame.ReadRegion(new ImageRect(0, srcY0, _width, srcH), input!);
+                    _frame.ReadRegion(new ImageRect(0, srcY0, _width, srcH), input!, 0);
                 }
                 // Converts, downsamples and quantizes MCU row first + k into batch slot k with one
                 // worker's scratch, so workers share only distinct slots of Blocks.
@@ -1075,7 +1075,7 @@ internal sealed class JpegEncodeSession : IDisposable
                 chunkLimit = Math.Min(first + chunkRows, _mcusY);
                 int srcY0 = first * rowsPerMcu;
                 int srcH = Math.Min(chunkLimit * rowsPerMcu, _height) - srcY0;
-                _frame.ReadRegion(new ImageRect(0, srcY0, _width, srcH), input!);
+                _frame.ReadRegion(new ImageRect(0, srcY0, _width, srcH), input!, 0);
                 chunkFirst = first;
                 next = first;
                 nextAppend = first;
