@@ -46,7 +46,7 @@ internal sealed class PngDataReader : IDisposable
         // by reading an 8-byte length and type.
         s.Position = dataOffset;
         _in = Pools<byte>.Pool.Rent(32 * 1024);
-        _inflater = new Compression.Inflater(zlibHeader: true, maxOutput: maxOutput, maxRatio: maxRatio);
+        _inflater = new Compression.Inflater(zlib: true, maxOutputBytes: maxOutput, maxExpansionRatio: maxRatio);
     }
 
     /// <summary>Inflates exactly dst.Length bytes of filtered image data.</summary>

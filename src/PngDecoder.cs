@@ -89,10 +89,10 @@ internal sealed class PngDecoder : IImageDecoder
         //  computed span cannot overflow.
         if (ContainerIo.ReadUpTo(source, header) < 8
             || BinaryPrimitives.ReadUInt32BigEndian(header) != 13
-            || BinaryPrimitives.ReadUInt32BigEndian(header[4..]) != PngChunk.Ihdr)
+            || BinaryPrimitives.ReadUInt32BigEndian(header[4..]) != PngChunk.IHDR)
             throw new ImageFormatException("The first chunk is not a valid IHDR.");
         //  body + crc, only read once the bounds have been checked.
-        var ihdr = ReadBody(source, 13, PngChunk.Ihdr, streamLength, out var crcOk);
+        var ihdr = ReadBody(source, 13, PngChunk.IHDR, streamLength, out var crcOk);
         // A bad IHDR checksum is fatal, unlike ancillary chunks, which are dropped silently on a
         // checksum failure.
         if (!crcOk) throw new ImageFormatException("CRC mismatch in IHDR.");
@@ -162,7 +162,7 @@ internal sealed class PngDecoder : IImageDecoder
             }
 
             //  IEND ends the scan.
-            if (type == PngChunk.Iend) break;
+            if (type == PngChunk.IEND) break;
 
             ReadChunk(source, pi, scan, type, len, chunkStart, bodyStart, end, streamLength, limits);
 
@@ -250,7 +250,7 @@ internal sealed class PngDecoder : IImageDecoder
     {
         switch (type)
         {
-            case PngChunk.Plte:
+            case PngChunk.PLTE:
                 // Palette entries are 3 bytes, up to 256 entries, so the length must be a nonzero
                 // multiple of 3 and at most 768.
                 if (len % 3 != 0 || len == 0 || len > 768)
@@ -262,7 +262,7 @@ internal sealed class PngDecoder : IImageDecoder
                 if (!scan.SeenIdat && scan.Plte is null) scan.Plte = plte;
                 break;
 
-            case PngChunk.Idat:
+            case PngChunk.IDAT:
                 // Only the first IDAT is recorded; further IDAT chunks are continuation data of
                 // the same stream.
                 if (!scan.SeenIdat)
@@ -285,16 +285,16 @@ internal sealed class PngDecoder : IImageDecoder
 
             // Conditions in a case guard fall to default when false. An oversized or late tRNS is
             // ancillary and is skipped there.
-            case PngChunk.Trns when !scan.SeenIdat && len <= 256:
+            case PngChunk.tRNS when !scan.SeenIdat && len <= 256:
                 if (ReadBodyChecked(source, (int)len, type, length) is { } trns) scan.Trns = trns;
                 break;
 
-            case PngChunk.Gama when len == 4:
+            case PngChunk.gAMA when len == 4:
                 if (ReadBodyChecked(source, 4, type, length) is { } gama)
                     pi.Gamma = BinaryPrimitives.ReadUInt32BigEndian(gama);
                 break;
 
-            case PngChunk.Chrm when len == 32:
+            case PngChunk.cHRM when len == 32:
                 if (ReadBodyChecked(source, 32, type, length) is { } chrm)
                 {
                     // Eight big-endian values, four chromaticity x,y pairs, stored as read without
@@ -306,17 +306,17 @@ internal sealed class PngDecoder : IImageDecoder
                 }
                 break;
 
-            case PngChunk.Srgb when len == 1:
+            case PngChunk.sRGB when len == 1:
                 if (ReadBodyChecked(source, 1, type, length) is { } srgb)
                     pi.SrgbIntent = srgb[0];
                 break;
 
-            case PngChunk.CicP when len == 4:
+            case PngChunk.cICP when len == 4:
                 if (ReadBodyChecked(source, 4, type, length) is { } cicp)
                     pi.CicP = [cicp[0], cicp[1], cicp[2], cicp[3]];
                 break;
 
-            case PngChunk.Iccp when scan.Icc is null && !scan.SeenIdat && len >= 4:
+            case PngChunk.iCCP when scan.Icc is null && !scan.SeenIdat && len >= 4:
             {
                 // The size limit is checked before any allocation for the body.
                 CheckMetadataSize(len, limits);
@@ -325,7 +325,7 @@ internal sealed class PngDecoder : IImageDecoder
                 break;
             }
 
-            case PngChunk.Exif when scan.Exif is null && len >= 8:
+            case PngChunk.eXIf when scan.Exif is null && len >= 8:
             {
                 CheckMetadataSize(len, limits);
                 if (ReadBodyChecked(source, (int)len, type, length) is { } exif)
@@ -335,17 +335,17 @@ internal sealed class PngDecoder : IImageDecoder
 
             // The keyword is peeked first so ordinary text chunks are skipped without reading
             // their bodies. The 22-byte minimum covers the 17-byte keyword plus its separators.
-            case PngChunk.Itxt or PngChunk.Text when scan.Xmp is null && len >= 22 && HasXmpKeyword(source, bodyStart):
+            case PngChunk.iTXt or PngChunk.tEXt when scan.Xmp is null && len >= 22 && HasXmpKeyword(source, bodyStart):
             {
                 CheckMetadataSize(len, limits);
                 if (ReadBodyChecked(source, (int)len, type, length) is { } chunk)
-                    scan.Xmp = ParseXmp(chunk, type == PngChunk.Itxt, limits);
+                    scan.Xmp = ParseXmp(chunk, type == PngChunk.iTXt, limits);
                 break;
             }
 
             // Only the first acTL before image data counts; a later or duplicate one falls to
             // default and is skipped.
-            case PngChunk.Actl when !scan.SeenIdat && len == 8 && !scan.Animation:
+            case PngChunk.acTL when !scan.SeenIdat && len == 8 && !scan.Animation:
                 if (ReadBodyChecked(source, 8, type, length) is { } actl)
                 {
                     scan.NumFrames = BinaryPrimitives.ReadUInt32BigEndian(actl);
@@ -367,7 +367,7 @@ internal sealed class PngDecoder : IImageDecoder
 
             // fcTL chunks before an acTL fall to default and are skipped, since Animation is still
             // false.
-            case PngChunk.Fctl when scan.Animation && len == 26:
+            case PngChunk.fcTL when scan.Animation && len == 26:
                 if (ReadBodyChecked(source, 26, type, length) is { } fctl)
                 {
                     // The first 4 bytes are the sequence number shared by fcTL and fdAT.
@@ -405,7 +405,7 @@ internal sealed class PngDecoder : IImageDecoder
 
                 break;
 
-            case PngChunk.Fdat:
+            case PngChunk.fdAT:
             {
                 //  Sequence number + data. The data itself is read when the
                 //  frame is decoded.

@@ -439,7 +439,7 @@ internal sealed partial class PngEncoder : IImageEncoder {
                 // Indices fill each byte from the high bits down; e.g. 2 bits at x = 5 → bit
                 // offset 10 & 7 = 2 → shift 4 in byte 1.
                 int shift = 8 - bits - ((x * bits) & 7);
-                dest[x >> 3] |= (byte)(index << shift);
+                dest[(x * bits) >> 3] |= (byte)(index << shift);
             }
         }
     }

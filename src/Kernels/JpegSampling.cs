@@ -100,6 +100,195 @@ internal static class JpegSampling
         }
     }
 
+    /// <summary>
+    /// Fancy 2x horizontal upsampling: each output pair blends its sample 3:1 with the left or
+    /// right neighbour (rounding 1 and 2); the first and last outputs copy the edge samples.
+    /// </summary>
+    public static void UpsampleH2V1<T>(ReadOnlySpan<T> src, int n, Span<T> dst)
+        where T : unmanaged, IBinaryInteger<T>
+    {
+        if (n < 2 || src.Length < n || dst.Length < 2L * n)
+        {
+            throw new ArgumentException("Row too short.");
+        }
+
+        int x = 1;
+        if (typeof(T) == typeof(byte) && VectorOk)
+        {
+            x = H2V1Vector(MemoryMarshal.Cast<T, byte>(src), n, MemoryMarshal.Cast<T, byte>(dst));
+        }
+
+        int first = int.CreateTruncating(src[0]);
+        dst[0] = src[0];
+        dst[1] = T.CreateTruncating((3 * first + int.CreateTruncating(src[1]) + 2) >> 2);
+        for (; x < n - 1; x++)
+        {
+            int c = 3 * int.CreateTruncating(src[x]);
+            dst[2 * x] = T.CreateTruncating((c + int.CreateTruncating(src[x - 1]) + 1) >> 2);
+            dst[2 * x + 1] = T.CreateTruncating((c + int.CreateTruncating(src[x + 1]) + 2) >> 2);
+        }
+
+        int last = int.CreateTruncating(src[n - 1]);
+        dst[2 * n - 2] = T.CreateTruncating((3 * last + int.CreateTruncating(src[n - 2]) + 1) >> 2);
+        dst[2 * n - 1] = src[n - 1];
+    }
+
+    /// <summary>
+    /// Fancy 2x2 upsampling: the near and far rows are blended 3:1 vertically, then each output
+    /// pair 3:1 horizontally (rounding 8 and 7, total weight 16); edge columns reuse their own
+    /// column sum as the missing neighbour.
+    /// </summary>
+    public static void UpsampleH2V2<T>(ReadOnlySpan<T> near, ReadOnlySpan<T> far, int n, Span<T> dst)
+        where T : unmanaged, IBinaryInteger<T>
+    {
+        if (n < 2 || near.Length < n || far.Length < n || dst.Length < 2L * n)
+        {
+            throw new ArgumentException("Row too short.");
+        }
+
+        int x = 1;
+        if (typeof(T) == typeof(byte) && VectorOk)
+        {
+            x = H2V2Vector(
+                MemoryMarshal.Cast<T, byte>(near), MemoryMarshal.Cast<T, byte>(far), n,
+                MemoryMarshal.Cast<T, byte>(dst));
+        }
+
+        int t0 = ColumnSum(near, far, 0), t1 = ColumnSum(near, far, 1);
+        dst[0] = T.CreateTruncating((4 * t0 + 8) >> 4);
+        dst[1] = T.CreateTruncating((3 * t0 + t1 + 7) >> 4);
+        for (; x < n - 1; x++)
+        {
+            int m = 3 * ColumnSum(near, far, x);
+            dst[2 * x] = T.CreateTruncating((m + ColumnSum(near, far, x - 1) + 8) >> 4);
+            dst[2 * x + 1] = T.CreateTruncating((m + ColumnSum(near, far, x + 1) + 7) >> 4);
+        }
+
+        int tl = ColumnSum(near, far, n - 1);
+        dst[2 * n - 2] = T.CreateTruncating((3 * tl + ColumnSum(near, far, n - 2) + 8) >> 4);
+        dst[2 * n - 1] = T.CreateTruncating((4 * tl + 7) >> 4);
+    }
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    private static int ColumnSum<T>(ReadOnlySpan<T> near, ReadOnlySpan<T> far, int x)
+        where T : unmanaged, IBinaryInteger<T> =>
+        3 * int.CreateTruncating(near[x]) + int.CreateTruncating(far[x]);
+
+    /// <summary>
+    /// Fancy 2x vertical upsampling of one output row: near and far are blended 3:1, with the
+    /// caller's bias added before the shift by 2.
+    /// </summary>
+    public static void UpsampleH1V2<T>(ReadOnlySpan<T> near, ReadOnlySpan<T> far, int n, int bias, Span<T> dst)
+        where T : unmanaged, IBinaryInteger<T>
+    {
+        if (n < 0 || near.Length < n || far.Length < n || dst.Length < n)
+        {
+            throw new ArgumentException("Row too short.");
+        }
+
+        int x = 0;
+        if (typeof(T) == typeof(byte) && VectorOk)
+        {
+            x = H1V2Vector(
+                MemoryMarshal.Cast<T, byte>(near), MemoryMarshal.Cast<T, byte>(far), n, bias,
+                MemoryMarshal.Cast<T, byte>(dst));
+        }
+
+        for (; x < n; x++)
+        {
+            dst[x] = T.CreateTruncating(
+                (3 * int.CreateTruncating(near[x]) + int.CreateTruncating(far[x]) + bias) >> 2);
+        }
+    }
+
+    /// <summary>
+    /// YCbCr to interleaved RGB with the 16-bit fixed-point multipliers below; chroma is centred on
+    /// half the range and results are clamped to 0..maxValue.
+    /// </summary>
+    public static void YccToRgb<T>(
+        ReadOnlySpan<T> y, ReadOnlySpan<T> cb, ReadOnlySpan<T> cr, Span<T> dst, int count, int maxValue)
+        where T : unmanaged, IBinaryInteger<T>
+    {
+        Check(count, y.Length, cb.Length, cr.Length, dst.Length, 3);
+        int x = 0;
+        if (typeof(T) == typeof(byte) && maxValue == 255 && VectorOk)
+        {
+            x = YccToRgbVector(
+                MemoryMarshal.Cast<T, byte>(y), MemoryMarshal.Cast<T, byte>(cb),
+                MemoryMarshal.Cast<T, byte>(cr), MemoryMarshal.Cast<T, byte>(dst), count);
+        }
+
+        int center = (maxValue + 1) >> 1;
+        for (; x < count; x++)
+        {
+            YccPixel(int.CreateTruncating(y[x]), int.CreateTruncating(cb[x]) - center,
+                int.CreateTruncating(cr[x]) - center, maxValue, out int r, out int g, out int b);
+            dst[3 * x] = T.CreateTruncating(r);
+            dst[3 * x + 1] = T.CreateTruncating(g);
+            dst[3 * x + 2] = T.CreateTruncating(b);
+        }
+    }
+
+    /// <summary>Scalar form of Convert4 followed by the clamp.</summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    private static void YccPixel(int y, int u, int v, int maxValue, out int r, out int g, out int b)
+    {
+        r = Math.Clamp(y + ((v * FixCrR + Half) >> 16), 0, maxValue);
+        b = Math.Clamp(y + ((u * FixCbB + Half) >> 16), 0, maxValue);
+        g = Math.Clamp(y + ((u * -FixCbG + v * -FixCrG + Half) >> 16), 0, maxValue);
+    }
+
+    /// <summary>Four planes to interleaved CMYK, each sample inverted when the data is stored inverted.</summary>
+    public static void InterleaveCmyk<T>(
+        ReadOnlySpan<T> c, ReadOnlySpan<T> m, ReadOnlySpan<T> y, ReadOnlySpan<T> k, Span<T> dst,
+        int count, int maxValue, bool invert)
+        where T : unmanaged, IBinaryInteger<T>
+    {
+        Check(count, c.Length, m.Length, y.Length, dst.Length, 4);
+        if (k.Length < count)
+        {
+            throw new ArgumentException("Row too short.");
+        }
+
+        T max = T.CreateTruncating(maxValue);
+        for (int x = 0; x < count; x++)
+        {
+            dst[4 * x] = invert ? max - c[x] : c[x];
+            dst[4 * x + 1] = invert ? max - m[x] : m[x];
+            dst[4 * x + 2] = invert ? max - y[x] : y[x];
+            dst[4 * x + 3] = invert ? max - k[x] : k[x];
+        }
+    }
+
+    /// <summary>
+    /// YCCK to interleaved CMYK: Y, Cb and Cr convert to RGB, whose complements are C, M and Y,
+    /// and K passes through; with invert every channel is complemented afterwards.
+    /// </summary>
+    public static void YcckToCmyk<T>(
+        ReadOnlySpan<T> y, ReadOnlySpan<T> cb, ReadOnlySpan<T> cr, ReadOnlySpan<T> k, Span<T> dst,
+        int count, int maxValue, bool invert)
+        where T : unmanaged, IBinaryInteger<T>
+    {
+        Check(count, y.Length, cb.Length, cr.Length, dst.Length, 4);
+        if (k.Length < count)
+        {
+            throw new ArgumentException("Row too short.");
+        }
+
+        int center = (maxValue + 1) >> 1;
+        for (int x = 0; x < count; x++)
+        {
+            YccPixel(int.CreateTruncating(y[x]), int.CreateTruncating(cb[x]) - center,
+                int.CreateTruncating(cr[x]) - center, maxValue, out int r, out int g, out int b);
+            int kk = int.CreateTruncating(k[x]);
+            // Complementing twice cancels, so with invert R, G and B go out as they are.
+            dst[4 * x] = T.CreateTruncating(invert ? r : maxValue - r);
+            dst[4 * x + 1] = T.CreateTruncating(invert ? g : maxValue - g);
+            dst[4 * x + 2] = T.CreateTruncating(invert ? b : maxValue - b);
+            dst[4 * x + 3] = T.CreateTruncating(invert ? maxValue - kk : kk);
+        }
+    }
+
     private static void Check(int count, int a, int b, int c, int dstLength, int channels)
     {
         // Each plane must hold count samples and the destination count*channels, with the product

@@ -54,7 +54,7 @@ internal sealed class TileJob
     /// <summary>Folds a layer list bottom-to-top over a surface owned on entry.</summary>
     private Tile Fold(LayerState[] layers, Tile back)
     {
-        for (int k = 0; k < layers.Length; k++)
+        for (int k = 0, run; k < layers.Length; k = run)
         {
             try
             {
@@ -71,8 +71,9 @@ internal sealed class TileJob
 
             LayerState l = layers[k];
 
-            // A non-adjustment layer is the base of the clip layers that follow it.
-            int run = k + 1;
+            // A non-adjustment layer is the base of the clip layers that follow it, and the loop
+            // resumes at run, past the layers the clip run drew.
+            run = k + 1;
             // run ends at the first following layer that is not clipped, and run == k + 1 means
             // nothing is clipped to this layer. For example, layers [pixel, clip, clip, pixel] at
             // k = 0 give run = 3. Adjustment layers never start a run, so their run stays k + 1.

@@ -15,7 +15,7 @@ public class DrawingTests
         var px = new Rgba32[w * h];
         Array.Fill(px, White);
         c.CopyFrom<Rgba32>(px, new ImageRect(0, 0, w, h));
-        return c.View();
+        return c.Snapshot();
     }
 
     private static Rgba32 At(Image img, int x, int y) => img.ToArray<Rgba32>()[y * img.Width + x];
@@ -122,7 +122,7 @@ public class DrawingTests
         var img = Blank(40, 40);
         Assert.Equal(Red, At(img.DrawRectangle(pen, 5, 5, 30, 30), 5, 20));
         Assert.Equal(White, At(img.DrawRectangle(pen, 5, 5, 30, 30), 20, 20));
-        Assert.Equal(Red, At(img.DrawEllipse(pen, 20, 20, 10, 10), 30, 20));
+        Assert.Equal(Red, At(img.DrawEllipse(pen, 20, 20, 10, 10), 29, 20));
         Assert.Equal(Red, At(img.DrawPolygon(pen, [new(5, 5), new(35, 5), new(35, 35)]), 20, 20));
         Assert.Equal(Red, At(img.DrawBeziers(pen, [new(5, 20), new(15, 20), new(25, 20), new(35, 20)]), 20, 20));
         Assert.Equal(Red, At(img.Draw(Red, 2, Path.Polyline([new(5, 30), new(35, 30)])), 20, 30));

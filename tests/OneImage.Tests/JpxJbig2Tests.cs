@@ -28,7 +28,7 @@ public class JpxJbig2Tests
         ImageInfo info = Image.Identify(data);
         Assert.Equal((size, size, 1), (info.Frames[0].Width, info.Frames[0].Height, info.Frames.Count));
 
-        using Image image = Image.Load(data);
+        Image image = Image.Load(data);
         if (gray)
         {
             Gray8[] pixels = image.ToArray<Gray8>();
@@ -59,7 +59,7 @@ public class JpxJbig2Tests
     [Fact]
     public void DecodeOnlyFormatsRefuseToSave()
     {
-        using Image image = Image.Load(Jpx("gray.jp2"));
+        Image image = Image.Load(Jpx("gray.jp2"));
         Assert.Throws<ImageOperationException>(() => image.Save(new MemoryStream(), JpxFormat.Instance));
     }
 
@@ -72,7 +72,7 @@ public class JpxJbig2Tests
         byte[] file = MmrFile();
         ImageInfo info = Image.Identify(file);
         Assert.Equal((8, 2), (info.Frames[0].Width, info.Frames[0].Height));
-        using Image image = Image.Load(file);
+        Image image = Image.Load(file);
         AssertPage(image, s_expected);
     }
 
@@ -84,7 +84,7 @@ public class JpxJbig2Tests
     [Fact]
     public void Jbig2ArithmeticGenericRegionLoads()
     {
-        using Image image = Image.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jbig2", "arith-generic.jb2"));
+        Image image = Image.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jbig2", "arith-generic.jb2"));
         var rows = new string[41];
         for (int y = 0; y < rows.Length; y++)
         {
@@ -104,7 +104,7 @@ public class JpxJbig2Tests
     [Fact]
     public void Jbig2TextRegionPlacesDictionarySymbols()
     {
-        using Image image = Image.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jbig2", "text-region.jb2"));
+        Image image = Image.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jbig2", "text-region.jb2"));
         AssertPage(image, [
             "....................",
             ".###..####..###.....",

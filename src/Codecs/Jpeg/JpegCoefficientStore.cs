@@ -86,6 +86,19 @@ internal sealed class JpegCoefficientStore : IDisposable
         }
     }
 
+    /// <summary>
+    /// One block row of a component, BlocksPerLine × 64 shorts. Ring mode maps the row onto its
+    /// slot (row modulo V × sets); otherwise the row's own slab is allocated on first use.
+    /// </summary>
+    public Span<short> Row(JpegComponent c, int blockRow)
+    {
+        var rows = _rows[c.Index];
+        var len = c.BlocksPerLine * 64;
+        if (_ring) return rows[blockRow % rows.Length].AsSpan(0, len);
+        var row = Volatile.Read(ref rows[blockRow]) ?? AllocateRow(rows, blockRow, len);
+        return row.AsSpan(0, len);
+    }
+
     /// <summary>Returns one block row's slab to the pool; ring slots are kept.</summary>
     public void Release(JpegComponent c, int blockRow)
     {

@@ -33,7 +33,7 @@ static class JpegDecoderCore
 
         using var reader = new JpegReader(source);
         var tables = new JpegTables();
-        var headers = JpegParser.ReadHeaders(reader, limits, tables);
+        var headers = JpegParser.ReadHeaders(reader, limits, tables, collectMetadata: false);
         var frame = headers.Frame;
         var plan = planOverride is null ? JpegColorPlan.Decide(frame, headers) : planOverride(frame, headers);
 
@@ -201,7 +201,7 @@ static class JpegDecoderCore
             // over; every other marker is parsed as a segment, updating headers and tables before
             // the next scan.
             if (marker is Markers.TEM or Markers.SOI || marker is >= 0xD0 and <= 0xD7) continue;
-            JpegParser.ParseSegment(reader, marker, h, tables, limits);
+            JpegParser.ParseSegment(reader, marker, h, tables, limits, null);
         }
     }
 

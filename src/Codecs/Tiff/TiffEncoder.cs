@@ -290,7 +290,7 @@ internal sealed class TiffEncoder : IImageEncoder
             // Orientation 1 is the default and is omitted; only 2 through 8 are written.
             if (meta.Orientation is > 1 and <= 8) list.Add(Shorts(TiffTags.Orientation, meta.Orientation));
             if (!meta.IccProfile.IsEmpty)
-                list.Add(new TiffTreeEntry(TiffTags.InterColorProfile, TiffTypes.Undefined, meta.IccProfile.Length, meta.IccProfile.ToArray()));
+                list.Add(new TiffTreeEntry(TiffTags.IccProfile, TiffTypes.Undefined, meta.IccProfile.Length, meta.IccProfile.ToArray()));
             if (!meta.Xmp.IsEmpty)
                 list.Add(new TiffTreeEntry(TiffTags.Xmp, TiffTypes.Byte, meta.Xmp.Length, meta.Xmp.ToArray()));
             if (!meta.Iptc.IsEmpty)

@@ -26,7 +26,7 @@ internal static class TiffMetadataIo
             switch (e.Tag)
             {
                 case TiffTags.IccProfile: icc = ReadBlob(file, e, ref budget); break;
-                case TiffTags.XmlPacket: xmp = ReadBlob(file, e, ref budget); break;
+                case TiffTags.Xmp: xmp = ReadBlob(file, e, ref budget); break;
                 case TiffTags.Iptc: iptc = ReadBlob(file, e, ref budget); break;
                 case TiffTags.Orientation:
                     // Only a Short value is used, and a value outside 1 to 8 falls back to 1, the

@@ -29,9 +29,9 @@ internal static class Predict
     private const int B_TM_PRED = 1;
     private const int B_VE_PRED = 2;
     private const int B_HE_PRED = 3;
-    private const int B_LD_PRED = 4;
-    private const int B_RD_PRED = 5;
-    private const int B_VR_PRED = 6;
+    private const int B_LD_PRED = 6;
+    private const int B_RD_PRED = 4;
+    private const int B_VR_PRED = 5;
     private const int B_VL_PRED = 7;
     private const int B_HD_PRED = 8;
     /// <summary>

@@ -47,9 +47,9 @@ internal sealed class VP8Decoder
     internal const int BTm = 1;
     internal const int BVe = 2;
     internal const int BHe = 3;
-    internal const int BLd = 4;
-    internal const int BRd = 5;
-    internal const int BVr = 6;
+    internal const int BLd = 6;
+    internal const int BRd = 4;
+    internal const int BVr = 5;
     internal const int BVl = 7;
     internal const int BHd = 8;
     internal const int BHu = 9;
@@ -61,7 +61,7 @@ internal sealed class VP8Decoder
     /// </summary>
     private static readonly sbyte[] BModeTree =
     [
-        0, 1, -1, 2, -2, 3, 4, 6, -3, 5, -5, -6, -4, 7, -7, 8, -8, -9
+        0, 1, -1, 2, -2, 3, 4, 6, -3, 5, -4, -5, -6, 7, -7, 8, -8, -9
     ];
 
     /// <summary>
