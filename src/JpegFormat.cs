@@ -24,10 +24,12 @@ public sealed class JpegFormat : IImageFormat, IImageDecoder, IImageEncoder
         [PixelFormat.Rgb8, PixelFormat.Gray8, PixelFormat.Cmyk8];
 
     /// <summary>
-    /// Private, so Instance is the only object of this type.
+    /// Private, so Instance is the only object of this type; it also registers the TIFF JPEG seam.
     /// </summary>
     private JpegFormat()
     {
+        // Hands the JPEG decoder to JPEG-compressed TIFF.
+        Codecs.Tiff.TiffJpegSeam.DecodeJpeg ??= Codecs.Jpeg.JpegDecoderCore.DecodeTiffBlock;
     }
 
     /// <summary>

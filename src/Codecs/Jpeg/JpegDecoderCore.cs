@@ -44,6 +44,25 @@ static class JpegDecoderCore
             Run<ushort>(reader, headers, frame, plan, tables, request, sink, limits, ct);
     }
 
+    /// <summary>
+    /// Decodes one JPEG-compressed TIFF block (TiffJpegSeam.DecodeJpeg): 1 component as gray,
+    /// 3 as YCbCr or plain RGB, 4 as uninverted CMYK.
+    /// </summary>
+    internal static void DecodeTiffBlock(ReadOnlySpan<byte> data, int width, int height, int components,
+        bool ycbcrToRgb, Span<byte> destination)
+    {
+        var plan = new JpegColorPlan(components switch
+        {
+            1 => JpegColorKind.Gray,
+            3 => ycbcrToRgb ? JpegColorKind.YCbCr : JpegColorKind.Rgb,
+            _ => JpegColorKind.Cmyk
+        }, false);
+        var sink = new BufferSink(width, height, plan.Format(8));
+        Decode(new MemoryStream(data.ToArray()), new DecodeRequest(new ImageRect(0, 0, width, height)), sink,
+            ImageLimits.Default, CancellationToken.None, (_, _) => plan);
+        sink.Data.AsSpan(0, Math.Min(sink.Data.Length, destination.Length)).CopyTo(destination);
+    }
+
     static void Run<T>(JpegReader reader, JpegHeaders h, JpegFrame f, JpegColorPlan plan,
         JpegTables tables, in DecodeRequest request, IRowSink sink, ImageLimits limits, CancellationToken ct)
         where T : unmanaged, IBinaryInteger<T>
