@@ -125,7 +125,7 @@ internal sealed class GifByteReader : IDisposable
 }
 
 /// <summary>Per-image GIF state the static codec reads directly and animation keeps across its enumeration.</summary>
-internal sealed class GifState
+internal sealed class GifState : IReleasableDecoderState
 {
     /// <summary>
     /// Canvases above this size are allocated fresh and never enter the spare slot.
@@ -205,6 +205,12 @@ internal sealed class GifState
         BoxY = minY;
         BoxW = maxX - minX;
         BoxH = maxY - minY;
+    }
+
+    /// <summary>Drops the animation canvas under the gate; the next frame read draws it again.</summary>
+    public void ReleaseCached()
+    {
+        lock (Gate) ReleaseCanvas();
     }
 
     /// <summary>Drops the animation canvas, handing a small one back as the shared spare.</summary>
