@@ -166,4 +166,61 @@ public class CoreTests
         image.Save(stream, PngFormat.Instance);
         Assert.True(Image.Identify(stream.ToArray()).Metadata.Exif.IsEmpty);
     }
+
+    [Fact]
+    public void CopyPixelsTo_ConvertTo_AndCrop_ReadTheRightPixels()
+    {
+        var image = Image.Load(Png());
+        var part = new Rgb24[2];
+        image.CopyPixelsTo<Rgb24>(part, new ImageRect(1, 1, 2, 1));
+        Assert.Equal(new[] { new Rgb24(10, 100, 7), new Rgb24(20, 100, 7) }, part);
+        Assert.Equal(part, image.Crop(1, 1, 2, 1).ToArray<Rgb24>());
+        var gray = image.ConvertTo(PixelFormat.Gray8);
+        Assert.Equal(PixelFormat.Gray8, gray.Format);
+        Assert.InRange(gray.ToArray<Gray8>()[4].V, 73, 75); // Rec. 709 weights: 0.2126·10 + 0.7152·100 + 0.0722·7
+    }
+
+    [Fact]
+    public void ToCanvas_LockWritesShowInTheSnapshotOnly()
+    {
+        var image = Image.Load(Png());
+        using var canvas = image.ToCanvas();
+        using (var l = canvas.Lock<Rgb24>(new ImageRect(0, 0, 3, 1)))
+        {
+            Assert.Equal(new Rgb24(20, 0, 7), l.ReadRow(0)[2]);
+            l.GetRow(0)[2] = new Rgb24(1, 2, 3);
+        }
+        var snapshot = canvas.Snapshot();
+        using (var l = canvas.Lock<Rgb24>(new ImageRect(0, 0, 1, 1))) l.GetRow(0)[0] = new Rgb24(9, 9, 9);
+        Assert.Equal(new Rgb24(1, 2, 3), snapshot.ToArray<Rgb24>()[2]);
+        Assert.Equal(new Rgb24(0, 0, 7), snapshot.ToArray<Rgb24>()[0]);
+        Assert.Equal(new Rgb24(20, 0, 7), image.ToArray<Rgb24>()[2]);
+        using var readOnly = canvas.Lock<Rgb24>(new ImageRect(0, 0, 1, 1), LockAccess.Read);
+        Assert.Throws<ImageOperationException>(() => readOnly.GetRow(0));
+    }
+
+    [Fact]
+    public void DescribeGraph_AndReleaseDecodedPixels_KeepTheResult()
+    {
+        var image = Image.Load(Png()).Crop(0, 0, 2, 2);
+        var graph = image.DescribeGraph();
+        Assert.Contains("2x2", graph);
+        Assert.True(graph.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length >= 1);
+        var before = image.ToArray<Rgb24>();
+        image.ReleaseDecodedPixels();
+        Assert.Equal(before, image.ToArray<Rgb24>());
+    }
+
+    [Fact]
+    public void AssignProfile_ThenConvertColor_MapsIntoTheTargetSpace()
+    {
+        var red = Image.Load(Png()).Fill(new Rgba32(255, 0, 0, 255)).ConvertTo(PixelFormat.Rgb8);
+        var p3 = red.AssignProfile(ColorProfile.DisplayP3);
+        Assert.False(p3.Metadata.IccProfile.IsEmpty);
+        var srgb = p3.ConvertColor(ColorProfile.Srgb).ToArray<Rgb24>()[0];
+        Assert.Equal(255, srgb.R);                 // P3 red lies outside sRGB, clipped at full red
+        Assert.True(srgb.G < 30 && srgb.B < 30);
+        var back = red.AssignProfile(ColorProfile.Srgb).ConvertColor(ColorProfile.DisplayP3).ToArray<Rgb24>()[0];
+        Assert.True(back.R < 250 && back.G > 20);  // sRGB red sits inside P3, less saturated there
+    }
 }

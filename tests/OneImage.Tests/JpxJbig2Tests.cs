@@ -121,6 +121,34 @@ public class JpxJbig2Tests
         ]);
     }
 
+    /// <summary>
+    /// Data/jbig2/halftone.jb2: an arithmetic-coded pattern dictionary of four 4x4 patterns (blank, a
+    /// top bar, an L, full) and an immediate halftone region placing them on a 4x3 grid with a 4-pixel
+    /// step (gray values 0 1 2 3 / 3 2 1 0 / 1 3 0 2, two Gray-coded planes, no skip) on a 16x12 page,
+    /// made by make_halftone.py and checked with jbig2dec.
+    /// </summary>
+    [Fact]
+    public void Jbig2HalftoneRegionPlacesDictionaryPatterns()
+    {
+        string path = System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "jbig2", "halftone.jb2");
+        ImageInfo info = Image.Identify(File.ReadAllBytes(path));
+        Assert.Equal((16, 12), (info.Frames[0].Width, info.Frames[0].Height));
+        AssertPage(Image.Load(path), [
+            "....###.#...####",
+            "........#...####",
+            "........##..####",
+            "............####",
+            "#####...###.....",
+            "#####...........",
+            "######..........",
+            "####............",
+            "###.####....#...",
+            "....####....#...",
+            "....####....##..",
+            "....####........",
+        ]);
+    }
+
     private static void AssertPage(Image image, string[] rows)
     {
         Gray8[] pixels = image.ToArray<Gray8>();
