@@ -214,6 +214,28 @@ public class JpegTiffTests
         Close(Pnm("tiff", expected), Samples(image), tolerance);
     }
 
+    /// <summary>
+    /// An 8x2 CCITT RLE (compression 2) strip written by hand, each row byte-aligned with no EOL: row 0 is
+    /// white 2 (0111), black 3 (10), white 3 (1000); row 1 is white 0 (00110101) and black 8 (000101).
+    /// </summary>
+    [Fact]
+    public void Tiff_CcittRle_LoadsByteAlignedRows()
+    {
+        var tiff = new List<byte> { (byte)'I', (byte)'I', 42, 0, 8, 0, 0, 0, 9, 0 };
+        void Entry(int tag, int type, int value)
+        {
+            tiff.AddRange(BitConverter.GetBytes((ushort)tag));
+            tiff.AddRange(BitConverter.GetBytes((ushort)type));
+            tiff.AddRange(BitConverter.GetBytes(1));
+            tiff.AddRange(type == 3 ? [.. BitConverter.GetBytes((ushort)value), 0, 0] : BitConverter.GetBytes(value));
+        }
+        Entry(256, 3, 8); Entry(257, 3, 2); Entry(258, 3, 1); Entry(259, 3, 2); Entry(262, 3, 0);
+        Entry(273, 4, 8 + 2 + 9 * 12 + 4); Entry(277, 3, 1); Entry(278, 3, 2); Entry(279, 4, 4);
+        tiff.AddRange(new byte[] { 0, 0, 0, 0, 0x7A, 0x00, 0x35, 0x14 });
+        var px = Image.Load(tiff.ToArray()).ConvertTo(PixelFormat.Gray8).ToArray<Gray8>().Select(p => p.V);
+        Assert.Equal(new byte[] { 255, 255, 0, 0, 0, 255, 255, 255, 0, 0, 0, 0, 0, 0, 0, 0 }, px);
+    }
+
     [Theory]
     [InlineData("jpeg", "base420.jpg", 400, false)]
     [InlineData("jpeg", "prog.jpg", 300, false)]
