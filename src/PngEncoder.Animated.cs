@@ -7,8 +7,6 @@
  * counter starting at 0.
  */
 using System.Buffers.Binary;
-using OneImage.Compression;
-using OneImage.Kernels;
 
 namespace OneImage;
 
@@ -61,13 +59,7 @@ internal sealed partial class PngEncoder {
                     source.AsSpan((ry + row + r) * stride + rx * bpp, rowBytes).CopyTo(target.Slice(r * rowBytes, rowBytes));
             }
 
-            using (PngChunkWriter chunks = new(dest, i == 0 ? PngChunk.IDAT : PngChunk.fdAT, i == 0 ? null : sequence)) {
-                using Deflater deflater = new(chunks, options.CompressionLevel);
-                deflater.FilteredStrategy = UsesFilters(options.Filter, false);
-                WriteImageData(Rows, w, h, format, null, 0, deflater, options.Filter, ct);
-                deflater.Finish();
-                chunks.Flush();
-            }
+            WriteCompressed(dest, i == 0 ? PngChunk.IDAT : PngChunk.fdAT, i == 0 ? null : sequence, Rows, w, h, format, null, 0, options, ct);
 
             (prev, cur) = (cur, prev);
         }

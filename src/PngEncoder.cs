@@ -73,21 +73,29 @@ internal sealed partial class PngEncoder : IImageEncoder {
         dest.Write(PngChunk.Signature);
         WriteHeader(dest, width, height, depth, colorType);
         WriteMetadata(dest, meta, palette);
-        using (PngChunkWriter chunks = new(dest, 0x49444154u, null)) {
-            using Deflater deflater = new(chunks, options.CompressionLevel);
-            // The filtered strategy is enabled only when rows will actually carry filters,
-            // matching the fallback to filter 0 that WriteImageData applies to adaptive mode on
-            // palettes under 8 bits.
-            deflater.FilteredStrategy = UsesFilters(options.Filter, palette is { } p && paletteBits < 8);
-            WriteImageData(rows, width, height, format, palette, paletteBits, deflater, options.Filter, ct);
-            // Finish drains the deflater into the chunk writer, and the explicit Flush emits the
-            // last partial IDAT chunk, since disposing the chunk writer only returns its buffer.
-            deflater.Finish();
-            chunks.Flush();
-        }
+        WriteCompressed(dest, 0x49444154u, null, rows, width, height, format, palette, paletteBits, options, ct);
 
         // IEND carries no data, so its CRC covers only the type.
         WriteChunk(dest, 0x49454E44u, ReadOnlySpan<byte>.Empty);
+    }
+
+    /// <summary>
+    /// Deflates the filtered rows into chunks of the given type (IDAT, or fdAT with the shared
+    /// sequence counter).
+    /// </summary>
+    private static void WriteCompressed(
+        Stream dest, uint type, int[] sequence, PngRowReader rows, int width, int height, PixelFormat format, PngPalette palette, int paletteBits, PngEncoderOptions options, CancellationToken ct) {
+        using PngChunkWriter chunks = new(dest, type, sequence);
+        using Deflater deflater = new(chunks, options.CompressionLevel);
+        // The filtered strategy is enabled only when rows will actually carry filters,
+        // matching the fallback to filter 0 that WriteImageData applies to adaptive mode on
+        // palettes under 8 bits.
+        deflater.FilteredStrategy = UsesFilters(options.Filter, palette is { } p && paletteBits < 8);
+        WriteImageData(rows, width, height, format, palette, paletteBits, deflater, options.Filter, ct);
+        // Finish drains the deflater into the chunk writer, and the explicit Flush emits the
+        // last partial chunk, since disposing the chunk writer only returns its buffer.
+        deflater.Finish();
+        chunks.Flush();
     }
 
     /// <summary>
