@@ -28,7 +28,7 @@ public class CoreTests
         return png.ToArray();
     }
 
-    private static void Chunk(Stream s, string type, byte[] data)
+    internal static void Chunk(Stream s, string type, byte[] data)
     {
         var body = new byte[4 + data.Length];
         for (int i = 0; i < 4; i++) body[i] = (byte)type[i];

@@ -60,13 +60,6 @@ public class JpegTiffTests
     private static Image Source() =>
         FromPixels(PixelFormat.Rgb8, MemoryMarshal.Cast<byte, Rgb24>(Pnm("tiff", "src.ppm")).ToArray());
 
-    private static byte[] Encode(Image image, IImageFormat format, ImageEncoderOptions? options = null)
-    {
-        using var stream = new MemoryStream();
-        image.Save(stream, format, new SaveOptions { EncoderOptions = options });
-        return stream.ToArray();
-    }
-
     // base444.jpg with an APP1 Exif segment (big-endian, Orientation 6) spliced in after SOI.
     private static byte[] JpegWithOrientation6()
     {
@@ -102,7 +95,7 @@ public class JpegTiffTests
         var cmyk = new Cmyk32[32 * 24];
         for (int i = 0; i < cmyk.Length; i++)
             cmyk[i] = ycck ? new((byte)(i % 32 * 7), 127, 127, (byte)(i / 32 * 10)) : new((byte)(i % 32 * 7), (byte)(i / 32 * 10), 200, 30);
-        byte[] jpeg = Encode(FromPixels(PixelFormat.Cmyk8, cmyk), JpegFormat.Instance,
+        byte[] jpeg = PngBmpGifTests.Save(FromPixels(PixelFormat.Cmyk8, cmyk), JpegFormat.Instance,
             new JpegEncoderOptions { Quality = 95, Subsampling = JpegSubsampling.Yuv444 });
         if (ycck) jpeg[jpeg.AsSpan().IndexOf("Adobe"u8) + 11] = 2;
         var image = Image.Load(jpeg);
@@ -135,7 +128,7 @@ public class JpegTiffTests
     public void Jpeg_SaveWithOptions_LoadsBackClose(int quality, JpegSubsampling subsampling, bool progressive, int lumaSampling)
     {
         var source = Source();
-        byte[] jpeg = Encode(source, JpegFormat.Instance,
+        byte[] jpeg = PngBmpGifTests.Save(source, JpegFormat.Instance,
             new JpegEncoderOptions { Quality = quality, Subsampling = subsampling, Progressive = progressive });
         int sof = jpeg.AsSpan().IndexOf(progressive ? new byte[] { 0xFF, 0xC2 } : [0xFF, 0xC0]);
         Assert.True(sof > 0);
@@ -162,7 +155,7 @@ public class JpegTiffTests
         var options = new TiffEncoderOptions { Compression = compression, UsePredictor = predictor, RowsPerStrip = 5 };
         foreach (var image in images)
         {
-            var back = Image.Load(Encode(image, TiffFormat.Instance, options));
+            var back = Image.Load(PngBmpGifTests.Save(image, TiffFormat.Instance, options));
             Assert.Equal(image.Format, back.Format);
             if (image.Format == PixelFormat.Gray16) Assert.Equal(image.ToArray<Gray16>(), back.ToArray<Gray16>());
             else Assert.Equal(Bytes<Rgba32>(image), Bytes<Rgba32>(back));
@@ -175,7 +168,7 @@ public class JpegTiffTests
         byte[] src = Pnm("tiff", "src.ppm"), inv = src.Select(v => (byte)(255 - v)).ToArray();
         var image = Image.Load(Read("tiff", "multipage.tif"));
         Assert.Equal(2, image.FrameCount);
-        var back = Image.Load(Encode(image, TiffFormat.Instance));
+        var back = Image.Load(PngBmpGifTests.Save(image, TiffFormat.Instance));
         Assert.Equal(2, back.FrameCount);
         foreach (var img in new[] { image, back })
         {
@@ -189,7 +182,7 @@ public class JpegTiffTests
     {
         var image = Image.Load(JpegWithOrientation6(), new LoadOptions { AutoOrient = false })
             .AssignProfile(ColorProfile.DisplayP3);
-        var info = Image.Identify(Encode(image, TiffFormat.Instance));
+        var info = Image.Identify(PngBmpGifTests.Save(image, TiffFormat.Instance));
         Assert.Equal(6, info.Metadata.Orientation);
         Assert.False(info.Metadata.Exif.IsEmpty);
         Assert.Equal(image.Metadata.IccProfile.ToArray(), info.Metadata.IccProfile.ToArray());

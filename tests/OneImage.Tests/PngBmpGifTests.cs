@@ -26,35 +26,18 @@ public class PngBmpGifTests
         BinaryPrimitives.WriteInt32BigEndian(ihdr, w);
         BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), h);
         (ihdr[8], ihdr[9], ihdr[12]) = ((byte)depth, (byte)type, (byte)(adam7 ? 1 : 0));
-        Chunk(png, "IHDR", ihdr);
-        foreach (var (t, d) in extra) Chunk(png, t, d);
-        Chunk(png, "IDAT", z.ToArray());
-        Chunk(png, "IEND", Array.Empty<byte>());
+        CoreTests.Chunk(png, "IHDR", ihdr);
+        foreach (var (t, d) in extra) CoreTests.Chunk(png, t, d);
+        CoreTests.Chunk(png, "IDAT", z.ToArray());
+        CoreTests.Chunk(png, "IEND", Array.Empty<byte>());
         return png.ToArray();
-    }
-
-    private static void Chunk(Stream s, string type, byte[] data)
-    {
-        var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-        var n = new byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(n, data.Length);
-        s.Write(n);
-        s.Write(body);
-        uint crc = 0xFFFFFFFF;
-        foreach (byte b in body)
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-        }
-        BinaryPrimitives.WriteUInt32BigEndian(n, ~crc);
-        s.Write(n);
     }
 
     // A 6x4 RGBA image of 24 distinct colors with varying alpha.
     private static Image Source() =>
         Image.Load(Png(6, 4, 6, (x, y) => new[] { (byte)(x * 40), (byte)(y * 60), (byte)(255 - x * 30), (byte)(100 + x * 20 + y * 10) }));
 
-    private static byte[] Save(Image image, IImageFormat format, ImageEncoderOptions? options = null)
+    internal static byte[] Save(Image image, IImageFormat format, ImageEncoderOptions? options = null)
     {
         using var s = new MemoryStream();
         image.Save(s, format, new SaveOptions { EncoderOptions = options });
