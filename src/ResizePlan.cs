@@ -69,6 +69,7 @@ internal readonly record struct ResizePlan(int ResampleWidth, int ResampleHeight
                 return Check(target, cropH, target, cropH, target, cropH);
 
             case Fit.Cover:
+            case Fit.Crop:
             {
                 // When w*sh >= h*sw the box is relatively wider, so the width is matched and the
                 // height overflows. Example: 800x600 into 300x300 resamples to 400x300 and crops

@@ -6,4 +6,5 @@ public enum BevelStyle
     Emboss,
     PillowEmboss,
     StrokeEmboss,
+    InnerBevel,
 }

@@ -4,4 +4,5 @@ public enum BevelTechnique
 {
     ChiselHard,
     ChiselSoft,
+    Smooth,
 }

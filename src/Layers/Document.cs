@@ -139,6 +139,7 @@ public sealed class Document : IDisposable
     {
         Node node = null!;
         TileGrid grid = null!;
+        LayerState[]? children = null;
         switch (layer)
         {
             case PixelLayer p:
@@ -154,12 +155,21 @@ public sealed class Document : IDisposable
             case FillLayer f:
                 node = f.ContentNode();
                 break;
+            case GroupLayer g when g.Style is { Any: true } && !g.Bounds.IsEmpty:
+                // A styled group's effects take their shape from its children, flattened on
+                // their own and placed at the group's bounds.
+                children = Capture(g);
+                var flat = new DocumentSnapshot(this, children, 0, new RenderCache(_pending.Length, CacheBudget, null!),
+                    Tile.Zero(Format), Linear, Metadata, null!);
+                node = new ExtendNode(new DocumentNode(flat), -g.Bounds.X, -g.Bounds.Y, g.Bounds.Width, g.Bounds.Height,
+                    EdgeMode.Constant, new Rgba32(0, 0, 0, 0));
+                break;
         }
         var mask = layer.Mask?.Capture(r => Invalidate(Layer.Widen(r, layer.Reach)));
         var group = layer as GroupLayer;
         return new LayerState(
             layer.Kind, layer.Visible, layer.EffectiveOpacity, layer.BlendMode, layer.ClipToBelow, layer.Bounds,
-            node, grid, mask!, group?.PassThrough ?? false, group is null ? [] : Capture(group),
+            node, grid, mask!, group?.PassThrough ?? false, group is null ? [] : children ?? Capture(group),
             (layer as AdjustmentLayer)?.Adjustment!, FxPlan.Create(layer.Style, layer.Opacity, layer.FillOpacity)!);
     }
 }

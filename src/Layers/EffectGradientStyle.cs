@@ -6,4 +6,5 @@ public enum EffectGradientStyle
     Radial,
     Reflected,
     Diamond,
+    Angle,
 }

@@ -118,7 +118,7 @@ public sealed class EffectPatternFill
         var p = this.Pattern.Pixels;
         // When linked, the box's position joins the phase; when unlinked, only the phase shifts
         // the grid.
-        var phaseX = (this.LinkWithLayer ? box.X + 1 : 0) + this.PhaseX;
+        var phaseX = (this.LinkWithLayer ? box.X : 0) + this.PhaseX;
         var phaseY = (this.LinkWithLayer ? box.Y : 0) + this.PhaseY;
         // The inverse scale maps image pixels back to pattern pixels. Scale 2 gives 0.5, so each
         // pattern pixel covers two image pixels.

@@ -52,6 +52,13 @@ public class JpxJbig2Tests
     {
         byte[] jpx = Jpx("rgb-tiles.j2k");
         Assert.ThrowsAny<ImageFormatException>(() => Image.Load(jpx.AsMemory(0, 60)).ToArray<Rgb24>());
+        // Cut inside the tile data: the codec only flags the image as damaged, and loading refuses it.
+        byte[] jp2 = Jpx("rgb-97.jp2");
+        foreach (var cut in new[] { jpx.AsMemory(0, 300), jp2.AsMemory(0, jp2.Length / 2) })
+        {
+            Assert.ThrowsAny<ImageFormatException>(() => Image.Load(cut).ToArray<Rgb24>());
+            Assert.False(Image.TryLoad(cut, out _, new LoadOptions { Validate = true }));
+        }
         byte[] jbig2 = MmrFile();
         Assert.ThrowsAny<ImageFormatException>(() => Image.Load(jbig2.AsMemory(0, jbig2.Length - 30)).ToArray<Gray8>());
     }

@@ -149,6 +149,58 @@ public class LayersTests
         Assert.NotEqual(plain, styled);
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void StyleOnAGroupTakesTheShapeOfItsChildren(bool passThrough)
+    {
+        var navy = new Rgba32(0, 0, 128, 255);
+        Rgba32[] Render(bool grouped, LayerEffect effect)
+        {
+            using var doc = new Document(64, 64, PixelFormat.Rgba8);
+            var canvas = new Canvas(20, 20, PixelFormat.Rgba8);
+            canvas.Clear(navy);
+            var square = doc.CreatePixelLayer(canvas, 22, 22);
+            Layer styled = square;
+            if (grouped)
+            {
+                var group = doc.Root.Add(doc.CreateGroup());
+                group.PassThrough = passThrough;
+                group.Add(square);
+                styled = group;
+            }
+            else doc.Root.Add(square);
+            styled.Style = new LayerStyle([effect]);
+            return doc.Snapshot().Render().ToArray<Rgba32>();
+        }
+
+        var stroke = new StrokeEffect { Color = Red, Size = 3, Position = StrokePosition.Outside };
+        var ringed = Render(true, stroke);
+        Assert.Equal(Render(false, stroke), ringed);
+        Assert.Equal(Red, ringed[30 * 64 + 20]);
+        Assert.Equal(navy, ringed[30 * 64 + 22]);
+
+        var overlaid = Render(true, new ColorOverlayEffect { Color = Red });
+        Assert.Equal(Red, overlaid[30 * 64 + 30]);
+        Assert.Equal(0, overlaid[30 * 64 + 20].A);
+    }
+
+    [Fact]
+    public void LinkedPatternStartsAtTheLayerCorner()
+    {
+        using var doc = new Document(64, 64, PixelFormat.Rgba8);
+        var canvas = new Canvas(8, 8, PixelFormat.Rgba8);
+        canvas.Clear(Blue);
+        var layer = doc.Root.Add(doc.CreatePixelLayer(canvas, 31, 30));
+        var pattern = new EffectPattern(2, 2, new byte[] { 255, 0, 0, 255, 0, 255, 0, 255, 0, 0, 255, 255, 255, 255, 0, 255 });
+        layer.Style = new LayerStyle([new PatternOverlayEffect { Fill = new EffectPatternFill(pattern) }]);
+
+        var image = doc.Snapshot().Render();
+        Assert.Equal(Red, At(image, 31, 30));
+        Assert.Equal(new Rgba32(0, 255, 0, 255), At(image, 32, 30));
+        Assert.Equal(Blue, At(image, 31, 31));
+    }
+
     [Fact]
     public void DescribeListsTheLayerTree()
     {

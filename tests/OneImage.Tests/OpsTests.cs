@@ -216,6 +216,8 @@ public class OpsTests
     {
         Assert.Equal((8, 6), (Grad().Resize(8).Width, Grad().Resize(8).Height));
         Assert.Equal((10, 10), (Grad().Resize(10, 10, Fit.Cover).Width, Grad().Resize(10, 10, Fit.Cover).Height));
+        Assert.Equal(Grad().Resize(10, 10, Fit.Cover).ToArray<Rgba32>(), Grad().Resize(10, 10, Fit.Crop).ToArray<Rgba32>());
+        Assert.Equal(100, Grad().Resize(10, 10, Fit.Crop).ToArray<Rgba32>().Length);
         var small = Flat().Resize(7, 5, Fit.Stretch, filter: ResamplingFilter.Lanczos3);
         Assert.All(small.ToArray<Rgba32>(), p => Near(new Rgba32(0, 20, 100, 255), p));
         var into = Flat().ResizeInto(30, 30, new ImageRect(5, 5, 10, 10), background: new Rgba32(255, 0, 0, 255));

@@ -40,6 +40,7 @@ internal sealed class JpxImageDecoder : IImageDecoder
         ArgumentOutOfRangeException.ThrowIfNotEqual(frameIndex, 0);
         var data = (byte[]?)info.DecoderState ?? throw new ImageOperationException("The image info was not produced by the JPEG 2000 decoder.");
         JpxImage image = JpxCodec.Decode(data, new JpxDecodeOptions { Limits = limits }, cancellationToken);
+        if (image.Damaged) throw new ImageFormatException("The JPEG 2000 codestream is truncated or corrupt.");
         FrameInfo frame = info.Frames[0];
         ImageRect region = request.Region;
         if (region.X < 0 || region.Y < 0 || region.X + region.Width > image.Width || region.Y + region.Height > image.Height
