@@ -223,4 +223,19 @@ public class CoreTests
         var back = red.AssignProfile(ColorProfile.Srgb).ConvertColor(ColorProfile.DisplayP3).ToArray<Rgb24>()[0];
         Assert.True(back.R < 250 && back.G > 20);  // sRGB red sits inside P3, less saturated there
     }
+
+    [Fact]
+    public void GenericCmyk_TakesWhiteToNoInkBlackToKAndMidColorsBack()
+    {
+        Cmyk32 ToCmyk(Rgba32 color) => Image.Load(Png()).Fill(color).ConvertTo(PixelFormat.Cmyk8).ToArray<Cmyk32>()[0];
+        var white = ToCmyk(new Rgba32(255, 255, 255, 255));
+        Assert.True(white.C + white.M + white.Y + white.K <= 8, white.ToString());
+        Assert.True(ToCmyk(new Rgba32(0, 0, 0, 255)).K > 200);
+
+        foreach (var color in new[] { new Rgba32(160, 110, 80, 255), new Rgba32(90, 140, 120, 255), new Rgba32(128, 128, 128, 255) })
+        {
+            var back = Image.Load(Png()).Fill(color).ConvertTo(PixelFormat.Cmyk8).ConvertTo(PixelFormat.Rgb8).ToArray<Rgb24>()[0];
+            Assert.True(Math.Abs(back.R - color.R) <= 4 && Math.Abs(back.G - color.G) <= 4 && Math.Abs(back.B - color.B) <= 4, $"{color} -> {back}");
+        }
+    }
 }
