@@ -51,7 +51,7 @@ internal sealed class BmpDecoder : IImageDecoder
         ArgumentNullException.ThrowIfNull(sink);
         // DecodeFrame cannot work from an ImageInfo made by another decoder, because it needs the
         // masks, palette and offsets held in BmpState.
-        var st = (BmpState?)info.DecoderState ?? throw new ImageOperationException("The image info was not produced by the BMP decoder.");
+        var st = info.DecoderState as BmpState ?? throw new ImageOperationException("The image info was not produced by the BMP decoder.");
         // A BMP holds a single image, so any frame index other than 0 is rejected.
         ArgumentOutOfRangeException.ThrowIfNotEqual(frameIndex, 0);
         DecodeRows(source, st, request.Region, sink, cancellationToken);

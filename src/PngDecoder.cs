@@ -463,7 +463,7 @@ internal sealed class PngDecoder : IImageDecoder
         ArgumentNullException.ThrowIfNull(info);
         ArgumentNullException.ThrowIfNull(sink);
 
-        var pi = (PngInfo)info.DecoderState
+        var pi = info.DecoderState as PngInfo
             ?? throw new ImageOperationException("The image info was not produced by the PNG decoder.");
         // The unsigned cast rejects negative indexes in the same comparison.
         if ((uint)frameIndex >= (uint)pi.Frames.Length) throw new ArgumentOutOfRangeException(nameof(frameIndex));

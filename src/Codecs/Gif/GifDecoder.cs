@@ -242,7 +242,7 @@ internal sealed class GifDecoder : IImageDecoder, ICheapTileDecoder
     ArgumentNullException.ThrowIfNull(info);
     ArgumentNullException.ThrowIfNull(sink);
     ArgumentNullException.ThrowIfNull(limits);
-    var state = (GifState?)info.DecoderState
+    var state = info.DecoderState as GifState
       ?? throw new ImageOperationException("The image info was not produced by the GIF decoder.");
     // The uint cast also rejects negative indices.
     if ((uint)frameIndex >= (uint)state.Frames.Length)

@@ -35,7 +35,7 @@ internal sealed class Jbig2ImageDecoder : IImageDecoder
         IRowSink sink, ImageLimits limits, CancellationToken cancellationToken)
     {
         ArgumentOutOfRangeException.ThrowIfNotEqual(frameIndex, 0);
-        var data = (byte[]?)info.DecoderState ?? throw new ImageOperationException("The image info was not produced by the JBIG2 decoder.");
+        var data = info.DecoderState as byte[] ?? throw new ImageOperationException("The image info was not produced by the JBIG2 decoder.");
         Jbig2Page page = Jbig2Codec.DecodeFile(data, limits: limits, cancellationToken: cancellationToken);
         ImageRect region = request.Region;
         if (region.X < 0 || region.Y < 0 || region.X + region.Width > page.Width || region.Y + region.Height > page.Height

@@ -38,7 +38,7 @@ internal sealed class JpxImageDecoder : IImageDecoder
         IRowSink sink, ImageLimits limits, CancellationToken cancellationToken)
     {
         ArgumentOutOfRangeException.ThrowIfNotEqual(frameIndex, 0);
-        var data = (byte[]?)info.DecoderState ?? throw new ImageOperationException("The image info was not produced by the JPEG 2000 decoder.");
+        var data = info.DecoderState as byte[] ?? throw new ImageOperationException("The image info was not produced by the JPEG 2000 decoder.");
         JpxImage image = JpxCodec.Decode(data, new JpxDecodeOptions { Limits = limits }, cancellationToken);
         if (image.Damaged) throw new ImageFormatException("The JPEG 2000 codestream is truncated or corrupt.");
         FrameInfo frame = info.Frames[0];
