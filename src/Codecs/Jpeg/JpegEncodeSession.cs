@@ -1137,7 +1137,7 @@ internal sealed class JpegEncodeSession : IDisposable
                     // strand here until some later row completes: re-check, and go
                     // around again if we left work behind.
                 }
-                while (Volatile.Read(ref nextAppend) < chunkLimit && Volatile.Read(ref rowDone[Volatile.Read(ref nextAppend) - chunkFirst]) != 0);
+                while (Volatile.Read(ref nextAppend) is var pending && pending < chunkLimit && Volatile.Read(ref rowDone[pending - chunkFirst]) != 0);
             }
         }
         finally
