@@ -170,7 +170,7 @@ internal static class JpxFile
                 12 => JpxColorSpace.Cmyk,
                 14 => JpxColorSpace.CieLab,
                 20 => JpxColorSpace.ESrgb,
-                22 => JpxColorSpace.RommRgb,
+                21 => JpxColorSpace.RommRgb,
                 _ => JpxColorSpace.Unspecified,
             };
             // An enumerated value outside the table sets Unspecified and returns false, so a later
