@@ -278,7 +278,7 @@ internal static class TiffMetadataIo
                 value = new byte[inline];
                 if (bigTiff) PutU64(value, (ulong)sub, bigEndian);
                 else PutU32(value, checked((uint)sub), bigEndian);
-                type = TiffTypes.Long;
+                type = bigTiff ? TiffTypes.Long8 : TiffTypes.Long;
                 count = 1;
             }
             else if (value.Length > inline)
