@@ -83,6 +83,22 @@ public class WebPTests
         Assert.Equal(before, Pixels(back));
     }
 
+    [Fact]
+    public void LosslessSaveOfNoiseRoundTripsExactly()
+    {
+        // Uniform noise gives prefix codes whose lengths are all 8, written with repeat codes alone.
+        var random = new Random(1);
+        var noise = new Rgba32[128 * 128];
+        for (int i = 0; i < noise.Length; i++)
+            noise[i] = new Rgba32((byte)random.Next(256), (byte)random.Next(256), (byte)random.Next(256), (byte)random.Next(256));
+        using var canvas = new Canvas(128, 128, PixelFormat.Rgba8);
+        canvas.CopyFrom<Rgba32>(noise, new ImageRect(0, 0, 128, 128));
+        var ms = new MemoryStream();
+        canvas.Snapshot().Save(ms, WebPFormat.Instance, new SaveOptions { EncoderOptions = new WebPEncoderOptions { Lossless = true } });
+        ms.Position = 0;
+        Assert.Equal(noise, Pixels(Image.Load(ms)));
+    }
+
     [Theory]
     [InlineData("lossy.webp")]
     [InlineData("lossy-alpha.webp")]

@@ -272,7 +272,8 @@ internal sealed class HuffmanCode
 
         bw.Put(0, 1); // not simple
         int nCodeLength = 19;
-        while (nCodeLength > 4 && languageCode.Lengths[storageOrder[nCodeLength - 1]] == 0) nCodeLength--;
+        while (nCodeLength > 4 && languageCode.Lengths[storageOrder[nCodeLength - 1]] == 0
+               && !(languageCode.SymbolCount == 1 && storageOrder[nCodeLength - 1] == languageCode.Symbol0)) nCodeLength--;
         bw.Put((uint)(nCodeLength - 4), 4);
         for (int j = 0; j < nCodeLength; j++)
         {
