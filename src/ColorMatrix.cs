@@ -148,7 +148,7 @@ public readonly struct ColorMatrix : IEquatable<ColorMatrix>
         ColorBlindnessMode.Deuteranopia => Simulation(0.625f, 0.700f, 0, 0.375f, 0.300f, 0.300f, 0, 0, 0.700f),
         ColorBlindnessMode.Protanomaly => Simulation(0.817f, 0.333f, 0, 0.183f, 0.667f, 0.125f, 0, 0, 0.875f),
         ColorBlindnessMode.Protanopia => Simulation(0.567f, 0.558f, 0, 0.433f, 0.442f, 0.242f, 0, 0, 0.758f),
-        ColorBlindnessMode.Tritanomaly => Simulation(0.967f, 0, 0, 0.330f, 0.733f, 0.183f, 0, 0.267f, 0.817f),
+        ColorBlindnessMode.Tritanomaly => Simulation(0.967f, 0, 0, 0.033f, 0.733f, 0.183f, 0, 0.267f, 0.817f),
         ColorBlindnessMode.Tritanopia => Simulation(0.950f, 0, 0, 0.050f, 0.433f, 0.475f, 0, 0.567f, 0.525f),
         _ => throw new ArgumentOutOfRangeException(nameof(mode))
     };

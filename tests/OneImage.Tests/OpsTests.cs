@@ -30,6 +30,8 @@ public class OpsTests
         Assert.Equal(source, Grad().ApplyColorMatrix(ColorMatrix.Identity).ToArray<Rgba32>());
         Assert.All(Grad().BlackWhite().ToArray<Rgba32>(), p => Assert.True(p.R == p.G && p.G == p.B));
         Assert.All(Grad().ColorBlindness(ColorBlindnessMode.Achromatopsia).ToArray<Rgba32>(), p => Assert.True(Math.Abs(p.R - p.G) <= 1 && Math.Abs(p.G - p.B) <= 1));
+        // Tritanomaly keeps red nearly free of green: (0, 220, 100) gets a red of 0.033 x 220.
+        Assert.Equal(7, At(Grad().ColorBlindness(ColorBlindnessMode.Tritanomaly), 0, 11).R, 1f);
         var sepia = At(Grad().Sepia(), 8, 6);
         Assert.True(sepia.R > sepia.G && sepia.G > sepia.B);
         Assert.NotEqual(source, Grad().Kodachrome().ToArray<Rgba32>());
