@@ -188,7 +188,7 @@ internal sealed class LzwDecoder
                 op += n;
                 // Nothing more is read until the caller supplies more output space and the pending
                 // bytes are delivered.
-                if (_pendPos < _pendLen) { consumed = ip; written = op; return InflateStatus.NeedOutput; }
+                if (_pendPos < _pendLen) { _inTotal += ip; consumed = ip; written = op; return InflateStatus.NeedOutput; }
             }
             if (_done) break;
 
