@@ -609,10 +609,19 @@ internal sealed partial class DecodeSourceNode : Node
         // The grid stays local until the row check passes, so a failed decode leaves _grid null
         // and a later call decodes again.
         var grid = new TileGrid(Width, Height, Format);
-        using var sink = new StripToTileBuffer(grid);
-        _session.Decoder.DecodeFrame(src, _session.Info, _frame, Request(RequestRegion()), sink, _session.Limits, cancellationToken);
-        // A truncated stream fails here, never as a committed grid.
-        CheckComplete(sink.RowsWritten, Height);
+        try
+        {
+            using var sink = new StripToTileBuffer(grid);
+            _session.Decoder.DecodeFrame(src, _session.Info, _frame, Request(RequestRegion()), sink, _session.Limits, cancellationToken);
+            // A truncated stream fails here, never as a committed grid.
+            CheckComplete(sink.RowsWritten, Height);
+        }
+        catch
+        {
+            // The unpublished grid's tiles are released before the failure propagates.
+            grid.ReleaseAll();
+            throw;
+        }
         // No streaming pass may trail a complete materialized grid.
         _stream?.Dispose();
         _stream = null;
