@@ -124,7 +124,7 @@ internal sealed class DirectRowSink : IRowSink
         }
         catch (AggregateException aggregate) when (aggregate.InnerExceptions.Count > 0)
         {
-            ExceptionDispatchInfo.Capture(aggregate.InnerExceptions[0]).Throw();
+            ExceptionDispatchInfo.Capture(aggregate.Flatten().InnerExceptions[0]).Throw();
             throw;
         }
     }
