@@ -39,9 +39,9 @@ internal static class BooleanOffset
                 double d1x = p1.X - p0.X, d1y = p1.Y - p0.Y;
                 double d2x = p2.X - p1.X, d2y = p2.Y - p1.Y;
                 double l1 = Math.Sqrt(d1x * d1x + d1y * d1y), l2 = Math.Sqrt(d2x * d2x + d2y * d2y);
-                // A repeated point gives a zero-length edge. Both the rectangle and the wedge at
-                // this vertex are skipped, which also avoids dividing by zero.
-                if (l1 == 0 || l2 == 0)
+                // A repeated point gives a zero-length edge. A zero-length edge emits no
+                // rectangle, and no wedge is built against one, which also avoids dividing by zero.
+                if (l1 == 0)
                     continue;
                 d1x /= l1; d1y /= l1; d2x /= l2; d2y /= l2;
                 // Each normal is its unit direction rotated a quarter turn, (x, y) to (y, -x). For
@@ -56,13 +56,15 @@ internal static class BooleanOffset
                 ring.Add((p1.X - n1x * d, p1.Y - n1y * d));
                 ring.Add((p0.X - n1x * d, p0.Y - n1y * d));
                 Emit(verbs, coords, ring);
+                if (l2 == 0)
+                    continue;
 
                 // `turn` picks the outer side of the bend. For example, with d1 = (1, 0) and d2 =
                 // (0, 1): n1·d2 = -1, so turn = 1, w = (0, -1) and e = (1, 0). Those are the two
                 // sides where the offset edges open a gap.
                 double turn = n1x * d2x + n1y * d2y < 0 ? 1d : -1d;
-                // No wedge is built when the next edge is parallel to this one.
-                if (Math.Abs(n1x * d2x + n1y * d2y) < 1e-9)
+                // No wedge is built when the next edge runs on in the same direction as this one.
+                if (Math.Abs(n1x * d2x + n1y * d2y) < 1e-9 && d1x * d2x + d1y * d2y > 0)
                     continue; // straight run: no wedge needed
                 double wx = turn * n1x, wy = turn * n1y; // outward directions
                 double ex = turn * n2x, ey = turn * n2y;
@@ -74,8 +76,9 @@ internal static class BooleanOffset
                 {
                     case StrokeJoin.Round:
                         // `a0` is the angle of w, and `sweep` is the signed angle from w to e,
-                        // taken from atan2 of their cross and dot products.
-                        double a0 = Math.Atan2(wy, wx), sweep = Math.Atan2(wx * ey - wy * ex, dot);
+                        // its size taken from atan2 of their cross and dot products and its sign
+                        // from `turn`.
+                        double a0 = Math.Atan2(wy, wx), sweep = turn * Math.Abs(Math.Atan2(wx * ey - wy * ex, dot));
                         // A chord spanning angle θ on radius d strays d(1 - cos(θ/2)) from the
                         // arc, so θ = 2·acos(1 - tolerance/d) keeps that gap at the tolerance. The
                         // step has a floor of 0.02 rad, and is a quarter turn when d is at most
