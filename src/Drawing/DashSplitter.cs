@@ -142,7 +142,7 @@ internal sealed class DashSplitter
 
         if (started)
         {
-            if (closed && !cutLastEnd)
+            if (closed && startedOn && !cutLastEnd)
             {
                 // No cut on a closed path: the whole loop is one closed dash.
                 sink.Dash(_cur, _curCount, true, px, py);
@@ -156,7 +156,7 @@ internal sealed class DashSplitter
                 var joinedDash = new double[2 * total];
                 Array.Copy(_cur, joinedDash, 2 * _curCount);
                 Array.Copy(_first!, 2, joinedDash, 2 * _curCount, 2 * (_firstCount - 1));
-                sink.Dash(joinedDash, total, false, px, py);
+                sink.Dash(joinedDash, total, false, _firstDx, _firstDy);
                 _first = null;
             }
             else

@@ -113,6 +113,10 @@ public class DrawingTests
         Assert.Equal(Red, At(img, 2, 5));
         Assert.Equal(White, At(img, 6, 5));
         Assert.Equal(Red, At(img, 10, 5));
+        // A closed figure that starts in a gap keeps it: the last dash runs to the start, not round it.
+        var closed = Blank(40, 40).Draw(new Pen(Brush.Solid(Red), 2, dash: [120, 10], dashOffset: 125), Path.Rectangle(5, 5, 30, 30));
+        Assert.Equal(White, At(closed, 7, 5));
+        Assert.Equal(Red, At(closed, 20, 5));
     }
 
     [Fact]
