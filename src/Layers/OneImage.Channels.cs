@@ -273,10 +273,31 @@ internal sealed class RenderCache
                         evicted.Release();
                     }
                 }
+
+                if (_order.Count > 4 * _tiles.Length)
+                {
+                    CompactOrder();
+                }
             }
             else if (_order.Count > 4 * _tiles.Length)
             {
                 _order.Clear();
+            }
+        }
+    }
+
+    // Keeps the first queued entry of each index that still holds a tile, in queue order.
+    private void CompactOrder()
+    {
+        bool[] seen = new bool[_tiles.Length];
+        int count = _order.Count;
+        for (int i = 0; i < count; i++)
+        {
+            int entry = _order.Dequeue();
+            if (_tiles[entry] != null && !seen[entry])
+            {
+                seen[entry] = true;
+                _order.Enqueue(entry);
             }
         }
     }
