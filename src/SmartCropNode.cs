@@ -116,18 +116,13 @@ internal sealed class SmartCropNode : Node
 
     private (int X, int Y) Offset(RenderContext context)
     {
-        // Once set, the offset is returned without taking the lock.
-        if (_offset is { } computed)
-        {
-            return computed;
-        }
-
         lock (_gate)
         {
-            // Checked again inside the lock, so only the first caller computes the offset.
-            if (_offset is { } again)
+            // Checked inside the lock, so only the first caller computes the offset and no caller
+            // reads it half written.
+            if (_offset is { } computed)
             {
-                return again;
+                return computed;
             }
 
             var input = Inputs[0];
