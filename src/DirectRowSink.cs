@@ -14,7 +14,7 @@ namespace OneImage;
 
 /// <summary>
 /// Writes decoded rows straight into a <see cref="PinnedDestination"/> — removing the
-/// codec-intermediate → tile copy of <see cref="TileRowSink"/> (Ideas §5 #5). When the
+/// codec-intermediate → tile copy of <see cref="TileRowSink"/>. When the
 /// codec format differs from the destination format the per-row conversion is exactly
 /// the pass that was already required, so no additional copy remains.
 /// </summary>
@@ -34,7 +34,7 @@ internal sealed class DirectRowSink : IRowSink
     private readonly int _destinationRowBytes;
 
     /// <summary>Double-buffered staging: while one half's conversion runs in a task, the
-    /// decoder's next chunk lands in the other (Ideas #6, the asynchronous pipeline).</summary>
+    /// decoder's next chunk lands in the other.</summary>
     private readonly byte[][] _chunks = new byte[2][];
     private int _nextChunk;
     private Task? _pending;
@@ -83,7 +83,7 @@ internal sealed class DirectRowSink : IRowSink
         }
         else if (_degree > 1 && rowCount > 1 && (long)rowCount * Width >= ParallelMinPixels)
         {
-            // Asynchronous handoff (Ideas §5 #6): convert the chunk in a task while the
+            // Asynchronous handoff: convert the chunk in a task while the
             // decoder fills the other half.
             HandOff(y, rows, rowCount);
         }

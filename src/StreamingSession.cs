@@ -12,7 +12,7 @@ using System.Runtime.ExceptionServices;
 namespace OneImage;
 
 /// <summary>
-/// Row-sequential decode behind a bounded band window (template doc §4/§5): the session
+/// Row-sequential decode behind a bounded band window: the session
 /// decodes on its own thread through a <see cref="StripToTileBuffer"/>, so a tall image never
 /// materializes whole. A request for band N blocks (bounded by its own
 /// cancellation) while the thread decodes rows; published bands wait in a window of
@@ -239,7 +239,7 @@ internal sealed class StreamingSession : ITileRowReceiver
 }
 
 /// <summary>
-/// Pins a <see cref="StreamingSession"/> to a handle (template doc §5): the session's decode
+/// Pins a <see cref="StreamingSession"/> to a handle: the session's decode
 /// thread and its buffered row bands live until the handle is disposed or finalized. Holders
 /// of individual tiles keep theirs (tile refcount rules) — disposal stops the thread and
 /// frees the window only.
