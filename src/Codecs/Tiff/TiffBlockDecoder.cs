@@ -6,7 +6,7 @@
  * on every path, while the decoded buffer passes to the caller, who owns it. Stream codecs that
  * decode in pieces are driven by Pump, which turns an early end of input into a format error.
  */
-using CompressionCompat = OneImage.Compression.CodecCache;
+using CodecCache = OneImage.Compression.CodecCache;
 using OneImage.Kernels;
 
 namespace OneImage.Codecs.Tiff;
@@ -141,7 +141,7 @@ internal static class TiffBlockDecoder
                         ? OneImage.Compression.LzwVariant.OldTiff : OneImage.Compression.LzwVariant.Tiff;
                     // Output is capped at the block size plus 8192 bytes and at the expansion
                     // ratio from limits.
-                    var decoder = CompressionCompat.RentLzwDecoder(variant, 8, raw.Length + 8192L, limits.MaxExpansionRatio);
+                    var decoder = CodecCache.RentLzwDecoder(variant, 8, raw.Length + 8192L, limits.MaxExpansionRatio);
                     if (variant == OneImage.Compression.LzwVariant.Tiff)
                     {
                         // The one-pass block entry writes straight into the raw buffer.
@@ -154,12 +154,12 @@ internal static class TiffBlockDecoder
                         // Old-style streams go through the resumable Decode, driven by Pump.
                         Pump(input, raw, decoder.Decode);
                     }
-                    CompressionCompat.Return(decoder, variant);
+                    CodecCache.Return(decoder, variant);
                 }
                 break;
             case TiffCodec.Deflate:
                 {
-                    var inf = CompressionCompat.RentInflater(zlibWrapped: true, raw.Length + 8192L, limits.MaxExpansionRatio);
+                    var inf = CodecCache.RentInflater(zlibWrapped: true, raw.Length + 8192L, limits.MaxExpansionRatio);
                     int used = Pump(input, raw, inf.Inflate);
                     // Once the block is full, the rest of the stream is drained; reaching the
                     // expansion cap while draining is ignored.
@@ -169,7 +169,7 @@ internal static class TiffBlockDecoder
                         try { inf.Drain(input.Slice(used), out _); }
                         catch (ImageLimitException) { }
                     }
-                    CompressionCompat.Return(inf);
+                    CodecCache.Return(inf);
                 }
                 break;
             case TiffCodec.PackBits:
