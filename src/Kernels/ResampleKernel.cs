@@ -268,7 +268,7 @@ internal static class ResampleKernel
             ConvertKernel.Unpack(src, l.Sample, s);
             // F16 and F32 values go through `SrgbTables.Decode`. Other wide formats use the 16-bit
             // table, whose index clamps the input to 0..1.
-            bool i32 = l.Sample is SampleType.F16 or SampleType.F32;
+            bool isFloat = l.Sample is SampleType.F16 or SampleType.F32;
             for (int x = 0; x < width; x++)
             {
                 int si = x * ch, di = x * stride;
@@ -279,7 +279,7 @@ internal static class ResampleKernel
                     // Premultiplied storage is divided back to straight values before sRGB
                     // decoding, because the curve applies to straight values.
                     if (l.PremultipliedStorage) v = a != 0 ? v / a : 0f;
-                    if (l.Linear) v = i32 ? SrgbTables.Decode(v) : SrgbTables.ToLinear16[EncodedIndex(v)];
+                    if (l.Linear) v = isFloat ? SrgbTables.Decode(v) : SrgbTables.ToLinear16[EncodedIndex(v)];
                     dst[di + k] = v * a;
                 }
                 // The alpha slot is written only when alpha exists; padding from `Channels` up is
@@ -302,7 +302,7 @@ internal static class ResampleKernel
         var d = (rented ?? scratch)[..(width * ch)];
         try
         {
-            bool i32 = l.Sample is SampleType.F16 or SampleType.F32;
+            bool isFloat = l.Sample is SampleType.F16 or SampleType.F32;
             for (int x = 0; x < width; x++)
             {
                 int si = x * stride, di = x * ch;
@@ -313,11 +313,11 @@ internal static class ResampleKernel
                     float v = src[si + k] * inv;
                     // Formats other than F16/F32 are clamped to 0..1 before encoding; F16/F32 keep
                     // values outside that range.
-                    if (!i32) v = Math.Clamp(v, 0f, 1f);
+                    if (!isFloat) v = Math.Clamp(v, 0f, 1f);
                     if (l.Linear) v = SrgbTables.Encode(v);
                     d[di + k] = l.PremultipliedStorage ? v * a : v;
                 }
-                if (l.HasAlpha) d[di + colors] = i32 ? a : Math.Clamp(a, 0f, 1f);
+                if (l.HasAlpha) d[di + colors] = isFloat ? a : Math.Clamp(a, 0f, 1f);
             }
             // The destination slice is 4 bytes per sample for F32 and 2 for every other format
             // reaching this path.
