@@ -111,9 +111,9 @@ static class JpegDecoderCore
 
         bool more = true;
         int mcusCounted = 0;
-        bool cancelled = false;
+        bool refused = false;
         // When this pipeline is used, it consumes scans itself and reports three things: how many
-        // MCU rows it already handed on (mcusCounted), whether it was cancelled, and the next
+        // MCU rows it already handed on (mcusCounted), whether a row was refused, and the next
         // scan, if any, for the loop below.
         if (f.Progressive && JpegScanPipeline.Wanted(f, reader, limits, out var leaf))
         {
@@ -123,7 +123,7 @@ static class JpegDecoderCore
             using var scanPipeline = new JpegScanPipeline(reader, h, f, tables, store,
                 dcOnly, limits, leaf, ct);
             more = scanPipeline.Run(scan, pipelinedReady, out mcusCounted,
-                out cancelled, out scan);
+                out refused, out scan);
         }
 
         while (more)
@@ -175,7 +175,7 @@ static class JpegDecoderCore
         {
             // The multi-scan data is complete now, so rows from mcusCounted on are converted in
             // order, stopping early if the stages stop.
-            for (int k = mcusCounted; k < f.McusY && !cancelled; k++)
+            for (int k = mcusCounted; k < f.McusY && !refused; k++)
             {
                 ct.ThrowIfCancellationRequested();
                 if (!staged.Post(k)) break;
@@ -184,7 +184,7 @@ static class JpegDecoderCore
         }
         else
         {
-            for (int k = mcusCounted; k < f.McusY && !cancelled; k++)
+            for (int k = mcusCounted; k < f.McusY && !refused; k++)
             {
                 ct.ThrowIfCancellationRequested();
                 if (!pipe.AddMcuRow(k, store)) break;

@@ -52,9 +52,9 @@ internal sealed class JpegScanPipeline : IDisposable
     /// <summary>
     /// Decodes first and every following scan, then posts the MCU rows through ready. Returns
     /// whether a scan is left for the caller (in next); mcusCounted is the number of rows posted
-    /// and cancelled is set when ready refused a row.
+    /// and refused is set when ready refused a row.
     /// </summary>
-    public bool Run(JpegScan first, Func<int, bool> ready, out int mcusCounted, out bool cancelled,
+    public bool Run(JpegScan first, Func<int, bool> ready, out int mcusCounted, out bool refused,
         out JpegScan next)
     {
         var scan = first;
@@ -71,8 +71,8 @@ internal sealed class JpegScanPipeline : IDisposable
         }
 
         mcusCounted = 0;
-        cancelled = false;
-        while (mcusCounted < _f.McusY && !cancelled)
+        refused = false;
+        while (mcusCounted < _f.McusY && !refused)
         {
             _ct.ThrowIfCancellationRequested();
             var end = Math.Min(_f.McusY, mcusCounted + _leaf);
@@ -82,7 +82,7 @@ internal sealed class JpegScanPipeline : IDisposable
                 {
                     // The refused row counts as handed on, so the caller does not post it again.
                     mcusCounted++;
-                    cancelled = true;
+                    refused = true;
                     break;
                 }
             }
