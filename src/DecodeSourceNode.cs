@@ -513,9 +513,9 @@ internal sealed partial class DecodeSourceNode : Node
         }
     }
 
-    /// <summary>The current pass, starting one at <paramref name="startRow"/> when there is
+    /// <summary>The current pass, starting one at <paramref name="startBand"/> when there is
     /// none; null when a grid has been materialized.</summary>
-    private StreamingSessionHandle? CurrentSession(int startRow, bool retain)
+    private StreamingSessionHandle? CurrentSession(int startBand, bool retain)
     {
         // Fast path without the lock; the locked path re-checks _grid and _stream so only one pass
         // starts.
@@ -534,12 +534,12 @@ internal sealed partial class DecodeSourceNode : Node
 
             // A new pass retains only when this caller wants retention and Recover has requested
             // it through _retainNext.
-            return _stream ??= StartPass(startRow, retain && _retainNext);
+            return _stream ??= StartPass(startBand, retain && _retainNext);
         }
     }
 
-    private StreamingSessionHandle StartPass(int startRow, bool retain) =>
-        new(new StreamingSession(_session, _frame, _scale, RequestRegion(), Width, Height, Format, startRow, retain));
+    private StreamingSessionHandle StartPass(int startBand, bool retain) =>
+        new(new StreamingSession(_session, _frame, _scale, RequestRegion(), Width, Height, Format, startBand, retain));
 
     /// <summary>Drops a pass that failed to produce a tile. The next pass retains its tiles,
     /// or the miss is counted, or — after more than <see cref="MaxRestarts"/> restarts — the

@@ -43,7 +43,7 @@ internal sealed class StreamingSession : ITileRowReceiver
     // State below is guarded by _gate.
     private readonly bool _retain;   // nothing is evicted: row 0 stays in the window
     /// <summary>
-    /// Initialized to startRow and then compared against tile-row indices by Accept and
+    /// Initialized to startBand and then compared against tile-row indices by Accept and
     /// EvictLocked.
     /// </summary>
     private int _maxRequested;
@@ -52,21 +52,21 @@ internal sealed class StreamingSession : ITileRowReceiver
     /// evicted.
     /// </summary>
     private int _lowest;
-    private readonly int _startRow;   // first output row the request decodes
+    private readonly int _startBand;   // the band the first request asked for
     private int _nextPublish;        // the thread's position: the next row band it will deliver
     private volatile bool _aborted;
     private ExceptionDispatchInfo? _fault;
 
     public StreamingSession(DecodeSession decode, int frame, int scale, ImageRect request,
-        int width, int height, PixelFormat format, int startRow, bool retain = false)
+        int width, int height, PixelFormat format, int startBand, bool retain = false)
     {
         _retain = retain;
         _decode = decode; _frame = frame; _scale = scale; _request = request;
         _width = width; _height = height; _format = format;
         // Ceiling division by 128: a height of 300 gives (300 + 127) >> 7 = 3 bands.
         _tilesY = (height + Tile.Size - 1) >> 7;
-        _maxRequested = startRow;
-        _startRow = startRow;
+        _maxRequested = startBand;
+        _startBand = startBand;
         // Counted before the thread starts, and Run's finally decrements it however the decode
         // ends.
         Interlocked.Increment(ref s_liveThreads);
@@ -82,7 +82,7 @@ internal sealed class StreamingSession : ITileRowReceiver
     /// </summary>
     public bool HoldsTop
     {
-        get { lock (_gate) return !_aborted && _startRow == 0 && _lowest == 0; }
+        get { lock (_gate) return !_aborted && _startBand == 0 && _lowest == 0; }
     }
 
     private static int s_liveThreads;
