@@ -73,10 +73,10 @@ internal sealed partial class PngEncoder : IImageEncoder {
         dest.Write(PngChunk.Signature);
         WriteHeader(dest, width, height, depth, colorType);
         WriteMetadata(dest, meta, palette);
-        WriteCompressed(dest, 0x49444154u, null, rows, width, height, format, palette, paletteBits, options, ct);
+        WriteCompressed(dest, PngChunk.IDAT, null, rows, width, height, format, palette, paletteBits, options, ct);
 
         // IEND carries no data, so its CRC covers only the type.
-        WriteChunk(dest, 0x49454E44u, ReadOnlySpan<byte>.Empty);
+        WriteChunk(dest, PngChunk.IEND, ReadOnlySpan<byte>.Empty);
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ internal sealed partial class PngEncoder : IImageEncoder {
         ihdr[10] = 0;
         ihdr[11] = 0;
         ihdr[12] = 0;
-        WriteChunk(s, 0x49484452u, ihdr);
+        WriteChunk(s, PngChunk.IHDR, ihdr);
     }
 
     /// <summary>
@@ -238,7 +238,7 @@ internal sealed partial class PngEncoder : IImageEncoder {
             data[3] = 0;
             data[4] = 0;
             z.CopyTo(data, 5);
-            WriteChunk(s, 0x69434350u, data);
+            WriteChunk(s, PngChunk.iCCP, data);
         }
 
         if (palette != null) {
@@ -256,11 +256,11 @@ internal sealed partial class PngEncoder : IImageEncoder {
                 if (c[i] >> 24 != 255) last = i;
             }
 
-            WriteChunk(s, 0x504C5445u, rgb);
+            WriteChunk(s, PngChunk.PLTE, rgb);
             if (last >= 0) {
                 byte[] alpha = new byte[last + 1];
                 for (int i = 0; i <= last; i++) alpha[i] = (byte)(c[i] >> 24);
-                WriteChunk(s, 0x74524E53u, alpha);
+                WriteChunk(s, PngChunk.tRNS, alpha);
             }
         }
 
@@ -269,7 +269,7 @@ internal sealed partial class PngEncoder : IImageEncoder {
             // A leading Exif\0\0 marker is dropped so the chunk starts at the TIFF header, and
             // payloads shorter than that 8-byte header are not written.
             if (e.StartsWith("Exif\0\0"u8)) e = e[6..];
-            if (e.Length >= 8) WriteChunk(s, 0x65584966u, e);
+            if (e.Length >= 8) WriteChunk(s, PngChunk.eXIf, e);
         }
 
         // iTXt layout: keyword, then five zero bytes from the fresh array (keyword terminator,
@@ -280,7 +280,7 @@ internal sealed partial class PngEncoder : IImageEncoder {
             byte[] data = new byte[key.Length + 5 + meta.Xmp.Length];
             key.CopyTo(data);
             meta.Xmp.Span.CopyTo(data.AsSpan(key.Length + 5));
-            WriteChunk(s, 0x69545874u, data);
+            WriteChunk(s, PngChunk.iTXt, data);
         }
     }
 
