@@ -10,7 +10,7 @@ using OneImage.Kernels;
 
 namespace OneImage;
 
-// Node form of PixelConvert.ConvertTo (0.14.2): color-changing operators become a 1:1 row stage so
+// Node form of PixelConvert.ConvertTo: color-changing operators become a 1:1 row stage so
 // decode -> convert -> operators -> encode stays one image-level graph and tiles stream. This node
 // makes no conversion decision. Node owns only pool-backed tiles; ColorTransform is read-only
 // shared state with per-call scratch in the row loop, so it stays thread-safe under concurrent
@@ -34,7 +34,7 @@ internal sealed class ColorConvertNode : Node, IRowStage
     void IRowStage.ConvertRow(ReadOnlySpan<byte> source, Span<byte> destination, int width)
         => _transform.ConvertRow(source, Inputs[0].Format, destination, Format, width);
 
-    // Decoded input straight into the destination: skip the tile materialize+Span.CopyTo (0.14.6).
+    // Decoded input straight into the destination: skip the tile materialize+Span.CopyTo.
     public override bool TryReadDirect(Span<byte> destination, PixelFormat destinationFormat,
         int degree, CancellationToken cancellationToken)
         => Inputs[0] is DecodeSourceNode src &&

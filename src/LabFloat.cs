@@ -3,7 +3,7 @@
  */
 namespace OneImage;
 
-// LabF32 pixel type (0.12.2). Engine color carriers are single-precision end to end.
+// LabF32 pixel type. Engine color carriers are single-precision end to end.
 public readonly record struct LabFloat(float L, float A, float B) : IPixel<LabFloat>
 {
     public static PixelFormat Format => PixelFormat.LabF32;

@@ -28,7 +28,7 @@ internal static class PngImageReader
     private const int PipelineBatchBytes = 128 * 1024;
 
     // Slack added to the raw-data cap to cover per-row filter bytes, interlace padding and the
-    // final partial scanline (0.6.3).
+    // final partial scanline.
     private const long InflateSlack = 1L << 20;
 
     /// <summary>
@@ -60,7 +60,7 @@ internal static class PngImageReader
             throw new ImageLimitException("A scanline is too large.");
 
         // Decompressed bytes we will produce, and therefore the most DEFLATE input may expand
-        // to. Includes a filter byte per row and, for Adam7, the per-pass padding bytes (0.6.3).
+        // to. Includes a filter byte per row and, for Adam7, the per-pass padding bytes.
         long raw = 0;
         if (st.Interlaced)
         {

@@ -22,7 +22,7 @@ public sealed class PngInfo
     public bool Interlaced { get; internal set; }
     public bool IsAnimated { get; internal set; }
 
-    // Color metadata (0.10.3). Gamma is stored exponent x 100000; Chromaticities carries the eight
+    // Color metadata. Gamma is stored exponent x 100000; Chromaticities carries the eight
     // cHRM values as numerators over 100000; SrgbIntent and CicP mirror sRGB and cICP directly.
     public uint? Gamma { get; internal set; }
     public IReadOnlyList<int>? Chromaticities { get; internal set; }
@@ -30,7 +30,7 @@ public sealed class PngInfo
     public IReadOnlyList<int>? CicP { get; internal set; }
 }
 
-// Restart cache for APNG (0.10.2). Frame N composites onto the previous displayed state,
+// Restart cache for APNG. Frame N composites onto the previous displayed state,
 // so independent frame reads must restore the canvas input first. The cache holds one
 // snapshot and one decode canvas (4 bytes/pixel); taking it out with Interlocked.Exchange
 // means concurrent readers never share mutable canvas or blend buffers.
