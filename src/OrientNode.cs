@@ -124,7 +124,7 @@ internal sealed class OrientNode : Node
             (int stepX, int stepY) = rect.Width <= 1 ? (1, 0) : StepOf(rect);
             // Byte stride between successive source pixels in a tile; orientation 6 steps (0, -1),
             // giving -128 * bpp.
-            long first = ((long)stepX * bpp) + ((long)stepY * 128 * bpp);
+            long step = ((long)stepX * bpp) + ((long)stepY * 128 * bpp);
 
             for (int row = 0; row < rect.Height; row++)
             {
@@ -161,7 +161,7 @@ internal sealed class OrientNode : Node
                     GeometryKernel.GatherRow(
                         sourceTile.Span,
                         offset,
-                        first,
+                        step,
                         dstRow.Slice(col * bpp, run * bpp),
                         run,
                         bpp);

@@ -25,7 +25,7 @@ internal readonly record struct ResizePlan(int ResampleWidth, int ResampleHeight
         if (height is <= 0) throw new ArgumentOutOfRangeException(nameof(height), "Height must be positive.");
         if (!Enum.IsDefined(fit)) throw new ArgumentOutOfRangeException(nameof(fit));
 
-        long w, h, target, cropH;
+        long w, h, resampleW, resampleH;
         // Taken before BoxPad is rewritten and before a missing size turns other fits into
         // Stretch.
         bool aspectFilled = fit is Fit.Cover or Fit.Crop;
@@ -55,18 +55,18 @@ internal readonly record struct ResizePlan(int ResampleWidth, int ResampleHeight
             case Fit.Stretch:
                 // Without upscaling, each axis is clamped to the source on its own, so the aspect
                 // ratio may change.
-                target = upscale ? w : Math.Min(w, sw);
-                cropH = upscale ? h : Math.Min(h, sh);
-                return Check(target, cropH, target, cropH, target, cropH);
+                resampleW = upscale ? w : Math.Min(w, sw);
+                resampleH = upscale ? h : Math.Min(h, sh);
+                return Check(resampleW, resampleH, resampleW, resampleH, resampleW, resampleH);
 
             case Fit.Min:
                 // The size stays unchanged when the box exceeds the source on either axis;
                 // otherwise the image is scaled to cover the box. Example: 800x600 into 300x300
                 // gives 400x300.
                 if (w > sw || h > sh) return Check(sw, sh, sw, sh, sw, sh);
-                target = w * sh < h * sw ? Scale(sw, h, sh) : w;
-                cropH = w * sh < h * sw ? h : Scale(sh, w, sw);
-                return Check(target, cropH, target, cropH, target, cropH);
+                resampleW = w * sh < h * sw ? Scale(sw, h, sh) : w;
+                resampleH = w * sh < h * sw ? h : Scale(sh, w, sw);
+                return Check(resampleW, resampleH, resampleW, resampleH, resampleW, resampleH);
 
             case Fit.Cover:
             case Fit.Crop:
@@ -74,25 +74,25 @@ internal readonly record struct ResizePlan(int ResampleWidth, int ResampleHeight
                 // When w*sh >= h*sw the box is relatively wider, so the width is matched and the
                 // height overflows. Example: 800x600 into 300x300 resamples to 400x300 and crops
                 // to 300x300.
-                target = w * sh >= h * sw ? w : Scale(sw, h, sh);
-                cropH = w * sh >= h * sw ? Scale(sh, w, sw) : h;
+                resampleW = w * sh >= h * sw ? w : Scale(sw, h, sh);
+                resampleH = w * sh >= h * sw ? Scale(sh, w, sw) : h;
                 // Without upscaling, a matched side larger than the source falls back to the
                 // source size, and the crop becomes the smaller of box and image.
                 if (!upscale && (w * sh >= h * sw ? w : h) > (w * sh >= h * sw ? sw : sh))
-                    (target, cropH) = (sw, sh);
-                return Check(target, cropH, Math.Min(w, target), Math.Min(h, cropH), Math.Min(w, target), Math.Min(h, cropH));
+                    (resampleW, resampleH) = (sw, sh);
+                return Check(resampleW, resampleH, Math.Min(w, resampleW), Math.Min(h, resampleH), Math.Min(w, resampleW), Math.Min(h, resampleH));
             }
 
             default: // Max, Pad
             {
                 // The size the image fits into at most: the requested size unless upscaling is off.
-                target = w * sh <= h * sw ? w : Math.Min(w, Scale(sw, h, sh));
-                cropH = w * sh <= h * sw ? Math.Min(h, Scale(sh, w, sw)) : h;
+                resampleW = w * sh <= h * sw ? w : Math.Min(w, Scale(sw, h, sh));
+                resampleH = w * sh <= h * sw ? Math.Min(h, Scale(sh, w, sw)) : h;
                 if (!upscale && (w * sh <= h * sw ? w : h) > (w * sh <= h * sw ? sw : sh))
-                    (target, cropH) = (sw, sh);
+                    (resampleW, resampleH) = (sw, sh);
                 return fit == Fit.Pad
-                    ? Check(target, cropH, target, cropH, w, h)
-                    : Check(target, cropH, target, cropH, target, cropH);
+                    ? Check(resampleW, resampleH, resampleW, resampleH, w, h)
+                    : Check(resampleW, resampleH, resampleW, resampleH, resampleW, resampleH);
             }
         }
     }
