@@ -207,18 +207,18 @@ internal sealed class RadialOverlayNode : Node
                         // Source-over compositing with the colour's coverage as `amount`. For
                         // example, amount 0.5 over a transparent pixel gives alpha 0.5 and exactly
                         // the overlay colour.
-                        float oneMinus = amount + mine * (1f - amount);
+                        float outAlpha = amount + mine * (1f - amount);
                         // If both the amount and the pixel alpha are 0, the divisor is 0, so the
                         // colour channels are left as they were.
-                        if (oneMinus > 0)
+                        if (outAlpha > 0)
                         {
                             float rest = mine * (1f - amount);
                             for (int c = 0; c < colorChannels; c++)
                             {
-                                row[p + c] = (_color[c] * amount + row[p + c] * rest) / oneMinus;
+                                row[p + c] = (_color[c] * amount + row[p + c] * rest) / outAlpha;
                             }
                         }
-                        if (hasAlpha) row[p + colorChannels] = oneMinus;
+                        if (hasAlpha) row[p + colorChannels] = outAlpha;
                     }
 
                     ConvertKernel.ConvertRow(SpanCast.AsBytes<float>(row.AsSpan(0, output.Width * channels)), _work,
@@ -377,16 +377,16 @@ internal sealed class RadialOverlayNode : Node
         // Example: a transparent pixel at amount 0.4 gets alpha 0.4 and exactly the overlay
         // colour. Its alpha byte becomes 102.
         float alpha = hasAlpha ? p[colors] * (1 / 255f) : 1f;
-        float oneMinus = amount + alpha * (1f - amount);
-        if (oneMinus > 0)
+        float outAlpha = amount + alpha * (1f - amount);
+        if (outAlpha > 0)
         {
             float rest = alpha * (1f - amount);
             for (int c = 0; c < colors; c++)
             {
-                float v = (_color[c] * amount + p[c] * (1 / 255f) * rest) / oneMinus * 255f;
+                float v = (_color[c] * amount + p[c] * (1 / 255f) * rest) / outAlpha * 255f;
                 p[c] = (byte)(v + 0.5f);
             }
         }
-        if (hasAlpha) p[colors] = (byte)(oneMinus * 255f + 0.5f);
+        if (hasAlpha) p[colors] = (byte)(outAlpha * 255f + 0.5f);
     }
 }
