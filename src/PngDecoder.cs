@@ -246,7 +246,7 @@ internal sealed class PngDecoder : IImageDecoder
     /// </summary>
     private static void ReadChunk(Stream source, PngInfo pi, PngScan scan,
         uint type, uint len, long chunkStart, long bodyStart, long end,
-        long length, ImageLimits limits)
+        long streamLength, ImageLimits limits)
     {
         switch (type)
         {
@@ -255,7 +255,7 @@ internal sealed class PngDecoder : IImageDecoder
                 // multiple of 3 and at most 768.
                 if (len % 3 != 0 || len == 0 || len > 768)
                     throw new ImageFormatException("Invalid PLTE chunk length.");
-                var plte = ReadBody(source, (int)len, type, length, out var plteOk);
+                var plte = ReadBody(source, (int)len, type, streamLength, out var plteOk);
                 if (!plteOk) throw new ImageFormatException("CRC mismatch in PLTE.");
                 // The body is always read and checked even when it is not kept, so a corrupt
                 // duplicate PLTE still throws.
@@ -286,16 +286,16 @@ internal sealed class PngDecoder : IImageDecoder
             // Conditions in a case guard fall to default when false. An oversized or late tRNS is
             // ancillary and is skipped there.
             case PngChunk.tRNS when !scan.SeenIdat && len <= 256:
-                if (ReadBodyChecked(source, (int)len, type, length) is { } trns) scan.Trns = trns;
+                if (ReadBodyChecked(source, (int)len, type, streamLength) is { } trns) scan.Trns = trns;
                 break;
 
             case PngChunk.gAMA when len == 4:
-                if (ReadBodyChecked(source, 4, type, length) is { } gama)
+                if (ReadBodyChecked(source, 4, type, streamLength) is { } gama)
                     pi.Gamma = BinaryPrimitives.ReadUInt32BigEndian(gama);
                 break;
 
             case PngChunk.cHRM when len == 32:
-                if (ReadBodyChecked(source, 32, type, length) is { } chrm)
+                if (ReadBodyChecked(source, 32, type, streamLength) is { } chrm)
                 {
                     // Eight big-endian values, four chromaticity x,y pairs, stored as read without
                     // scaling.
@@ -307,12 +307,12 @@ internal sealed class PngDecoder : IImageDecoder
                 break;
 
             case PngChunk.sRGB when len == 1:
-                if (ReadBodyChecked(source, 1, type, length) is { } srgb)
+                if (ReadBodyChecked(source, 1, type, streamLength) is { } srgb)
                     pi.SrgbIntent = srgb[0];
                 break;
 
             case PngChunk.cICP when len == 4:
-                if (ReadBodyChecked(source, 4, type, length) is { } cicp)
+                if (ReadBodyChecked(source, 4, type, streamLength) is { } cicp)
                     pi.CicP = [cicp[0], cicp[1], cicp[2], cicp[3]];
                 break;
 
@@ -320,7 +320,7 @@ internal sealed class PngDecoder : IImageDecoder
             {
                 // The size limit is checked before any allocation for the body.
                 CheckMetadataSize(len, limits);
-                if (ReadBodyChecked(source, (int)len, type, length) is { } iccp)
+                if (ReadBodyChecked(source, (int)len, type, streamLength) is { } iccp)
                     scan.Icc = ParseIccp(iccp, limits);
                 break;
             }
@@ -328,7 +328,7 @@ internal sealed class PngDecoder : IImageDecoder
             case PngChunk.eXIf when scan.Exif is null && len >= 8:
             {
                 CheckMetadataSize(len, limits);
-                if (ReadBodyChecked(source, (int)len, type, length) is { } exif)
+                if (ReadBodyChecked(source, (int)len, type, streamLength) is { } exif)
                     scan.Exif = exif;
                 break;
             }
@@ -338,7 +338,7 @@ internal sealed class PngDecoder : IImageDecoder
             case PngChunk.iTXt or PngChunk.tEXt when scan.Xmp is null && len >= 22 && HasXmpKeyword(source, bodyStart):
             {
                 CheckMetadataSize(len, limits);
-                if (ReadBodyChecked(source, (int)len, type, length) is { } chunk)
+                if (ReadBodyChecked(source, (int)len, type, streamLength) is { } chunk)
                     scan.Xmp = ParseXmp(chunk, type == PngChunk.iTXt, limits);
                 break;
             }
@@ -346,7 +346,7 @@ internal sealed class PngDecoder : IImageDecoder
             // Only the first acTL before image data counts; a later or duplicate one falls to
             // default and is skipped.
             case PngChunk.acTL when !scan.SeenIdat && len == 8 && !scan.Animation:
-                if (ReadBodyChecked(source, 8, type, length) is { } actl)
+                if (ReadBodyChecked(source, 8, type, streamLength) is { } actl)
                 {
                     scan.NumFrames = BinaryPrimitives.ReadUInt32BigEndian(actl);
                     scan.NumPlays = BinaryPrimitives.ReadUInt32BigEndian(actl.AsSpan(4));
@@ -368,7 +368,7 @@ internal sealed class PngDecoder : IImageDecoder
             // fcTL chunks before an acTL fall to default and are skipped, since Animation is still
             // false.
             case PngChunk.fcTL when scan.Animation && len == 26:
-                if (ReadBodyChecked(source, 26, type, length) is { } fctl)
+                if (ReadBodyChecked(source, 26, type, streamLength) is { } fctl)
                 {
                     // The first 4 bytes are the sequence number shared by fcTL and fdAT.
                     CheckSequence(scan, BinaryPrimitives.ReadUInt32BigEndian(fctl));
