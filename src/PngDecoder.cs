@@ -201,10 +201,9 @@ internal sealed class PngDecoder : IImageDecoder
         }
         else
         {
-            long end = scan.FirstIdat;
             // A still image is one full-size frame whose data starts at the first IDAT chunk
             // header.
-            frames = new[] { new PngFrameDesc { Width = pi.Width, Height = pi.Height, DataOffset = end } };
+            frames = new[] { new PngFrameDesc { Width = pi.Width, Height = pi.Height, DataOffset = scan.FirstIdat } };
             // A still image reports a loop count of 0.
             scan.NumPlays = 0;
         }

@@ -117,12 +117,12 @@ internal sealed partial class PngEncoder : IImageEncoder {
             return;
         }
 
-        int srcStride = f.Width * f.Format.BytesPerPixel, n1 = Math.Max(1, (1 << 20) / Math.Max(1, srcStride));
-        byte[] row = Pools<byte>.Pool.Rent(n1 * srcStride);
+        int srcStride = f.Width * f.Format.BytesPerPixel, bandRows = Math.Max(1, (1 << 20) / Math.Max(1, srcStride));
+        byte[] row = Pools<byte>.Pool.Rent(bandRows * srcStride);
         try {
-            for (int y = 0; y < h; y += n1) {
+            for (int y = 0; y < h; y += bandRows) {
                 ct.ThrowIfCancellationRequested();
-                int n = Math.Min(n1, h - y);
+                int n = Math.Min(bandRows, h - y);
                 f.ReadRows(y, n, row);
                 for (int i = 0; i < n; i++) ConvertKernel.ConvertRow(row.AsSpan(i * srcStride, srcStride), f.Format, buffer.AsSpan((y + i) * stride, stride), target, f.Width);
             }

@@ -51,15 +51,15 @@ internal static class PngQuantizerHook {
             for (int i = 0; i < count; i++) if (palette.Rgba[i * 4 + 3] != 255) toFile[i] = pos++;
             for (int i = 0; i < count; i++) if (palette.Rgba[i * 4 + 3] == 255) toFile[i] = pos++;
 
-            uint[] out_ = new uint[count];
+            uint[] ordered = new uint[count];
             // Each entry becomes the same little-endian RGBA word that PngPalette.Lookup and
             // ScanPalette use.
-            for (int i = 0; i < count; i++) out_[toFile[i]] = BinaryPrimitives.ReadUInt32LittleEndian(palette.Rgba.AsSpan(i * 4, 4));
+            for (int i = 0; i < count; i++) ordered[toFile[i]] = BinaryPrimitives.ReadUInt32LittleEndian(palette.Rgba.AsSpan(i * 4, 4));
             byte[] remap = new byte[256];
             for (int i = 0; i < count; i++) remap[i] = (byte)toFile[i];
             // Indices produced by the mapper are rewritten to match the new file order.
             for (int i = 0; i < indices.Length; i++) indices[i] = remap[indices[i]];
-            return new PngPalette(out_, indices);
+            return new PngPalette(ordered, indices);
         } finally {
             Pools<byte>.Pool.Return(source);
             Pools<byte>.Pool.Return(rgba);

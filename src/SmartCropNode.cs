@@ -104,7 +104,7 @@ internal sealed class SmartCropNode : Node
         var tile = Tile.Rent(Tile.ByteSize(Format));
         try
         {
-            Render.ReadRegion(input, rect.Offset(ox, oy), tile.Span, AnalysisSize * Format.BytesPerPixel, Format, context);
+            Render.ReadRegion(input, rect.Offset(ox, oy), tile.Span, Tile.Size * Format.BytesPerPixel, Format, context);
             return tile;
         }
         catch
