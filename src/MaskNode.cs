@@ -92,22 +92,22 @@ sealed class MaskNode : Node
             // hit is in mask coordinates, and adding the mask offset converts it to image
             // coordinates. Example: tile X 128, _x 100 and hit.X 28 give dx 0.
             int dx = hit.X + _x - tile.X, dy = hit.Y + _y - tile.Y;
-            bool idForm = Format == OneImage.PixelFormat.Rgba8;
+            bool isRgba8 = Format == OneImage.PixelFormat.Rgba8;
             var lut = _linear ? s_linear : s_encoded;
             int[]? cov = null; float[]? outF = null;
             try
             {
                 cov = Pools<int>.Pool.Rent(hit.Width);
-                if (!idForm)
+                if (!isRgba8)
                     outF = Pools<float>.Pool.Rent(hit.Width * _work.ChannelCount);
                 for (int r = 0; r < hit.Height; r++)
                 {
                     var maskRowSpan = maskBytes.AsSpan(r * maskRow, maskRow);
                     Coverage(maskRowSpan, cov, hit.Width, lut);
-                    int did = (dy + r) * row + dx * bpp;
-                    var srcRow = baseTile.Span.Slice(did, hit.Width * bpp);
-                    var dstRow = result.Span.Slice(did, hit.Width * bpp);
-                    if (idForm)
+                    int offset = (dy + r) * row + dx * bpp;
+                    var srcRow = baseTile.Span.Slice(offset, hit.Width * bpp);
+                    var dstRow = result.Span.Slice(offset, hit.Width * bpp);
+                    if (isRgba8)
                     {
                         for (int x = 0; x < hit.Width; x++)
                         {

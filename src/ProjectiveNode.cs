@@ -80,10 +80,10 @@ internal sealed class ProjectiveNode : Node
         // The adjugate equals det times the inverse, so multiplying by sign(det) turns it into a
         // positive multiple of the inverse. The divisor is nonzero because a nonsingular matrix
         // has a nonsingular adjugate.
-        var divide = Math.Sign(det) / MaxAbs(adjugate);
-        _i11 = adjugate.M11 * divide; _i12 = adjugate.M12 * divide; _i13 = adjugate.M13 * divide;
-        _i21 = adjugate.M21 * divide; _i22 = adjugate.M22 * divide; _i23 = adjugate.M23 * divide;
-        _i31 = adjugate.M31 * divide; _i32 = adjugate.M32 * divide; _i33 = adjugate.M33 * divide;
+        var factor = Math.Sign(det) / MaxAbs(adjugate);
+        _i11 = adjugate.M11 * factor; _i12 = adjugate.M12 * factor; _i13 = adjugate.M13 * factor;
+        _i21 = adjugate.M21 * factor; _i22 = adjugate.M22 * factor; _i23 = adjugate.M23 * factor;
+        _i31 = adjugate.M31 * factor; _i32 = adjugate.M32 * factor; _i33 = adjugate.M33 * factor;
         _originX = originX;
         _originY = originY;
 

@@ -21,7 +21,7 @@ internal sealed class WeightBuffers : IDisposable
     /// <summary>
     /// Scratch space for the raw taps and the edge-folded taps of one output pixel.
     /// </summary>
-    private double[] _tmp = Array.Empty<double>();
+    private double[] _taps = Array.Empty<double>();
     private double[] _folded = Array.Empty<double>();
 
     public int[] Start { get; private set; } = Array.Empty<int>();
@@ -36,7 +36,7 @@ internal sealed class WeightBuffers : IDisposable
     /// </summary>
     public long CapacityBytes =>
         ((long)Start.Length + Count.Length + Offset.Length + Weights.Length) * sizeof(float) +
-        ((long)_tmp.Length + _folded.Length) * sizeof(double);
+        ((long)_taps.Length + _folded.Length) * sizeof(double);
 
     /// <summary>
     /// Bytes a weight table of a given shape would take, before building one.
@@ -58,7 +58,7 @@ internal sealed class WeightBuffers : IDisposable
 
     public void Dispose()
     {
-        Release(ref _tmp);
+        Release(ref _taps);
         Release(ref _folded);
         Release(Start);
         Release(Count);
@@ -129,7 +129,7 @@ internal sealed class WeightBuffers : IDisposable
 
         // Identity maps each output to the same source pixel with weight 1, whatever the filter.
         bool identity = sourceSize == outputSize && Math.Abs(scale - 1) < 1e-12;
-        Ensure(ref _tmp, 8, 0);
+        Ensure(ref _taps, 8, 0);
 
         for (int x = 0; x < outputSize; x++)
         {
@@ -169,8 +169,8 @@ internal sealed class WeightBuffers : IDisposable
             }
 
             int length = right - left + 1;
-            Ensure(ref _tmp, length, 0);
-            double[] taps = _tmp;
+            Ensure(ref _taps, length, 0);
+            double[] taps = _taps;
             double sum = 0;
             for (int i = 0; i < length; i++)
             {
