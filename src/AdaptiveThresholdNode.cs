@@ -99,18 +99,18 @@ internal sealed class AdaptiveThresholdNode : Node
                 var count = to - from + 1;
 
                 long window   = 0;
-                var  addedTo2 = 0;
-                var  addedX2  = -1;
+                var  windowLeft  = 0;
+                var  windowRight = -1;
                 for (var i = 0; i < rect.Width; i++)
                 {
                     var x0    = Math.Max(rect.X + i - _before, 0) - need.X;
                     var right = Math.Min(rect.X + i + _after, Width - 1) - need.X;
-                    // addedX2 is the last column in the window sum and addedTo2 the first, and
+                    // windowRight is the last column in the window sum and windowLeft the first, and
                     // both only advance as i grows.
-                    for (; addedX2 < right; addedX2++) window += colSum[addedX2 + 1];
-                    for (; addedTo2 < x0; addedTo2++) window -= colSum[addedTo2];
+                    for (; windowRight < right; windowRight++) window += colSum[windowRight + 1];
+                    for (; windowLeft < x0; windowLeft++) window -= colSum[windowLeft];
 
-                    var area  = (long)(addedX2 - addedTo2 + 1) * count;
+                    var area  = (long)(windowRight - windowLeft + 1) * count;
                     // pixel × area ⩽ window × limit is pixel ⩽ limit × local mean without a
                     // division. For example, with limit 0.85 and a local mean of 100, a pixel of
                     // 85 gets the lower value.

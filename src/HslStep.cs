@@ -98,12 +98,12 @@ internal sealed class HslStep : ToneStep
             var lightness = (max + min) / 2;
             var chroma = max - min;
             var huePhase = 0f;
-            var light = 0f;
+            var saturation = 0f;
             if (chroma > 0)
             {
-                // light holds the HSL saturation: chroma / (2 - max - min) above half lightness,
+                // The HSL saturation is chroma / (2 - max - min) above half lightness,
                 // and chroma / (max + min) otherwise.
-                light = lightness > 0.5f ? chroma / (2 - max - min) : chroma / (max + min);
+                saturation = lightness > 0.5f ? chroma / (2 - max - min) : chroma / (max + min);
                 if (max == red)
                 {
                     // Hue is counted in sixths from the largest channel, and adding 6 keeps the
@@ -128,12 +128,12 @@ internal sealed class HslStep : ToneStep
             huePhase -= MathF.Floor(huePhase);
             // Saturation is scaled and then clamped, so large multipliers top out at full
             // saturation.
-            light = Clamp01(light * _sat);
+            saturation = Clamp01(saturation * _sat);
             // Example: lightness 0.4 with _light 0.5 becomes 0.4 + 0.6 * 0.5 = 0.7; with _light
             // -0.5 it becomes 0.4 * 0.5 = 0.2.
             lightness = Lighten(lightness);
             // Zero saturation means gray, where the hue has no effect.
-            if (light == 0)
+            if (saturation == 0)
             {
                 red = lightness;
                 green = lightness;
@@ -141,7 +141,7 @@ internal sealed class HslStep : ToneStep
             }
             else
             {
-                var q = lightness < 0.5f ? lightness * (1 + light) : lightness + light - (lightness * light);
+                var q = lightness < 0.5f ? lightness * (1 + saturation) : lightness + saturation - (lightness * saturation);
                 var p = (2 * lightness) - q;
                 // Red and blue are sampled a third of a turn on either side of the hue. Since
                 // huePhase is in [0, 1), each t falls in [-1/3, 4/3), so a single wrap in

@@ -1134,17 +1134,15 @@ public sealed class Image
         // exactly 1 at the pivot's row, so the outer product reproduces that row unchanged.
         int pivot = 0;
         for (int i = 1; i < k.Length; i++) if (Math.Abs(k[i]) > Math.Abs(k[pivot])) pivot = i;
-        // pivot / w is the pivot's row index and is stored in column; pivot % w is its x position
-        // and is stored in row. The loops below use the two names in that sense.
-        int column = pivot / w, row = pivot % w;
+        int pivotRow = pivot / w, pivotColumn = pivot % w;
         double top = k[pivot];
         var v = new double[h];
-        for (int y = 0; y < h; y++) v[y] = k[y * w + row] / top;
+        for (int y = 0; y < h; y++) v[y] = k[y * w + pivotColumn] / top;
         // Every weight must equal v[y] times the pivot row to within 1e-6 of the largest weight. A
         // single mismatch abandons separation, and the caller builds a full spec instead.
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
-                if (Math.Abs(k[y * w + x] - v[y] * k[column * w + x]) > 1e-6 * max)
+                if (Math.Abs(k[y * w + x] - v[y] * k[pivotRow * w + x]) > 1e-6 * max)
                 {
                     spec = null;
                     return false;
@@ -1154,7 +1152,7 @@ public sealed class Image
         // the center 4, v = [0.5, 1, 0.5] and the horizontal vector is [2, 4, 2]. With the default
         // divisor of 16, the vertical vector is [0.03125, 0.0625, 0.03125].
         var hv = new float[w];
-        for (int x = 0; x < w; x++) hv[x] = k[column * w + x];
+        for (int x = 0; x < w; x++) hv[x] = k[pivotRow * w + x];
         var vv = new float[h];
         for (int y = 0; y < h; y++) vv[y] = (float)(v[y] / div);
         spec = new ConvolveSpec { RadiusX = rx, RadiusY = ry, Horizontal = hv, Vertical = vv, Offset = (float)offset };
