@@ -1377,14 +1377,14 @@ public sealed class Image
 
     /// <summary>The kernel for one axis: the folded kernel for a short axis, else the exact 1-D Gaussian when
     /// the axis is not deferred and the work stays within bounds, else null.</summary>
-    private static float[] AxisKernel(double sigma, int length, long pixels, bool stuck, EdgeMode edge)
+    private static float[] AxisKernel(double sigma, int length, long pixels, bool deferred, EdgeMode edge)
     {
         // A short axis of 127 pixels or fewer folds any Gaussian whose radius stays within the
         // fold limit, so even a huge sigma becomes a kernel no wider than 2·length+1.
-        if (length <= FoldedAxisLimit && FoldKernel(sigma, box: false, length, edge) is { } exact) return exact;
+        if (length <= FoldedAxisLimit && FoldKernel(sigma, box: false, length, edge) is { } folded) return folded;
         // Otherwise the plain 2r+1-tap kernel is used only for a non-deferred axis whose tap count
         // times pixel count is at most 2^28. Null sends the axis to another path.
-        return !stuck && (2.0 * GaussianRadius(sigma) + 1) * pixels <= ExactWorkLimit ? GaussianWeights(sigma) : null;
+        return !deferred && (2.0 * GaussianRadius(sigma) + 1) * pixels <= ExactWorkLimit ? GaussianWeights(sigma) : null;
     }
 
     private static Node BuildTinyBox(Node n, int radius, bool linear, EdgeMode edge)
@@ -1485,9 +1485,9 @@ public sealed class Image
         var small = ResampleNode.Create(n, w, h, ResamplingFilter.Box, linear);
         if (small.Streaming) small = new MaterializeNode(small);
         // The blur runs in F32, so a reduced copy in another sample type is converted first.
-        var smallBlurred = small.Format.Sample == SampleType.F32
+        var smallFloat = small.Format.Sample == SampleType.F32
             ? small : new ConvertNode(small, format);
-        var blurred = blur(smallBlurred, fx, fy);
+        var blurred = blur(smallFloat, fx, fy);
         var large = ResampleNode.Create(blurred, n.Width, n.Height, ResamplingFilter.CatmullRom, linear);
         // Returns to the frame's sample type unless keepFloat is set or the input already was F32.
         return !keepFloat && n.Format.Sample != SampleType.F32 ? new ConvertNode(large, n.Format) : large;
