@@ -194,25 +194,25 @@ internal sealed class AffineNode : Node
         try
         {
             // Read in parts that stay within one row of source tiles, checking for cancellation before each.
-            var dst = 0;
-            while (dst < required.Height)
+            var rowsRead = 0;
+            while (rowsRead < required.Height)
             {
                 context.CancellationToken.ThrowIfCancellationRequested();
                 // Each part stops at the next multiple of Tile.BasePixels, with the mask giving
                 // the row's offset within its tile row when BasePixels is a power of two. For
                 // example, starting 10 rows into a tile row, the part is BasePixels - 10 rows.
-                var part = Math.Min(Tile.BasePixels - ((required.Y + dst) & (Tile.BasePixels - 1)), required.Height - dst);
-                Render.ReadRegion(source, new ImageRect(required.X, required.Y + dst, required.Width, part),
+                var part = Math.Min(Tile.BasePixels - ((required.Y + rowsRead) & (Tile.BasePixels - 1)), required.Height - rowsRead);
+                Render.ReadRegion(source, new ImageRect(required.X, required.Y + rowsRead, required.Width, part),
                     band, required.Width * sourceBytes, source.Format, context);
                 for (var pr = 0; pr < part; pr++)
                 {
                     // Rows are placed at their offset from required.Y, so working ends up as the
                     // required region in row-major order, required.Width pixels per row.
                     ResampleKernel.UnpackRow(band.AsSpan(pr * required.Width * sourceBytes, required.Width * sourceBytes),
-                        working.AsSpan((dst + pr) * required.Width * stride, required.Width * stride),
+                        working.AsSpan((rowsRead + pr) * required.Width * stride, required.Width * stride),
                         required.Width, _layout);
                 }
-                dst += part;
+                rowsRead += part;
             }
 
             var buffer = (ReadOnlySpan<float>)working.AsSpan(0, required.Width * required.Height * stride);

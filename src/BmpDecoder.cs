@@ -259,15 +259,15 @@ internal sealed class BmpDecoder : IImageDecoder
             if (st.Compression is 1 or 2)
             {
                 // RLE runs span rows in file order, so decode the whole image first.
-                var pal = DecodeRle(s, st, ct);
+                var indices = DecodeRle(s, st, ct);
                 for (int y = 0; y < region.Height; y++)
                 {
                     ct.ThrowIfCancellationRequested();
                     int iy = region.Y + y;
                     // The decoded RLE indices are stored bottom-up unless TopDown is set, so image
                     // row iy is file row Height-1-iy.
-                    int src = st.TopDown ? iy : st.Height - 1 - iy;
-                    conv.Indices(pal.AsSpan(src * st.Width, st.Width), full);
+                    int fileRow = st.TopDown ? iy : st.Height - 1 - iy;
+                    conv.Indices(indices.AsSpan(fileRow * st.Width, st.Width), full);
                     full.AsSpan(region.X * fmt, region.Width * fmt).CopyTo(outRow);
                     sink.WriteRows(y, outRow.AsSpan(0, region.Width * fmt), 1);
                 }

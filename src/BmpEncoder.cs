@@ -46,9 +46,9 @@ internal sealed class BmpEncoder : IImageEncoder
         // (20 + 31) / 32 * 4 = 4 bytes.
         long maskStride = icon ? Stride(width, 1) : 0;   // 1bpp, 32-bit aligned
         long maskLen = maskStride * height;
-        long titles = v5 ? meta.IccProfile.Length : 0;
+        long iccLength = v5 ? meta.IccProfile.Length : 0;
         long prefix = includeFileHeader ? 14 : 0;
-        long total = prefix + headerSize + pixLen + maskLen + titles;
+        long total = prefix + headerSize + pixLen + maskLen + iccLength;
         // The file size is stored in a 32-bit field, so larger outputs are refused before anything
         // is written.
         if (total > uint.MaxValue) throw new ImageLimitException("The image is too large for a BMP file.");
@@ -90,7 +90,7 @@ internal sealed class BmpEncoder : IImageEncoder
                 // The profile offset counts from the start of the info header; non-icon output has
                 // no mask, so the profile follows the pixels directly.
                 BinaryPrimitives.WriteUInt32LittleEndian(h[112..], (uint)(headerSize + pixLen));
-                BinaryPrimitives.WriteUInt32LittleEndian(h[116..], (uint)titles);
+                BinaryPrimitives.WriteUInt32LittleEndian(h[116..], (uint)iccLength);
             }
         }
         dest.Write(header);

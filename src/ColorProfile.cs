@@ -328,15 +328,14 @@ internal static class Chromaticities
             }
         }
         // chromatic adaptation from the primaries' white to the D50 PCS white
-        double[] wSrc = [0.9642, 1.0, 0.8249];
+        double[] d50White = [0.9642, 1.0, 0.8249];
         // Von Kries adaptation: both whites go into cone space, each cone is scaled by target over
         // source, and the result is converted back. The final matrix therefore sends RGB (1, 1, 1)
-        // to the D50 white held in wSrc, up to rounding.
+        // to the D50 white held in d50White, up to rounding.
         double[] srcCone = Mul3Vec(s_bradford, white);
-        double[] dstCone = Mul3Vec(s_bradford, wSrc);
+        double[] dstCone = Mul3Vec(s_bradford, d50White);
         double[] scale3 = [dstCone[0] / srcCone[0], 0, 0, 0, dstCone[1] / srcCone[1], 0, 0, 0, dstCone[2] / srcCone[2]];
-        double[] adapt = Mul3(Mul3(IccData.Invert3(s_bradford), Mul3(scale3, s_bradford)), line);
-        return adapt;
+        return Mul3(Mul3(IccData.Invert3(s_bradford), Mul3(scale3, s_bradford)), line);
     }
 
     private static double[] Mul3Vec(double[] a, double[] v) =>

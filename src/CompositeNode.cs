@@ -248,10 +248,10 @@ internal static class TileCompositor
         uint opacityFixed = Kernels.CompositeKernel.OpacityFixed(opacity);
         for (int r = 0; r < h; r++)
         {
-            int did = (dy + r) * rowB + dx * bppB;
-            var bb = backdrop.Slice(did, w * bppB);
+            int backOffset = (dy + r) * rowB + dx * bppB;
+            var bb = backdrop.Slice(backOffset, w * bppB);
             var ss = source.Slice((sy + r) * rowS + sx * bppS, w * bppS);
-            var dd = dst.Slice(did, w * bppB);
+            var dd = dst.Slice(backOffset, w * bppB);
             switch (variant)
             {
                 case 0: Kernels.ShiftOverKernel.Straight(bb, ss, dd, w, opacityFixed); break;
@@ -285,9 +285,9 @@ internal static class TileCompositor
         {
             for (int r = 0; r < h; r++)
             {
-                int did = (dy + r) * rowB + dx * bppB;
-                Kernels.CompositeKernel.OverRgba8(backdrop.Slice(did, w * bppB),
-                    source.Slice((sy + r) * rowS + sx * bppS, w * bppS), dstBytes.Slice(did, w * bppB), w, opacity);
+                int backOffset = (dy + r) * rowB + dx * bppB;
+                Kernels.CompositeKernel.OverRgba8(backdrop.Slice(backOffset, w * bppB),
+                    source.Slice((sy + r) * rowS + sx * bppS, w * bppS), dstBytes.Slice(backOffset, w * bppB), w, opacity);
             }
             return;
         }
@@ -298,9 +298,9 @@ internal static class TileCompositor
             uint opacityFixed = Kernels.CompositeKernel.OpacityFixed(opacity);
             for (int r = 0; r < h; r++)
             {
-                int did = (dy + r) * rowB + dx * bppB;
-                Kernels.CompositeKernel.OverRgb8(backdrop.Slice(did, w * bppB),
-                    source.Slice((sy + r) * rowS + sx * bppS, w * bppS), dstBytes.Slice(did, w * bppB), w, opacityFixed);
+                int backOffset = (dy + r) * rowB + dx * bppB;
+                Kernels.CompositeKernel.OverRgb8(backdrop.Slice(backOffset, w * bppB),
+                    source.Slice((sy + r) * rowS + sx * bppS, w * bppS), dstBytes.Slice(backOffset, w * bppB), w, opacityFixed);
             }
             return;
         }
@@ -317,13 +317,13 @@ internal static class TileCompositor
         var outF = scratch.AsSpan(2 * slot, olen);
         for (int r = 0; r < h; r++)
         {
-            int did = (dy + r) * rowB + dx * bppB;
-            Kernels.ConvertKernel.ConvertRow(dstBytes.Slice(did, w * bppB), bf,
+            int backOffset = (dy + r) * rowB + dx * bppB;
+            Kernels.ConvertKernel.ConvertRow(dstBytes.Slice(backOffset, w * bppB), bf,
                 Kernels.SpanCast.AsBytes<float>(backF), work, w);
             Kernels.ConvertKernel.ConvertRow(source.Slice((sy + r) * rowS + sx * bppS, w * bppS), of,
                 Kernels.SpanCast.AsBytes<float>(srcF), work, w);
             Kernels.BlendKernel.Row(blend, backF, srcF, outF, work.ColorChannels, opacity, composition);
-            Kernels.ConvertKernel.ConvertRow(Kernels.SpanCast.AsBytes<float>(outF), work, dstBytes.Slice(did, w * bppB), bf, w);
+            Kernels.ConvertKernel.ConvertRow(Kernels.SpanCast.AsBytes<float>(outF), work, dstBytes.Slice(backOffset, w * bppB), bf, w);
         }
     }
 }

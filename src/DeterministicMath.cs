@@ -275,8 +275,7 @@ internal static class DeterministicMath
         double correction = 2.0 * cube.Hi * wr * p;
 
         // Example: x = 8 gives e = 3, f = 1, u = 0 and exactly 3.
-        var ln = Add(Mul(Add(Add(new DD(2 * u.Hi, 2 * u.Lo), Mul(cube, TwoThirds)), new DD(correction, 0)), Log2E), new DD(e, 0));
-        return ln;
+        return Add(Mul(Add(Add(new DD(2 * u.Hi, 2 * u.Lo), Mul(cube, TwoThirds)), new DD(correction, 0)), Log2E), new DD(e, 0));
     }
 
     /// <summary>cbrt(x) in double-double for <c>x &gt; 0</c> normal.</summary>

@@ -186,12 +186,12 @@ internal sealed class OilPaintNode : Node
                     // A strict `>` on a scan from the brightest bin: ties resolve in
                     // favour of the greater bin.
                     int bin = 0;
-                    int length = 0;
+                    int bestCount = 0;
                     for (int i = _levels - 1; i >= 0; i--)
                     {
-                        if (counts[i] > length)
+                        if (counts[i] > bestCount)
                         {
-                            length = counts[i];
+                            bestCount = counts[i];
                             bin = i;
                         }
                     }
@@ -199,11 +199,11 @@ internal sealed class OilPaintNode : Node
                     int outputPixel = x * pixelBytes;
                     for (int c = 0; c < inputColors; c++)
                     {
-                        // The winning sum is exact, so `2 * sum + length` under the
+                        // The winning sum is exact, so `2 * sum + bestCount` under the
                         // division puts the round into one integer computation rather
-                        // than a double one. `length` is at least one: every window
+                        // than a double one. `bestCount` is at least one: every window
                         // holds its own centre.
-                        long average = (2L * sums[bin * inputColors + c] + length) / (2L * length);
+                        long average = (2L * sums[bin * inputColors + c] + bestCount) / (2L * bestCount);
                         // Example: a sum of 7 over a length of 2 gives (14 + 2) / 4 = 4, so halves
                         // round up. A mean of samples stays within the sample range, so the cast
                         // cannot overflow.

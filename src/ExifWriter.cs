@@ -111,10 +111,10 @@ internal static class ExifWriter
     private static byte[] WithPrefix(TiffReader t, byte[] tiff)
     {
         if (!t.HasPrefix) return tiff;
-        var job = new byte[tiff.Length + 6];
-        "Exif\0\0"u8.CopyTo(job);
-        tiff.CopyTo(job, 6);
-        return job;
+        var prefixed = new byte[tiff.Length + 6];
+        "Exif\0\0"u8.CopyTo(prefixed);
+        tiff.CopyTo(prefixed, 6);
+        return prefixed;
     }
 
     private static IfdEdit Load(TiffReader t, uint offset)

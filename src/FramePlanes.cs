@@ -153,17 +153,17 @@ internal sealed class FramePlanes
     {
         var budget = ImageEngine.RegionCacheBytes;
         // The first plane takes the requested format; later ones the node's own format.
-        var native = _planes.Count == 0 && _creations == 0 ? format : _node.Format;
+        var planeFormat = _planes.Count == 0 && _creations == 0 ? format : _node.Format;
         // Both checks use the same size: a 1000x1000 frame at 4 bytes per pixel needs 4,000,000
         // bytes, which must fit within the region cache budget and within a single array.
-        if ((long)_node.Width * _node.Height * native.BytesPerPixel > budget)
+        if ((long)_node.Width * _node.Height * planeFormat.BytesPerPixel > budget)
             return null; // the image alone cannot be held: serve per tile instead
-        if ((long)_node.Width * _node.Height * native.BytesPerPixel > Array.MaxLength)
+        if ((long)_node.Width * _node.Height * planeFormat.BytesPerPixel > Array.MaxLength)
             return null;
 
         _planes.Clear(); // single resident copy before staging
         _creations++;
-        var plane = new Plane(_node, _sources!, native);
+        var plane = new Plane(_node, _sources!, planeFormat);
         _planes.Add(plane);
         return plane;
     }
