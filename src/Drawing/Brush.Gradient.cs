@@ -49,7 +49,7 @@ internal abstract class GradientBrush : Brush
                 throw new ArgumentException($"A gradient accepts at most {MaxStops} stops.", nameof(stops));
         }
         // Sorted and de-duplicated: ties keep the authored order and the later authored stop
-        // wins (SPEC-035).
+        // wins.
         var keys = new float[stops.Length];
         var order = new int[stops.Length];
         for (int i = 0; i < keys.Length; i++)

@@ -110,11 +110,11 @@ public abstract class Brush
     public virtual void FillRow(int x, int y, ReadOnlySpan<float> backdrop, Span<float> rgba)
         => FillRow(x, y, rgba);
 
-    /// <summary>Describable state (SPEC-036); brush descriptions nest into fills, text, and strokes.</summary>
+    /// <summary>Describable state; brush descriptions nest into fills, text, and strokes.</summary>
     public virtual IReadOnlyList<OpParameter> Describe() =>
         [new OpParameter("brush", "custom"), new OpParameter("type", GetType().Name)];
 
-    /// <summary>Images sampled as brush textures (SPEC-047); rendering paths walk these.</summary>
+    /// <summary>Images sampled as brush textures; rendering paths walk these.</summary>
     internal virtual Node[] Sources => [];
 
     /// <summary>A brush of the same shape whose colors are mapped through <paramref name="map"/>.</summary>

@@ -12,9 +12,9 @@ using OneImage.Kernels;
 namespace OneImage.Drawing;
 
 /// <summary>
-/// The transfer curve from the image's color space to linear light (SPEC-042), as a
+/// The transfer curve from the image's color space to linear light, as a
 /// lookup table: every gradient stop color is mapped through it, and the gradient then
-/// interpolates between the mapped colors as within an image pipeline (SPEC-013).
+/// interpolates between the mapped colors as within an image pipeline.
 /// </summary>
 internal sealed class ColorMap
 {

@@ -11,7 +11,7 @@ using System.Numerics;
 
 namespace OneImage.Drawing;
 
-/// <summary>Polygon boolean operations on filled paths (SPEC-027).</summary>
+/// <summary>Polygon boolean operations on filled paths.</summary>
 public static class PathBoolean
 {
     /// <summary>
