@@ -771,10 +771,10 @@ internal sealed class StrokeBuilder : IDashSink
             _overlaps = true;
         }
 
-        // isTurn is true when the two directions are parallel, either straight on or an exact
+        // parallel is true when the two directions are parallel, either straight on or an exact
         // reversal.
-        var isTurn = Math.Abs(crossDir) < Eps;
-        if (isTurn && dot > 0)
+        var parallel = Math.Abs(crossDir) < Eps;
+        if (parallel && dot > 0)
         {
             // No turn: the border continues straight on.
             To(vx + nqx, vy + nqy);
@@ -783,7 +783,7 @@ internal sealed class StrokeBuilder : IDashSink
 
         // An exact reversal takes its side from hairpinOuter. The forward border passes true and
         // draws the outer join; the reversed border passes false and meets at the vertex.
-        var bendLeft = isTurn ? !hairpinOuter : crossDir > 0;
+        var bendLeft = parallel ? !hairpinOuter : crossDir > 0;
         // sum is 1 + cos of the turn angle. It ranges from 2 for straight on down to 0 for a full
         // reversal.
         var sum = 1 + dot;
@@ -797,7 +797,7 @@ internal sealed class StrokeBuilder : IDashSink
             // off = r·tan(θ/2), the distance along each segment to where the offset lines cross.
             // Example: a 90° turn with r = 1 gives dot 0, sum 1 and off 1, so if both segments are
             // at least 1 long, the border cuts the corner at vertex + np + nq.
-            if (!isTurn && sum > Eps && off <= Math.Min(_len[a], _len[b]))
+            if (!parallel && sum > Eps && off <= Math.Min(_len[a], _len[b]))
             {
                 To(vx + (npx + nqx) / sum, vy + (npy + nqy) / sum);
             }
@@ -817,7 +817,7 @@ internal sealed class StrokeBuilder : IDashSink
         {
             case StrokeJoin.Miter:
                 // (miter length / r)² = 2 / (1 + cos)
-                if (!isTurn && sum > Eps && 2 / sum <= _miterLimitSq)
+                if (!parallel && sum > Eps && 2 / sum <= _miterLimitSq)
                 {
                     // Example: a 90° turn gives 2 / 1 = 2, a miter √2 ≈ 1.41 times r long. It is
                     // kept for a limit of 4, since 2 <= 16.

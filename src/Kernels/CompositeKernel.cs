@@ -275,14 +275,14 @@ internal static class CompositeKernel
                 var coverage = alpha * opacityV;
                 // This is 1 - coverage, shared by both branches.
                 var one_cov = one + Vector256.Create(-1f) * coverage;
-                // Despite its name, this holds each lane's backdrop alpha, 0..255.
-                var overAlpha = Vector256.ShiftRightLogical(under, 24);
+                // Each lane's backdrop alpha, 0..255.
+                var underAlpha = Vector256.ShiftRightLogical(under, 24);
                 Vector256<uint> packed;
                 // Only when all eight backdrop pixels are opaque; one translucent lane sends the
                 // whole chunk to the general branch. With backdrop alpha 1, result alpha is
                 // coverage + (1 - coverage) = 1, so alpha is written as 0xFF and colors skip the
                 // division and the backdrop alpha factor.
-                if (inRange && Vector256.EqualsAll(overAlpha, Vector256.Create(255u)))
+                if (inRange && Vector256.EqualsAll(underAlpha, Vector256.Create(255u)))
                 {
                     packed = Vector256.Create(0xFF000000u);
                     for (var j = 0; j < 3; j++)
@@ -301,7 +301,7 @@ internal static class CompositeKernel
                 {
                     // result = alpha * opacity + backdropAlpha * (1 - alpha * opacity)
                     // channel = (over[...] * alpha * opacity + under[...] * backdropAlpha * (1 - alpha * opacity)) / result
-                    var backAlpha = Vector256.ConvertToSingle(Vector256.AsInt32(overAlpha)) / c255;
+                    var backAlpha = Vector256.ConvertToSingle(Vector256.AsInt32(underAlpha)) / c255;
                     var resultAlpha = coverage + backAlpha * one_cov;
                     // Lanes with zero result alpha are fully transparent; the select below writes
                     // 0 there, so 0/0 never reaches ToByte8, matching the scalar method.
@@ -344,10 +344,10 @@ internal static class CompositeKernel
                 var alpha = Vector128.ConvertToSingle(Vector128.AsInt32(Vector128.ShiftRightLogical(over, 24))) / c255;
                 var coverage = alpha * opacityV;
                 var one_cov = one + Vector128.Create(-1f) * coverage;
-                var overAlpha = Vector128.ShiftRightLogical(under, 24);
+                var underAlpha = Vector128.ShiftRightLogical(under, 24);
                 Vector128<uint> packed;
                 // The same opaque-backdrop shortcut as the 256-bit loop, judged over four pixels.
-                if (inRange && Vector128.EqualsAll(overAlpha, Vector128.Create(255u)))
+                if (inRange && Vector128.EqualsAll(underAlpha, Vector128.Create(255u)))
                 {
                     packed = Vector128.Create(0xFF000000u);
                     for (var j = 0; j < 3; j++)
@@ -364,7 +364,7 @@ internal static class CompositeKernel
                 {
                     // result = alpha * opacity + backdropAlpha * (1 - alpha * opacity)
                     // channel = (over[...] * alpha * opacity + under[...] * backdropAlpha * (1 - alpha * opacity)) / result
-                    var backAlpha = Vector128.ConvertToSingle(Vector128.AsInt32(overAlpha)) / c255;
+                    var backAlpha = Vector128.ConvertToSingle(Vector128.AsInt32(underAlpha)) / c255;
                     var resultAlpha = coverage + backAlpha * one_cov;
                     var good = Vector128.GreaterThan(resultAlpha, zero);
                     packed = Vector128.ShiftLeft(ToByte4(resultAlpha, c255, half, zero), 24);

@@ -380,11 +380,11 @@ internal sealed class ColorQuantizer
         // Hi. Axis 0 indexes the alpha planes, matching the plane layout.
         for (int mask = 0; mask < 16; mask++)
         {
-            int m = (mask & 1) != 0 ? lo[0] : hi[0];
-            int g = (mask & 2) != 0 ? lo[1] : hi[1];
-            int b = (mask & 4) != 0 ? lo[2] : hi[2];
-            int a = (mask & 8) != 0 ? lo[3] : hi[3];
-            int idx = ((m * D + g) * D + b) * D + a;
+            int a = (mask & 1) != 0 ? lo[0] : hi[0];
+            int r = (mask & 2) != 0 ? lo[1] : hi[1];
+            int g = (mask & 4) != 0 ? lo[2] : hi[2];
+            int b = (mask & 8) != 0 ? lo[3] : hi[3];
+            int idx = ((a * D + r) * D + g) * D + b;
             int axes = (mask & 1) + ((mask >> 1) & 1) + ((mask >> 2) & 1) + ((mask >> 3) & 1);
             if ((axes & 1) == 0) { s.W += _w[idx]; s.R += _r[idx]; s.G += _g[idx]; s.B += _b[idx]; s.A += _a[idx]; s.Sq += _sq[idx]; }
             else { s.W -= _w[idx]; s.R -= _r[idx]; s.G -= _g[idx]; s.B -= _b[idx]; s.A -= _a[idx]; s.Sq -= _sq[idx]; }
