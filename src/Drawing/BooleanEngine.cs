@@ -286,8 +286,8 @@ static class BooleanEngine
             dir = -1;
         }
         // Input limit of 2^22 segments, checked before growth.
-        if (n == 1 << 22)
-            throw new ImageLimitException($"A boolean operation accepts at most {1 << 22} segments.");
+        if (n == MaxInputSegments)
+            throw new ImageLimitException($"A boolean operation accepts at most {MaxInputSegments} segments.");
         if (n == segs.Length) Grow(ref segs, n);
         segs[n++] = new Seg
         {
@@ -421,8 +421,8 @@ static class BooleanEngine
     /// </summary>
     static void Push(ref Seg[] arr, ref int m, Seg s, bool isDirty)
     {
-        if (m == 1 << 23)
-            throw new ImageLimitException($"A boolean operation produced more than {1 << 23} segments.");
+        if (m == MaxSegments)
+            throw new ImageLimitException($"A boolean operation produced more than {MaxSegments} segments.");
         if (m == arr.Length) Grow(ref arr, m);
         s.Dirty = isDirty;
         arr[m++] = s;
@@ -529,9 +529,9 @@ static class BooleanEngine
         int nh = 0;
         // Ascending list of levels that actually hold segments, so queries skip empty levels.
         for (int l = 0; l <= 44; l++) if (hist[l] > 0) hier[nh++] = l;
-        Span<long> rowY = stackalloc long[80];
-        Span<long> rowC0 = stackalloc long[80];
-        Span<long> rowC1 = stackalloc long[80];
+        Span<long> rowY = stackalloc long[MaxRows];
+        Span<long> rowC0 = stackalloc long[MaxRows];
+        Span<long> rowC1 = stackalloc long[MaxRows];
         Scratch.Need(ref sc.Ecx, Math.Max(64, n * 2));
         Scratch.Need(ref sc.Ecy, sc.Ecx.Length);
         Scratch.Need(ref sc.Eid, sc.Ecx.Length);
@@ -547,7 +547,7 @@ static class BooleanEngine
                 {
                     if (entries == sc.Ecx.Length)
                     {
-                        if (entries >= 1 << 26)
+                        if (entries >= MaxGridEntries)
                             throw new ImageLimitException("The boolean operation needs too large a spatial index.");
                         Scratch.Grow(ref sc.Ecx, entries);
                         Scratch.Grow(ref sc.Ecy, entries);
@@ -615,7 +615,7 @@ static class BooleanEngine
                             long olx = Math.Min(o.X0, o.X1), ohx = Math.Max(o.X0, o.X1);
                             // Bounding-box rejection, then a cap of 2^31 exact pair tests.
                             if (ohx < lx || olx > hx || o.Y1 < seg.Y0 || o.Y0 > seg.Y1) continue;
-                            if (++pairs > 1L << 31)
+                            if (++pairs > MaxPairTests)
                                 throw new ImageLimitException("The boolean operation needs too many segment comparisons.");
                             TestPair(i, ref seg, j, ref o, splits);
                         }
