@@ -70,7 +70,7 @@ internal sealed class LzwDecoder
     /// Dictionary for Decode, indexed by code; slots below _clear hold the literals and are filled
     /// by Reset.
     /// </summary>
-    readonly Entry[] _t = new Entry[4096];
+    readonly Entry[] _t = new Entry[Lzw.MaxCodes];
     /// <summary>
     /// Holds an expansion that cannot go straight into the output; the 16 extra bytes take the
     /// 8-byte stores that run past the expansion end.
@@ -249,10 +249,10 @@ internal sealed class LzwDecoder
             {
                 // code == _next is the one forward reference allowed, naming the entry this step
                 // creates; once 4096 entries exist, no entry is created and that reference fails.
-                if (code > _next || (code == _next && _next >= 4096))
+                if (code > _next || (code == _next && _next >= Lzw.MaxCodes))
                     throw new ImageFormatException("LZW code refers to an entry that does not exist yet.");
                 // At 4096 entries the table is frozen and codes are only looked up until a clear.
-                if (_next < 4096)
+                if (_next < Lzw.MaxCodes)
                 {
                     int idx = _next++;
                     ref Entry prev = ref _t[_prev];
@@ -270,7 +270,7 @@ internal sealed class LzwDecoder
                     else                                    // still filling that chunk
                     { e.ChunkPrev = prev.ChunkPrev; e.Tail = prev.Tail | first << (8 * (((pl - 1) & 7) + 1)); }
                     // TIFF switches a code early (M=1), at the last usable slot.
-                    if (_next + _early == (1 << _codeSize) && _codeSize < 12) _codeSize++;
+                    if (_next + _early == (1 << _codeSize) && _codeSize < Lzw.MaxBits) _codeSize++;
                 }
             }
             // Becomes the prefix of the next entry.
@@ -379,7 +379,7 @@ internal sealed class LzwDecoder
                 // code - 258 wraps for codes below 258, so the first test is 258 <= code <
                 // decNext, and literals pass by the second. Clear, end, the entry being built and
                 // every code once the table is full take the slow branch.
-                if (((uint)(code - TiffFirst) < (uint)(decNext - TiffFirst) | (uint)code < 256) && decNext < 4096)
+                if (((uint)(code - TiffFirst) < (uint)(decNext - TiffFirst) | (uint)code < 256) && decNext < Lzw.MaxCodes)
                 {
                     ref BlockEntry e = ref t[code & 0xFFF];
                     lo = e.Lo; hi = e.Hi; len = (int)e.Meta;
@@ -405,7 +405,7 @@ internal sealed class LzwDecoder
                     // written right after a clear stays unnumbered and is later overwritten.
                     decNext += -prevLen >>> 31;     // no entry right after a clear
                     // Early switch: codes become 10 bits once decNext reaches 511.
-                    if (decNext + 1 == (1 << codeSize) && codeSize < 12) codeSize++;
+                    if (decNext + 1 == (1 << codeSize) && codeSize < Lzw.MaxBits) codeSize++;
                 }
                 else
                 {
@@ -431,7 +431,7 @@ internal sealed class LzwDecoder
                     // byte of prevLo.
                     ulong ch = code == decNext ? prevLo : lo;
                     // With the table full, an existing code is copied out and no entry is added.
-                    if (decNext < 4096)
+                    if (decNext < Lzw.MaxCodes)
                     {
                         ulong wlo = prevLo, whi = prevHi;
                         if (prevLen < 8) wlo |= (ch & 0xFF) << (8 * prevLen);
@@ -447,7 +447,7 @@ internal sealed class LzwDecoder
                         if (code == decNext)    // wKwK is the only code without a resident value
                         { lo = wlo; hi = whi; len = prevLen + 1; }
                         decNext++;
-                        if (decNext + 1 == (1 << codeSize) && codeSize < 12) codeSize++;
+                        if (decNext + 1 == (1 << codeSize) && codeSize < Lzw.MaxBits) codeSize++;
                     }
                 }
 
@@ -550,7 +550,7 @@ internal sealed class LzwDecoder
     // Built on first use, kept on the instance.
     static BlockEntry[] NewBlockTable()
     {
-        var t = new BlockEntry[4096];
+        var t = new BlockEntry[Lzw.MaxCodes];
         // Only the 256 literals are set: length 1, the byte in Lo, and a high word of 0 for no
         // chain link.
         for (int i = 0; i < TiffClear; i++) { t[i].Lo = (uint)i; t[i].Meta = 1; }

@@ -177,10 +177,10 @@ internal sealed class LzwEncoder
         PutCode(code);
         // The first code after a clear adds no decoder entry, and at 4096 entries the width stays
         // at 12. With 8-bit roots, GIF grows to 10 bits when _decNext reaches 512 and TIFF at 511.
-        if (_emitted > 0 && _decNext < 4096)
+        if (_emitted > 0 && _decNext < Lzw.MaxCodes)
         {
             _decNext++;
-            if (_decNext + _early == (1 << _codeSize) && _codeSize < 12) _codeSize++;
+            if (_decNext + _early == (1 << _codeSize) && _codeSize < Lzw.MaxBits) _codeSize++;
         }
         _emitted++;
     }
