@@ -193,7 +193,7 @@ internal sealed class IccData
         // offset, size). The second bound keeps the whole table inside the data: a 1000-byte
         // profile allows at most (1000 - 132) / 12 = 72 entries.
         uint count = U32(d, 128);
-        if (count > 4096 || count > (uint)((d.Length - 132) / 12))
+        if (count > MaxTags || count > (uint)((d.Length - 132) / 12))
         {
             throw new ImageFormatException("ICC tag table does not fit in the profile.");
         }
