@@ -24,7 +24,7 @@ internal sealed class IccData
 
     /// <summary>
     /// Upper bound on the tag count; it also caps the entry count of each mft2 input and output
-    /// table. ParseTags repeats the same 4096 as a literal.
+    /// table.
     /// </summary>
     private const int MaxTags = 4096;
 
