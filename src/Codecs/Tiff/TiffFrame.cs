@@ -118,21 +118,21 @@ internal sealed class TiffFrame
     {
         // Tags 256 and 257 are ImageWidth and ImageLength; both default to 0 and go through the
         // frame limit check before being narrowed to int.
-        long width = One(file, entries, 256, 0);
-        long height = One(file, entries, 257, 0);
+        long width = One(file, entries, TiffTags.ImageWidth, 0);
+        long height = One(file, entries, TiffTags.ImageLength, 0);
         limits.CheckFrame(width, height);
         Width = (int)width;
         Height = (int)height;
 
-        long spp = One(file, entries, 277, 1);
+        long spp = One(file, entries, TiffTags.SamplesPerPixel, 1);
         if (spp is < 1 or > 32)
             throw new ImageFormatException($"Unsupported TIFF samples per pixel: {spp}.");
         SamplesPerPixel = (int)spp;
 
         // BitsPerSample (258) and SampleFormat (339) may list one value per sample, but all of
         // them must match; a missing tag gives 1, which for SampleFormat means unsigned integer.
-        Bits = SingleValued(Many(file, entries, 258), 1, "bits per sample");
-        int sampleFormat = SingleValued(Many(file, entries, 339), 1, "sample format");
+        Bits = SingleValued(Many(file, entries, TiffTags.BitsPerSample), 1, "bits per sample");
+        int sampleFormat = SingleValued(Many(file, entries, TiffTags.SampleFormat), 1, "sample format");
         FloatSamples = sampleFormat == 3;
         // Format 3 is float, and 2, 5 and 6 are signed or complex; any other value goes on as
         // unsigned integer.
@@ -145,8 +145,8 @@ internal sealed class TiffFrame
                 $"Unsupported TIFF sample size: {Bits} bits{(FloatSamples ? " (float)" : "")}.");
 
         // Without tag 262, one sample is read as black-is-zero gray and more samples as RGB.
-        int photometric = (int)One(file, entries, 262, spp == 1 ? 1 : 2);
-        long compression = One(file, entries, 259, 1);
+        int photometric = (int)One(file, entries, TiffTags.Photometric, spp == 1 ? 1 : 2);
+        long compression = One(file, entries, TiffTags.Compression, 1);
         // Codes 8 and 32946 both map to Deflate; any code not listed stops parsing.
         Codec = compression switch
         {
@@ -162,7 +162,7 @@ internal sealed class TiffFrame
             _ => throw new ImageFormatException($"Unsupported TIFF compression {compression}."),
         };
 
-        long planarConfig = One(file, entries, 284, 1);
+        long planarConfig = One(file, entries, TiffTags.PlanarConfiguration, 1);
         if (planarConfig is not (1 or 2))
             throw new ImageFormatException($"Invalid TIFF planar configuration {planarConfig}.");
         // PlanarConfiguration 2 with a single sample is the same as contiguous, so it is not
@@ -170,7 +170,7 @@ internal sealed class TiffFrame
         Planar = planarConfig == 2 && SamplesPerPixel > 1;
         Planes = Planar ? SamplesPerPixel : 1;
 
-        Predictor = (int)One(file, entries, 317, 1);
+        Predictor = (int)One(file, entries, TiffTags.Predictor, 1);
 
         // FillOrder 2 marks bits stored lowest-order first within each byte; T4Options defaults to
         // 0.
@@ -269,7 +269,7 @@ internal sealed class TiffFrame
         // tag counts as 0.
         if (extra > 0 && (model is ColorModel.Gray || (model == ColorModel.Rgb && palette == null)))
         {
-            long[] extras = Many(file, entries, 338) ?? [];
+            long[] extras = Many(file, entries, TiffTags.ExtraSamples) ?? [];
             long kind = extras.Length > 0 ? extras[0] : 0;
             // Kinds 0 (unspecified), 1 (associated) and 2 (unassociated) all count as alpha, with
             // 0 handled like 2 as straight alpha; any other kind leaves the extra sample without
@@ -393,7 +393,7 @@ internal sealed class TiffFrame
         }
         else
         {
-            long rowsPerStrip = One(file, entries, 278, Height);
+            long rowsPerStrip = One(file, entries, TiffTags.RowsPerStrip, Height);
             // A missing, zero or too-large RowsPerStrip (278) makes the whole image one strip.
             if (rowsPerStrip < 1 || rowsPerStrip > Height) rowsPerStrip = Height;
             BlockWidth = Width;
