@@ -229,8 +229,8 @@ internal sealed class TiffEncoder : IImageEncoder
             if (big) TiffMetadataIo.PutU64(data.AsSpan(i * 8), (ulong)values[i], false);
             else TiffMetadataIo.PutU32(data.AsSpan(i * 4), (uint)values[i], false);
         e.Value = data;
-        // Type 16 is LONG8 and 4 is LONG, matching the element width.
-        e.Type = big ? 16 : 4;
+        // The type matches the element width.
+        e.Type = big ? TiffTypes.Long8 : TiffTypes.Long;
         e.Count = values.Length;
     }
 
@@ -240,7 +240,7 @@ internal sealed class TiffEncoder : IImageEncoder
         var data = new byte[values.Length * 2];
         // Each value is truncated to 16 bits.
         for (int i = 0; i < values.Length; i++) TiffMetadataIo.PutU16(data.AsSpan(i * 2), (ushort)values[i], false);
-        return new TiffTreeEntry(tag, 3, values.Length, data);
+        return new TiffTreeEntry(tag, TiffTypes.Short, values.Length, data);
     }
 
     /// <summary>Builds a scalar unsigned entry.</summary>

@@ -177,16 +177,16 @@ internal sealed class TiffFile
         // or RATIONAL, are rejected.
         switch (e.Type)
         {
-            case 1 or 7: // BYTE, UNDEFINED
+            case TiffTypes.Byte or TiffTypes.Undefined:
                 for (int i = 0; i < values.Length; i++) values[i] = data[i];
                 break;
-            case 3: // SHORT
+            case TiffTypes.Short:
                 for (int i = 0; i < values.Length; i++) values[i] = U16(data.AsSpan(i * 2));
                 break;
-            case 4 or 13: // LONG, IFD
+            case TiffTypes.Long or TiffTypes.Ifd:
                 for (int i = 0; i < values.Length; i++) values[i] = U32(data.AsSpan(i * 4));
                 break;
-            case 16 or 18: // LONG8, IFD8
+            case TiffTypes.Long8 or TiffTypes.Ifd8:
                 for (int i = 0; i < values.Length; i++)
                 {
                     ulong v = U64(data.AsSpan(i * 8));
