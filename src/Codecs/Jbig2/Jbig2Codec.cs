@@ -161,9 +161,9 @@ internal static class Jbig2Codec
             }
 
             long end = header.DataStart + header.DataLength;
-            // Type 48 is the page-information segment; its data starts with the width and then the
+            // The page-information segment's data starts with the width and then the
             // height, each four bytes big-endian.
-            if (header.Type == 48)
+            if (header.Type == (int)Jbig2SegmentType.PageInformation)
             {
                 if (end > data.Length || header.DataLength < 8)
                 {

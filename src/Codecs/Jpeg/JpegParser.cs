@@ -17,7 +17,7 @@ internal static class JpegParser {
 	/// </summary>
 	public static JpegHeaders ReadHeaders(JpegReader reader, ImageLimits limits, JpegTables tables, bool collectMetadata) {
 		// The || short-circuits, so a wrong first byte fails without reading the second.
-		if (reader.TryReadByte() != 0xFF || reader.TryReadByte() != 0xD8) { throw new ImageFormatException("Not a JPEG file: missing SOI marker."); }
+		if (reader.TryReadByte() != 0xFF || reader.TryReadByte() != MarkerClass.Soi) { throw new ImageFormatException("Not a JPEG file: missing SOI marker."); }
 		JpegHeaders headers = new();
 		// Null when metadata is not wanted, so ParseApp skips APP1, APP2 and APP13 whole and
 		// Finish is not called.
@@ -38,7 +38,7 @@ internal static class JpegParser {
 			if (marker == MarkerClass.Eoi) { throw new ImageFormatException("JPEG has no image data."); }
 			// TEM, SOI and RST0 to RST7 have no length field, so they are passed over rather than
 			// handed to ParseSegment, which would read a length.
-			if (marker is MarkerClass.Tem or MarkerClass.Soi || marker is >= 0xD0 and <= 0xD7) { continue; }
+			if (marker is MarkerClass.Tem or MarkerClass.Soi || marker is >= MarkerClass.Rst0 and <= MarkerClass.Rst7) { continue; }
 			ParseSegment(reader, marker, headers, tables, limits, meta);
 		}
 	}

@@ -100,12 +100,12 @@ internal sealed class JpxCodestream
             int marker = 0xFF00 | s[pos + 1];
             // SOT ends the main header; pos is left on it so IndexTileParts starts at the first
             // tile-part.
-            if (marker == 0xFF90)
+            if (marker == JpxHeaderParser.Sot)
             {
                 break;
             }
             // EOC or SOD before any SOT means the codestream has no tile-part at all.
-            if (marker == 0xFFD9 || marker == 0xFF93)
+            if (marker == JpxHeaderParser.Eoc || marker == JpxHeaderParser.Sod)
             {
                 throw new ImageFormatException("JPEG 2000 codestream has no tile data.");
             }
@@ -220,7 +220,7 @@ internal sealed class JpxCodestream
                 int marker = 0xFF00 | s[pos + 1];
                 // SOD ends the tile-part header, and the tile-part's data begins right after its
                 // two bytes.
-                if (marker == 0xFF93)
+                if (marker == JpxHeaderParser.Sod)
                 {
                     pos += 2;
                     break;
