@@ -547,8 +547,8 @@ internal sealed class ColorSet
     /// key of 0 is still found. At most 512 keys in 1024 slots leaves empty slots, so every probe
     /// ends.
     /// </summary>
-    private readonly uint[] _keys = new uint[1024];
-    private readonly short[] _slots = new short[1024];
+    private readonly uint[] _keys = new uint[Capacity];
+    private readonly short[] _slots = new short[Capacity];
     private readonly uint[] _ordered = new uint[512];
 
     public int Count { get; private set; }
@@ -566,7 +566,7 @@ internal sealed class ColorSet
             if (s == 0) return -1;
             // Returns the 0-based insertion index, which is also the key's position in _ordered.
             if (_keys[i] == key) return s - 1;
-            i = (i + 1) & 1023;
+            i = (i + 1) & (Capacity - 1);
         }
     }
 
@@ -588,7 +588,7 @@ internal sealed class ColorSet
             }
             // A duplicate key returns its existing index without being added again.
             if (_keys[i] == key) return s - 1;
-            i = (i + 1) & 1023;
+            i = (i + 1) & (Capacity - 1);
         }
     }
 }

@@ -123,7 +123,7 @@ internal sealed class QuantizedPalette
         // The length is the padded length, not the palette count; slots past Count keep the fill
         // value.
         var table = new int[paddedLength];
-        Array.Fill(table, 16384);
+        Array.Fill(table, QuantizeKernels.PaddingValue);
         return table;
     }
 

@@ -23,7 +23,7 @@ internal sealed class PaletteBuilder
         switch (kind)
         {
             case Quantizer.Wu: _wu = new(maxColors, alpha, alphaThreshold, reserveTransparent); break;
-            case Quantizer.Octree: _count = new long[32768]; _sumR = new long[32768]; _sumG = new long[32768]; _sumB = new long[32768]; break;
+            case Quantizer.Octree: _count = new long[Octree.Bins]; _sumR = new long[Octree.Bins]; _sumG = new long[Octree.Bins]; _sumB = new long[Octree.Bins]; break;
         }
     }
     public void AddRows(ReadOnlySpan<byte> rgba)
