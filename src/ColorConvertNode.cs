@@ -21,7 +21,7 @@ internal sealed class ColorConvertNode : Node, IRowStage
     /// Row stride of every tile in pixels; row y of a tile starts at y * 128 * bytesPerPixel in
     /// both the source and the output.
     /// </summary>
-    private const int TileStride = 128;
+    private const int TileStride = Tile.Size;
 
     private readonly ColorTransform _transform;
 

@@ -417,7 +417,7 @@ internal static class JpegSampling
     {
         int x = 0;
         // chroma recentres Cb and Cr around zero before they are multiplied.
-        Vector128<int> half = Vector128.Create(1 << 15), chroma = Vector128.Create(128);
+        Vector128<int> half = Vector128.Create(Half), chroma = Vector128.Create(128);
         for (; x + 16 <= count; x += 16)
         {
             (Vector128<ushort> y0, Vector128<ushort> y1) = Vector128.Widen(Load16(y, x));
