@@ -73,7 +73,7 @@ internal sealed class JpegHuffmanEncodeTable
         // With nothing counted, symbol 0 gets a weight so the table still has one real code.
         if (!any) freq[0] = 1;
         freq[256] = 1; // reserved symbol so no code is all-ones
-        var others = new int[257];
+        var codeSize = new int[257];
         var chain = new int[257];
         Array.Fill(chain, -1);
 
@@ -109,22 +109,22 @@ internal sealed class JpegHuffmanEncodeTable
             freq[v1] += freq[v2];
             freq[v2] = 0;
             // chain merging: every symbol in both groups moves one level deeper
-            others[v1]++;
-            // others[i] ends as symbol i's code length, and chain links each group's symbols into
+            codeSize[v1]++;
+            // codeSize[i] ends as symbol i's code length, and chain links each group's symbols into
             // a list.
             while (chain[v1] >= 0)
             {
                 v1 = chain[v1];
-                others[v1]++;
+                codeSize[v1]++;
             }
 
             // Hangs v2's list off the tail of v1's list, so the merged group is walked as one.
             chain[v1] = v2;
-            others[v2]++;
+            codeSize[v2]++;
             while (chain[v2] >= 0)
             {
                 v2 = chain[v2];
-                others[v2]++;
+                codeSize[v2]++;
             }
         }
 
@@ -133,7 +133,7 @@ internal sealed class JpegHuffmanEncodeTable
         for (var i = 0; i <= 256; i++)
         {
             // Counts symbols by tree depth, including the reserved symbol 256.
-            if (others[i] > 0) bitCounts[Math.Min(others[i], 33)]++;
+            if (codeSize[i] > 0) bitCounts[Math.Min(codeSize[i], 33)]++;
         }
 
         // JPEG calls for no codes longer than 16 bits
@@ -168,7 +168,7 @@ internal sealed class JpegHuffmanEncodeTable
         {
             for (var i = 0; i < 256; i++)
             {
-                if (others[i] == len) sortedValues[numValues++] = (byte)i;
+                if (codeSize[i] == len) sortedValues[numValues++] = (byte)i;
             }
         }
 

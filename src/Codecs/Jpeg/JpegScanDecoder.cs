@@ -376,19 +376,19 @@ internal sealed class JpegScanDecoder
         if (chunks < 2 || intsPerChunk > int.MaxValue || chunks > int.MaxValue) return false;
         // Memory budget: the coefficient row sets kept live while chunks are in flight, times the
         // bytes of one set.
-        long worstCoef = 0;
+        long setBytes = 0;
         // Bytes of one MCU row across the scan's components: BlocksPerLine × V blocks, 64
         // coefficients each, 2 bytes per coefficient.
-        foreach (var ci in c) worstCoef += (long)ci.BlocksPerLine * ci.V * 64 * 2;
+        foreach (var ci in c) setBytes += (long)ci.BlocksPerLine * ci.V * 64 * 2;
         // Rows one chunk can span, rounded up: 150 MCUs at 100 per row gives 2.
-        var mcusPerInt = (chunkMcus + mcusPerRow - 1) / mcusPerRow;
+        var rowsPerChunk = (chunkMcus + mcusPerRow - 1) / mcusPerRow;
         var inFlight = 2 * degree + 1;
-        // worstBytes counts MCU row sets, not bytes. Example: degree 4 gives 9 slots,
-        // (9×150+99)/100 = 14 rows, plus 2 plus 3, which makes 19 sets; that times worstCoef must
+        // The MCU row sets kept live. Example: degree 4 gives 9 slots,
+        // (9×150+99)/100 = 14 rows, plus 2 plus 3, which makes 19 sets; that times setBytes must
         // stay within 16 MiB.
-        long worstBytes = (inFlight * chunkMcus + mcusPerRow - 1) / mcusPerRow + mcusPerInt + 3;
-        if (worstBytes * worstCoef > MaxRingBytes) return false;
-        plan = new JpegParallelPlan(degree, (int)intsPerChunk, chunkMcus, (int)chunks, (int)worstBytes, inFlight);
+        long sets = (inFlight * chunkMcus + mcusPerRow - 1) / mcusPerRow + rowsPerChunk + 3;
+        if (sets * setBytes > MaxRingBytes) return false;
+        plan = new JpegParallelPlan(degree, (int)intsPerChunk, chunkMcus, (int)chunks, (int)sets, inFlight);
         return true;
     }
 

@@ -200,11 +200,11 @@ internal static class JpxTileBuilder
                 // past the next coarser resolution
                 if (r > 0)
                 {
-                    var finer = tc.Res[r - 1];
+                    var coarser = tc.Res[r - 1];
                     // High-pass bands sit to the right of, or below, the coarser resolution's area
                     // in the shared buffer.
-                    band.OffsetX = xob != 0 ? finer.Width : 0;
-                    band.OffsetY = yob != 0 ? finer.Height : 0;
+                    band.OffsetX = xob != 0 ? coarser.Width : 0;
+                    band.OffsetY = yob != 0 ? coarser.Height : 0;
                 }
 
                 // The LL band of resolution 0 uses the resolution bounds; everything else is
