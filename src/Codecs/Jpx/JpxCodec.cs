@@ -27,12 +27,12 @@ internal static class JpxCodec
         // The smallest sampling stride among the components defines the output grid, so the width
         // is ceil(Xsiz/r) minus ceil(XOsiz/r); for example Xsiz 1000, XOsiz 1 and r 2 give 500 - 1
         // = 499.
-        int maxR = siz.XR.Min();
-        int maxVr = siz.YR.Min();
+        int minXr = siz.XR.Min();
+        int minYr = siz.YR.Min();
         return new JpxInfo
         {
-            Width = (int)(JpxTileBuilder.CeilDiv(siz.Xsiz, maxR) - JpxTileBuilder.CeilDiv(siz.XOsiz, maxR)),
-            Height = (int)(JpxTileBuilder.CeilDiv(siz.Ysiz, maxVr) - JpxTileBuilder.CeilDiv(siz.YOsiz, maxVr)),
+            Width = (int)(JpxTileBuilder.CeilDiv(siz.Xsiz, minXr) - JpxTileBuilder.CeilDiv(siz.XOsiz, minXr)),
+            Height = (int)(JpxTileBuilder.CeilDiv(siz.Ysiz, minYr) - JpxTileBuilder.CeilDiv(siz.YOsiz, minYr)),
             Components = siz.Csiz,
             BitDepths = siz.Precision,
             Signed = siz.Signed,

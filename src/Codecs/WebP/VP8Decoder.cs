@@ -814,14 +814,14 @@ internal sealed class VP8Decoder
         uint nonZeroUv = 0;
 
         // Per block code: 0 = empty, 1 = DC only, 2 or 3 = full inverse transform.
-        bool nonZeroMb = _skips[mbx] != 0;
+        bool noResidual = _skips[mbx] != 0;
         // Storing block codes in RowData lets Reconstruct choose AddBlock's path without
         // rescanning the coefficients.
         Span<uint> mbBits = rd.Bits.AsSpan(mbx * 24, 24);
         mbBits.Clear();
 
         Span<byte> nzT = _nzTop.AsSpan(mbx * 8, 8);
-        if (!nonZeroMb)
+        if (!noResidual)
         {
             ref Quant q = ref _quant[seg];
             int first;
@@ -906,7 +906,7 @@ internal sealed class VP8Decoder
 
             // The flag starts as the skip bit; from here on, true means every block code was 0. In
             // both cases, true means the macroblock has no residual.
-            nonZeroMb = (nonZeroY | nonZeroUv) == 0;
+            noResidual = (nonZeroY | nonZeroUv) == 0;
         }
         else
         {
@@ -925,7 +925,7 @@ internal sealed class VP8Decoder
         _fI4[fi] = (byte)(isI4 ? 1 : 0);
         // Inner edges are filtered for every sub-block macroblock and for any macroblock with
         // residual.
-        _fInner[fi] = (byte)(isI4 || !nonZeroMb ? 1 : 0);
+        _fInner[fi] = (byte)(isI4 || !noResidual ? 1 : 0);
     }
 
     /// <summary>
