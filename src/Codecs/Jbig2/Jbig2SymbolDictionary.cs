@@ -92,8 +92,8 @@ internal static class Jbig2SymbolDictionary
             {
                 // Decode returning false is the out-of-band value that closes the class. It can
                 // come right away, leaving an empty class.
-                bool ended = huff ? p.HuffDw!.Decode(reader!, out int dw) : ints!.Dw.Decode(arith!, out dw);
-                if (!ended) break;
+                bool gotWidth = huff ? p.HuffDw!.Decode(reader!, out int dw) : ints!.Dw.Decode(arith!, out dw);
+                if (!gotWidth) break;
                 if (newIndex >= p.NewSymbolCount)
                     throw new ImageFormatException("A JBIG2 symbol dictionary defines more symbols than it declares.");
                 // Widths accumulate within a class: deltas 3, 2 and -1 give widths 3, 5 and 4, and

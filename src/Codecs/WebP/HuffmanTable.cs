@@ -82,10 +82,10 @@ internal static class HuffmanTable
             }
         }
 
-        // A new subtable starts whenever the low RootBits bits of key change; mask holds the root
+        // A new subtable starts whenever the low RootBits bits of key change; rootSlot holds the root
         // slot of the current one.
-        int low = (1 << RootBits) - 1;
-        int mask = -1;
+        int rootMask = (1 << RootBits) - 1;
+        int rootSlot = -1;
         int currentTable = baseOffset;
         int tableSize = 1 << RootBits;
         int total = 1 << RootBits;
@@ -95,20 +95,20 @@ internal static class HuffmanTable
             // count[len] is used up here, so NextTableBitSize sees only codes not yet placed.
             for (; count[len] > 0; count[len]--)
             {
-                if ((key & low) != mask)
+                if ((key & rootMask) != rootSlot)
                 {
                     // Subtables are laid out one after another after the root.
                     currentTable += tableSize;
                     int tableBits = NextTableBitSize(count, len);
                     tableSize = 1 << tableBits;
                     total += tableSize;
-                    mask = key & low;
+                    rootSlot = key & rootMask;
                     // EnsureCapacity may replace the array, so table is fetched again.
                     EnsureCapacity(ref arena, currentTable + tableSize);
                     table = arena;
                     // The root entry's bit count is RootBits plus the subtable's bits; its value
                     // plus the root slot gives the subtable's offset from baseOffset.
-                    table[baseOffset + mask] = (uint)((tableBits + RootBits) << 16 | (currentTable - baseOffset - mask));
+                    table[baseOffset + rootSlot] = (uint)((tableBits + RootBits) << 16 | (currentTable - baseOffset - rootSlot));
                 }
                 // Subtable entries hold only the bits beyond the root and are indexed by the key's
                 // upper bits.
