@@ -40,7 +40,7 @@ internal static class BooleanOffset
                 double d2x = p2.X - p1.X, d2y = p2.Y - p1.Y;
                 double l1 = Math.Sqrt(d1x * d1x + d1y * d1y), l2 = Math.Sqrt(d2x * d2x + d2y * d2y);
                 // A repeated point gives a zero-length edge. A zero-length edge emits no
-                // rectangle, and no wedge is built against one, which also avoids dividing by zero.
+                // rectangle, and no wedge is built against one; the d2 of such an edge is never used.
                 if (l1 == 0)
                     continue;
                 d1x /= l1; d1y /= l1; d2x /= l2; d2y /= l2;
